@@ -1,0 +1,228 @@
+namespace PellaLor.Enterprise.Administration.Pages {
+	using System;
+	using System.Data;
+	using System.Reflection;
+	using System.Threading;
+	using System.Web;
+	using System.Web.UI;
+	using System.Web.UI.WebControls;
+	using System.Web.UI.HtmlControls;
+	
+	using PellaLor.Enterprise.Interface;
+	/// <summary>
+	/// Summary description for FiltersPage.
+	/// </summary>
+	public class FiltersPage : System.Web.UI.Page {
+		/// <summary>
+		/// The edit state is mirrored in ViewState under _EditGUID, _EditMod and _EditFN so it
+		/// survives postbacks.
+		/// </summary>
+		public string editGUID     = "";
+		private string editModule  = "";
+		private string editFN      = "";
+
+		private System.Web.UI.Control editControl = null;
+		
+		protected PellaLor.Enterprise.Administration.Controls.Menus Menus1;
+		protected System.Web.UI.WebControls.DataGrid grFilters;
+		protected System.Web.UI.WebControls.Panel pnlEdit;
+		protected System.Web.UI.HtmlControls.HtmlForm Form1;
+		protected PellaLor.Enterprise.Administration.Controls.HeaderCtrl HeaderCtrl1;
+		protected PellaLor.Enterprise.Administration.Controls.FooterCtrl FooterCtrl1;
+
+		private void Page_Load(object sender, System.EventArgs e) {
+			// The grid is bound only on the first request; view state restores its rows on
+			// postbacks.
+			if (!Page.IsPostBack)  {
+				BindData();
+			}
+
+			// The three ViewState keys are always written together, so checking one is enough
+			// before reading all three.
+			if (ViewState["_EditGUID"] != null) {
+				editGUID	= ViewState["_EditGUID"].ToString();
+				editModule	= ViewState["_EditMod"].ToString();
+				editFN		= ViewState["_EditFN"].ToString();
+			}
+
+			// Storing empty strings makes the keys non-null, so the restore step above can call
+			// ToString on every later postback.
+			if (editGUID == "" && editModule == "") {
+				ViewState["_EditGUID"] = "";
+				ViewState["_EditMod"]  = "";
+				ViewState["_EditFN"]   = "";
+			}
+		}
+		
+		private void BindData() {
+			DataSet ds = DataInterface.GetInstallationDetails(false);
+			
+			if (ds != null) {
+				grFilters.DataSource = ds.Tables["Filter"];
+				grFilters.DataBind();
+			}
+		}
+
+		///--------------------------------------------------------------------
+		/// <summary>	Adds the filter admin.</summary>
+		/// <returns></returns>
+		private void AddFilterAdmin() {
+			// The panel stays hidden unless an editor control is created.
+			pnlEdit.Visible = false;
+
+			try  {
+				string[] module = editModule.Split(',');
+
+				Assembly asseb = Assembly.LoadFrom(editFN);
+				
+				// Only the part before the first comma is used as the type name; Trim removes any
+				// surrounding spaces.
+				editControl = asseb.CreateInstance(module[0].Trim(),
+					true,
+					BindingFlags.CreateInstance,
+					null,
+					new object[] {
+									AdminInterface.Current.GetFilterSettings(editGUID)
+								 },
+					System.Threading.Thread.CurrentThread.CurrentCulture,
+					null) as System.Web.UI.Control;
+				
+				if (editControl != null) {
+					pnlEdit.Controls.Add(editControl);
+
+					pnlEdit.Visible = true;
+
+					// Add Save button;
+					Button btnSave = new Button();
+					btnSave.Text = "Save changes";
+					btnSave.Click += new System.EventHandler(this.btnSave_Click);
+
+					pnlEdit.Controls.Add(new LiteralControl("<div align=\"right\"><hr width=\"100%\" size=1 noshade />"));
+					pnlEdit.Controls.Add(btnSave);
+					pnlEdit.Controls.Add(new LiteralControl("</div>"));
+				}
+			} catch(Exception exEx) {
+				Response.Write(exEx.ToString());
+				// After a failure the edit state is cleared, so later postbacks do not try to load
+				// the same editor again.
+				ViewState["_EditGUID"] = "";
+				ViewState["_EditMod"]  = "";
+				ViewState["_EditFN"]   = "";
+			}
+		}
+		#region Web Form Designer generated code
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+
+		/// <summary>
+		///		Required method for Designer support - do not modify
+		///		the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.grFilters.ItemCommand += new System.Web.UI.WebControls.DataGridCommandEventHandler(this.grFilters_ItemCommand);
+			this.Load += new System.EventHandler(this.Page_Load);
+		}
+
+		#endregion
+
+		private void grFilters_ItemCommand(object source, System.Web.UI.WebControls.DataGridCommandEventArgs e) {
+			// The clicked row is shown as selected.
+			grFilters.SelectedIndex = e.Item.ItemIndex;
+
+			// Page.Cache is application-wide, so "Filter-CurrentEdit" is shared by every user. A
+			// click on the filter already recorded there changes nothing.
+			if (Page.Cache["Filter-CurrentEdit"] == null ||
+				Page.Cache["Filter-CurrentEdit"].ToString() != e.Item.Cells[0].Text)
+			{
+				pnlEdit.Visible = true;
+				pnlEdit.Controls.Clear();
+				
+				DataSet ds = DataInterface.GetInstallationDetails(false);
+
+				// Cell 0 of the grid row must hold the filter GUID text.
+				DataRow[] dr = ds.Tables["Filter"].Select("FilterGUID = '"+e.Item.Cells[0].Text+"'");
+				
+				if (dr.Length == 0)
+				{
+					return;
+				}
+				
+				// The chosen filter is stored in both the fields and ViewState for the next
+				// postback.
+				ViewState["_EditGUID"] = editGUID = e.Item.Cells[0].Text;
+				ViewState["_EditMod"]  = editModule = dr[0]["FilterAdminTypeName"].ToString();
+				ViewState["_EditFN"]   = editFN = dr[0]["FilterFilename"].ToString();
+			}
+		}
+		
+		/// <summary>
+		/// Builds the editor for a filter GUID and records that GUID under the cache key that
+		/// btnSave_Click reads.
+		/// </summary>
+		private void BindEditPage(string GUID)
+		{
+			DataSet ds = DataInterface.GetInstallationDetails(false);
+
+			DataRow[] dr = ds.Tables["Filter"].Select("FilterGUID = '"+GUID+"'");
+				
+			if (dr.Length == 0)
+			{
+				return;
+			}
+				
+			Assembly asseb = Assembly.LoadFrom(dr[0]["FilterFilename"].ToString());
+			string typename = dr[0]["FilterAdminTypeName"].ToString().Split(',')[0];
+				
+			editControl = asseb.CreateInstance(
+							typename,
+							true,
+							BindingFlags.CreateInstance,
+							null,
+							new object[] {
+											AdminInterface.Current.GetFilterSettings(dr[0]["FilterGUID"].ToString())
+										 },
+							System.Threading.Thread.CurrentThread.CurrentCulture,
+							null) as System.Web.UI.Control;
+				
+			if (editControl != null)
+			{
+				pnlEdit.Controls.Add(editControl);
+
+				pnlEdit.Visible = true;
+
+				// Add Save button;
+				Button btnSave = new Button();
+				btnSave.Text = "Save changes";
+				btnSave.Click += new System.EventHandler(this.btnSave_Click);
+
+				pnlEdit.Controls.Add(new LiteralControl("<div align=\"right\"><hr width=\"100%\" size=1 noshade />"));
+				pnlEdit.Controls.Add(btnSave);
+				pnlEdit.Controls.Add(new LiteralControl("</div>"));
+			}
+			
+			// The GUID is recorded even when no editor control was created.
+			Page.Cache["Filter-CurrentEdit"] = GUID;
+		}
+		
+		private void btnSave_Click(object sender, System.EventArgs e)
+		{
+			if (Page.Cache["Filter-CurrentEdit"] != null)
+			{
+				// The type test skips saving when the editor is null or is not a
+				// BaseSPAMfilterWebAdmin.
+				if (editControl is BaseSPAMfilterWebAdmin) {
+					AdminInterface.Current.SetFilterSettings(
+						Page.Cache["Filter-CurrentEdit"].ToString(), 
+						((BaseSPAMfilterWebAdmin)editControl).FilterSettings);
+				}
+			}
+		}
+	}
+}

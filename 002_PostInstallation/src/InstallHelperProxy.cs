@@ -1,0 +1,55 @@
+using System;
+using System.Reflection;
+
+namespace PostInstallation
+{
+    public class InstallHelperProxy
+    {
+        /// <summary>
+        /// Both fields are static, so every instance shares the one COM object created by the first
+        /// constructor call.
+        /// </summary>
+        static private System.Type COMType = null;
+        static private object COMObj = null;
+
+        public InstallHelperProxy()
+        {
+            // GetTypeFromProgID returns null if the ProgID is not registered, and CreateInstance
+            // then throws ArgumentNullException.
+            if (COMType == null)
+                COMType = System.Type.GetTypeFromProgID("PellaLor.SfInstallH");
+
+            if (COMObj == null)
+                COMObj = System.Activator.CreateInstance(COMType);
+           
+        }
+
+        public string GetAdministratorsGroupName()
+        {
+           // The as cast yields null rather than throwing when the COM result is not a string.
+           return COMType.InvokeMember("AdministratorsGroupName",
+              BindingFlags.GetProperty, null,
+              COMObj, new object[] {}
+              )
+             as string;
+        }
+
+        public string[] GetDomainList()
+        {
+            return COMType.InvokeMember("GetDomainList",
+                BindingFlags.GetProperty, null,
+                COMObj, new object[] { }
+                )
+              as string[];
+        }
+
+        public string CreateUser(string username, string password, string domain)
+        {
+            return COMType.InvokeMember("CreateUser",
+                BindingFlags.GetProperty, null,
+                COMObj, new object[] {username, password, domain}
+                )
+              as string;
+        }
+    }
+}

@@ -1,0 +1,301 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Collections;
+using Microsoft.Win32;
+using PellaLor.Enterprise;
+
+namespace PellaLor.Enterprise.Diagnostics
+{
+	/// <summary>
+	/// Mirrors the members of System.Diagnostics.Trace; the properties forward to it, and each call
+	/// checks whether the calling assembly is listed in the TraceModules registry value.
+	/// </summary>
+	public class Trace
+	{
+		/// <summary>
+		/// Starts true so the first call loads the registry settings; the registry monitor sets it
+		/// again when the key changes.
+		/// </summary>
+		private static bool SettingsInvalidated = true;
+		private static string[] ActiveTraceModules = new string[0];
+		static private RegistryMonitor RegMonitor;
+
+		#region Write
+
+		public static void Write(string message, string category)
+		{
+			// GetCallingAssembly is called in the public method so that it names the caller's
+			// assembly, not this one.
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void Write(object value)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void Write(string message)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void Write(object value, string category)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+		
+
+		public static void WriteIf(bool condition, object value, string category)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+		
+		public static void WriteIf(bool condition, string message, string category)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void WriteIf(bool condition, object value)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void WriteIf(bool condition, string message)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+		
+		
+		#endregion
+
+		#region WriteLine
+
+		public static void WriteLine(string message, string category)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void WriteLine(object value)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void WriteLine(string message)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void WriteLine(object value, string category)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+		
+
+		public static void WriteLineIf(bool condition, object value, string category)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+		
+		public static void WriteLineIf(bool condition, string message, string category)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void WriteLineIf(bool condition, object value)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void WriteLineIf(bool condition, string message)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+		#endregion
+
+		#region Assert
+
+		public static void Assert(bool condition)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void Assert(bool condition, string message)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void Assert(bool condition, string message, string detailMessage)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+		#endregion
+
+		#region Fail
+
+		public static void Fail(string message)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+
+		public static void Fail(string message, string detailMessage)
+		{
+			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+		}
+		#endregion
+
+		#region Properties
+
+		public static bool AutoFlush
+		{
+			get
+			{
+				return System.Diagnostics.Trace.AutoFlush;
+			}
+			set
+			{
+				System.Diagnostics.Trace.AutoFlush = value;
+			}
+		}
+
+		public static int IndentLevel
+		{
+			get
+			{
+				return System.Diagnostics.Trace.IndentLevel;
+			}
+			set
+			{
+				System.Diagnostics.Trace.IndentLevel = value;
+			}
+		}
+
+		public static int IndentSize
+		{
+			get
+			{
+				return System.Diagnostics.Trace.IndentSize;
+			}
+			set
+			{
+				System.Diagnostics.Trace.IndentSize = value;
+			}
+		}
+
+		public static System.Diagnostics.TraceListenerCollection Listeners
+		{
+			get
+			{
+				return System.Diagnostics.Trace.Listeners;
+			}
+		}
+
+		#endregion
+
+		#region Other Members
+
+		public static void Indent()
+		{
+		}
+
+		public static void Unindent()
+		{
+		}
+
+		public static void Close()
+		{
+		}
+
+		public static void Flush()
+		{
+		}
+
+		#endregion
+
+
+		private static bool TraceIsActive(string callerName)
+		{
+			if (SettingsInvalidated)
+			{
+				ReloadSettings();
+			}
+
+
+			// BinarySearch needs the list sorted with this same case-insensitive invariant
+			// comparer, which ReloadSettings does; an empty list gives false.
+			return (Array.BinarySearch(ActiveTraceModules, callerName, System.Collections.CaseInsensitiveComparer.DefaultInvariant) > -1);
+		}
+
+		private static void ReloadSettings()
+		{
+			lock (typeof(Trace))
+			{
+				string KeyPath= @"Software\PellaLor\Enterprise\Settings";
+				RegistryKey Key;
+				try
+				{
+					Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(KeyPath);
+				
+					if(Key!=null)
+					{
+						// The value must be a multi-string; if it is missing or of another type,
+						// the cast throws, the catch publishes the exception and the earlier list
+						// stays.
+						ActiveTraceModules=(string[]) Key.GetValue("TraceModules", "");
+						
+						// The monitor and the file listener are set up only on the first
+						// successful load; later reloads only refresh the module list.
+						if (RegMonitor == null)
+						{
+							RegMonitor = new RegistryMonitor(Key);
+							RegMonitor.RegChanged += new EventHandler(RegMonitor_RegChanged);
+							
+							if (ActiveTraceModules.Length > 0)
+							{
+								string strTraceFolder = Path.Combine(PellaLor.Enterprise.Framework.InstallationPath, "Logs");
+								strTraceFolder = Path.Combine(strTraceFolder, "Trace");
+								if (Directory.Exists(strTraceFolder) == false) {
+									Directory.CreateDirectory(strTraceFolder);
+								}
+								string strTraceFile = Path.Combine(strTraceFolder, DateTime.Now.ToString("yyyyMMdd") + ".trace.txt");
+								// Picks the first unused name: <yyyyMMdd>.trace.txt, then
+								// <yyyyMMdd>-1.trace.txt, -2 and so on.
+								int i = 1;
+								while (File.Exists(strTraceFile))
+								{
+									strTraceFile = Path.Combine(strTraceFolder, DateTime.Now.ToString("yyyyMMdd") + "-" + i + ".trace.txt");
+									i++;
+								}
+								strTraceFolder = strTraceFile;
+								
+								System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(strTraceFolder, "SEMTraceListener"));
+								// Each trace line reaches the file at once.
+								System.Diagnostics.Trace.AutoFlush = true;
+							}
+						}
+						
+						Key.Close();
+						
+						// Sorted after every load so that the BinarySearch stays valid.
+						Array.Sort(ActiveTraceModules, System.Collections.CaseInsensitiveComparer.DefaultInvariant);
+					}
+				}
+				catch (Exception ex) {
+					ExceptionManager.Publish(ex);
+				}
+				// Cleared even after a failure, so a failed load is not retried until the registry
+				// key changes.
+				SettingsInvalidated = false;
+			}
+		}
+
+		private static void RegMonitor_RegChanged(object sender, EventArgs e)
+		{
+			lock (typeof(Trace)) 
+			{
+				// Only marks the settings stale; the next trace call reloads them.
+				SettingsInvalidated = true;
+			}
+		}
+	}
+}
