@@ -14,10 +14,9 @@ namespace PostInstallation
 
         public InstallHelperProxy()
         {
-            // GetTypeFromProgID returns null if the ProgID is not registered, and CreateInstance
-            // then throws ArgumentNullException.
+            // CreateObject throws if no class has the ProgID.
             if (COMType == null)
-                COMType = System.Type.GetTypeFromProgID("PellaLor.SfInstallH");
+                COMType = Microsoft.VisualBasic.Interaction.CreateObject("PellaLor.SfInstallH", "").GetType();
 
             if (COMObj == null)
                 COMObj = System.Activator.CreateInstance(COMType);

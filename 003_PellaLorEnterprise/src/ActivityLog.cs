@@ -80,7 +80,7 @@ namespace PellaLor.Enterprise
             logActivityTypes = (Ice.ACTIVITY_TYPE)conf.GetInt32("LogActivity", (int)logActivityTypes);
             // The disabled flag lives in the same bit mask as the activity types, so a mask that
             // includes it turns off all logging.
-            enabled = (logActivityTypes & Ice.ACTIVITY_TYPE.adLogActivityDisabled) != Ice.ACTIVITY_TYPE.adLogActivityDisabled;
+            enabled = (logActivityTypes & Ice.ACTIVITY_TYPE.adDisabled) != Ice.ACTIVITY_TYPE.adDisabled;
 			if (!enabled)
 				return;
 			// log to file
@@ -119,7 +119,7 @@ namespace PellaLor.Enterprise
 			logWriter.Priority = ThreadPriority.BelowNormal;
 			logWriter.Start();
 
-			LogEvent(Ice.ACTIVITY_TYPE.adLogStarted, Ice.STATUS_TYPE.adLogStatusAll, "");
+			LogEvent(Ice.ACTIVITY_TYPE.adLogStartup, Ice.STATUS_TYPE.adLogStatusAll, "");
 		}
 
 		internal string FormatMessage(Ice.ACTIVITY_TYPE activity, Ice.STATUS_TYPE status, string message)
@@ -185,9 +185,9 @@ namespace PellaLor.Enterprise
 		string GetLogFilename()
 		{
 			StringBuilder filename = new StringBuilder();
-			if ((newLogFile & Ice.LOGFILE_CREATION_TYPE.adLogfileHourly) == Ice.LOGFILE_CREATION_TYPE.adLogfileHourly)
+			if ((newLogFile & Ice.LOGFILE_CREATION_TYPE.adEveryHour) == Ice.LOGFILE_CREATION_TYPE.adEveryHour)
 				filename.Append(DateTime.Now.ToString("yyyyMMddHH"));
-			else if ((newLogFile & Ice.LOGFILE_CREATION_TYPE.adLogfileMonthly) == Ice.LOGFILE_CREATION_TYPE.adLogfileMonthly)
+			else if ((newLogFile & Ice.LOGFILE_CREATION_TYPE.adEveryMonth) == Ice.LOGFILE_CREATION_TYPE.adEveryMonth)
 				filename.Append(DateTime.Today.ToString("yyyyMM"));
 			else
 				filename.Append(DateTime.Today.ToString("yyyyMMdd"));

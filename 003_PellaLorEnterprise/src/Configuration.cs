@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using PellaLor.Enterprise.Cache;
-using PellaLor.Enterprise.ComponentModel;
 using PellaLor.Enterprise.Interface;
 using System.Text;
 using System.Collections.Specialized;
@@ -597,7 +596,7 @@ namespace PellaLor.Enterprise
 				// The load step stores an int, but this cast needs a boxed POSTPROCESSING_TYPE or
 				// a compatible boxed int. Otherwise it throws and falls back to Delete.
 				try { return (POSTPROCESSING_TYPE)_properties["postprocessing"]; }
-				catch { return POSTPROCESSING_TYPE.Delete; }
+				catch { return POSTPROCESSING_TYPE.adDelete; }
 			}
 			set
 			{
@@ -631,7 +630,7 @@ namespace PellaLor.Enterprise
                     if ( Enum.IsDefined( typeof( DIAGNOSTICS_TRACE_TYPE ), trace ) ) return (DIAGNOSTICS_TRACE_TYPE)trace;
                 }
                 catch {}
-                return DIAGNOSTICS_TRACE_TYPE.None;
+                return DIAGNOSTICS_TRACE_TYPE.adNone;
             }
 		}
 
@@ -682,10 +681,9 @@ namespace PellaLor.Enterprise
 				_properties["postprocessing"] = Convert.ToInt32( key.GetValue( "postprocessing", 4 ) );
 
 				int trace = Convert.ToInt32( key.GetValue( "Trace", 0 ) );
+				_properties["Trace"] = trace;
 
-			    // Trace only controls whether a file listener is added here. The Trace property
-			    // reads _properties["Trace"], which this load step never sets, so that property
-			    // always reads None.
+			    // Trace also controls whether a file listener is added here.
 			    if ( trace != 0 ) System.Diagnostics.Trace.Listeners.Add( new System.Diagnostics.TextWriterTraceListener( Path.Combine( Framework.AssemblyPath, "trace.log.txt" ), "Tracelog" ) );
 
 				RegistryKey fkey = key.OpenSubKey( "Filters" );

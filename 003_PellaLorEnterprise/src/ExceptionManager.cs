@@ -35,10 +35,10 @@ namespace PellaLor.Enterprise
 			EXCEPTION_HANDLING_TYPE igSettings = 0;
 			using (Configuration.Section sSection = Configuration.GetSpecialSection("Enterprise\\ExceptionHandling"))
 				{
-					if(sSection.GetInt32("Enabled",1)!=1) igSettings |= EXCEPTION_HANDLING_TYPE.DISABLE;
-					if(sSection.GetInt32("File",0)==1) igSettings |= EXCEPTION_HANDLING_TYPE.FILE;
-					if(sSection.GetInt32("Web",0)==1) igSettings |= EXCEPTION_HANDLING_TYPE.WEB;
-					if(sSection.GetInt32("EventLog",0)==1) igSettings |= EXCEPTION_HANDLING_TYPE.EVENT_LOG;
+					if(sSection.GetInt32("Enabled",1)!=1) igSettings |= EXCEPTION_HANDLING_TYPE.adDisabled;
+					if(sSection.GetInt32("File",0)==1) igSettings |= EXCEPTION_HANDLING_TYPE.adFile;
+					if(sSection.GetInt32("Web",0)==1) igSettings |= EXCEPTION_HANDLING_TYPE.adWebSend;
+					if(sSection.GetInt32("EventLog",0)==1) igSettings |= EXCEPTION_HANDLING_TYPE.adEventLog;
 				}
 			return igSettings;
 		}
@@ -54,10 +54,10 @@ namespace PellaLor.Enterprise
 				using (Configuration.Section sSection = Configuration.GetSpecialSection("Enterprise\\ExceptionHandling"))
 				{
 					sSection.BeginEdit();
-					sSection.SetInt32("File",((value&EXCEPTION_HANDLING_TYPE.FILE)==EXCEPTION_HANDLING_TYPE.FILE)?1:0);
-					sSection.SetInt32("Web",((value&EXCEPTION_HANDLING_TYPE.WEB)==EXCEPTION_HANDLING_TYPE.WEB)?1:0);
-					sSection.SetInt32("EventLog",((value&EXCEPTION_HANDLING_TYPE.EVENT_LOG)==EXCEPTION_HANDLING_TYPE.EVENT_LOG)?1:0);
-					sSection.SetInt32("Enabled",((value&EXCEPTION_HANDLING_TYPE.DISABLE)==EXCEPTION_HANDLING_TYPE.DISABLE)?0:1);
+					sSection.SetInt32("File",((value&EXCEPTION_HANDLING_TYPE.adFile)==EXCEPTION_HANDLING_TYPE.adFile)?1:0);
+					sSection.SetInt32("Web",((value&EXCEPTION_HANDLING_TYPE.adWebSend)==EXCEPTION_HANDLING_TYPE.adWebSend)?1:0);
+					sSection.SetInt32("EventLog",((value&EXCEPTION_HANDLING_TYPE.adEventLog)==EXCEPTION_HANDLING_TYPE.adEventLog)?1:0);
+					sSection.SetInt32("Enabled",((value&EXCEPTION_HANDLING_TYPE.adDisabled)==EXCEPTION_HANDLING_TYPE.adDisabled)?0:1);
 					sSection.EndEdit();
 				}
 				SetConfiguration(value);
@@ -97,10 +97,10 @@ namespace PellaLor.Enterprise
 				{
 					// "enabled" is stored inverted from the DISABLE flag, so a value of 0 means
 					// logging is on.
-					_configData["enabled"] = (((values & EXCEPTION_HANDLING_TYPE.DISABLE) != EXCEPTION_HANDLING_TYPE.DISABLE));
-					_configData["web"] = (((values & EXCEPTION_HANDLING_TYPE.WEB) == EXCEPTION_HANDLING_TYPE.WEB));
-					_configData["eventlog"] = (((values & EXCEPTION_HANDLING_TYPE.EVENT_LOG) == EXCEPTION_HANDLING_TYPE.EVENT_LOG));
-					_configData["file"] = (((values & EXCEPTION_HANDLING_TYPE.FILE) == EXCEPTION_HANDLING_TYPE.FILE));
+					_configData["enabled"] = (((values & EXCEPTION_HANDLING_TYPE.adDisabled) != EXCEPTION_HANDLING_TYPE.adDisabled));
+					_configData["web"] = (((values & EXCEPTION_HANDLING_TYPE.adWebSend) == EXCEPTION_HANDLING_TYPE.adWebSend));
+					_configData["eventlog"] = (((values & EXCEPTION_HANDLING_TYPE.adEventLog) == EXCEPTION_HANDLING_TYPE.adEventLog));
+					_configData["file"] = (((values & EXCEPTION_HANDLING_TYPE.adFile) == EXCEPTION_HANDLING_TYPE.adFile));
 				}
 				catch(Exception e)
 				{

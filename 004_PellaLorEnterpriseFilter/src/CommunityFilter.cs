@@ -124,7 +124,7 @@ namespace PellaLor.Enterprise.Filter
         public override FILTER_MESSAGE_RESPONSE FilterMessage(ref IMailMessage message, ref System.Collections.Specialized.StringDictionary filterProperties)
         {
             // No processing if threshold is 0
-            if (CommunityFilter._filterThreshold == 0) return FILTER_MESSAGE_RESPONSE.NOT_SPAM;
+            if (CommunityFilter._filterThreshold == 0) return FILTER_MESSAGE_RESPONSE.adUnspecified;
             // Marks how far scoring got and is reported in the warning if anything throws: 0 type
             // lookup, 1 object creation, 2 scoring call, 3 score conversion, 4 threshold compare,
             // 5 past it.
@@ -138,9 +138,9 @@ namespace PellaLor.Enterprise.Filter
                     // type; each result is the same type, so whichever write lands last is kept.
                     lock (this)
                     {
-                        // Tries the ProgID first; GetTypeFromProgID returns null instead of
-                        // throwing when it is not registered.
-                        _mailRaterType = System.Type.GetTypeFromProgID("PellaLor.Filter");
+                        // Tries the ProgID first; CreateObject throws when no class has that
+                        // ProgID, which lands in the catch below.
+                        _mailRaterType = Microsoft.VisualBasic.Interaction.CreateObject("PellaLor.Filter", "").GetType();
                     }
                 }
                 if (this._mailRaterType == null)
@@ -197,7 +197,7 @@ namespace PellaLor.Enterprise.Filter
                 {
                     // Any score at or above the threshold deletes the message. With the default of
                     // 50, a score of 50 is deleted and 49 is delivered.
-                    return FILTER_MESSAGE_RESPONSE.IS_SPAM_DELETE;
+                    return FILTER_MESSAGE_RESPONSE.adBlock;
                 }
 
                 debugLoc = 5;
@@ -206,11 +206,11 @@ namespace PellaLor.Enterprise.Filter
             {
                 // Logged only as a warning, because the method falls back to NOT_SPAM and the mail
                 // is still delivered.
-                ExceptionManager.Publish(new Exception("Community filter failure, debug code: " + debugLoc, eX), ExceptionLogLevel.WARNING);
+                ExceptionManager.Publish(new Exception("Community filter failure, debug code: " + debugLoc, eX), ExceptionLogLevel.Medium);
             }
             // Reached when the score is below the threshold or after any failure, so failures
             // never block mail.
-            return FILTER_MESSAGE_RESPONSE.NOT_SPAM;
+            return FILTER_MESSAGE_RESPONSE.adUnspecified;
         }
 
         /// <summary>
@@ -238,11 +238,11 @@ namespace PellaLor.Enterprise.Filter
                         // same fields, so the two paths do not exclude each other.
                         lock (typeof(CommunityFilter))
                         {
-                            _mailRaterType = System.Type.GetTypeFromProgID("PellaLor.Filter");
+                            _mailRaterType = Microsoft.VisualBasic.Interaction.CreateObject("PellaLor.Filter", "").GetType();
                         }
                     }
-                    // Unlike FilterMessage, there is no CLSID fallback here. If the ProgID is not
-                    // registered, the method returns quietly.
+                    // Unlike FilterMessage, there is no CLSID fallback here. If no class has the
+                    // ProgID, CreateObject throws and the catch below logs the failure.
                     if (this._mailRaterObject == null && this._mailRaterType != null)
                     {
                         lock (typeof(CommunityFilter))
@@ -264,13 +264,13 @@ namespace PellaLor.Enterprise.Filter
                     {
                         // We blocked, add stats
                         Statistics.Collect.UpdateUserBlocked(messageData.Owner.UniqueID, messageData.SenderEmail, this.ModuleGUID.ToString("D"));
-                        ActivityLog.LogActivityEvent(ACTIVITY_TYPE.ACTIVITY_USER_BLOCKED_MESSAGE, STATUS_TYPE.SUCCESS, "User " + messageData.Owner.Username + " blocked message: " + messageData.Subject);
+                        ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogBlocked, STATUS_TYPE.adOK, "User " + messageData.Owner.Username + " blocked message: " + messageData.Subject);
                     }
                     else
                     {
                         // We UNblocked, add stats
                         Statistics.Collect.UpdateUserUnBlocked(messageData.Owner.UniqueID, messageData.SenderEmail, this.ModuleGUID.ToString("D"));
-                        ActivityLog.LogActivityEvent(ACTIVITY_TYPE.ACTIVITY_USER_UNBLOCKED_MESSAGE, STATUS_TYPE.SUCCESS, "User " + messageData.Owner.Username + " unblocked message: " + messageData.Subject);
+                        ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogUnBlocked, STATUS_TYPE.adOK, "User " + messageData.Owner.Username + " unblocked message: " + messageData.Subject);
                     }
                     // Set last, so an exception in the vote, statistics or logging still produces
                     // the failed log entry in the finally.
@@ -280,7 +280,7 @@ namespace PellaLor.Enterprise.Filter
                 {
                     // Logged as an error here, unlike the warning in FilterMessage, because a
                     // user's vote was lost.
-                    ExceptionManager.Publish(new Exception("Community filter failure", eX), ExceptionLogLevel.ERROR);
+                    ExceptionManager.Publish(new Exception("Community filter failure", eX), ExceptionLogLevel.Important);
                 }
                 finally
                 {
@@ -292,11 +292,11 @@ namespace PellaLor.Enterprise.Filter
                         {
                             if (unblocking > 0)
                             {
-                                ActivityLog.LogActivityEvent(ACTIVITY_TYPE.ACTIVITY_USER_BLOCKED_MESSAGE, STATUS_TYPE.FAILED, "Failed to block message for user " + messageData.Owner.Username + ". Message subject: " + messageData.Subject);
+                                ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogBlocked, STATUS_TYPE.adError, "Failed to block message for user " + messageData.Owner.Username + ". Message subject: " + messageData.Subject);
                             }
                             else
                             {
-                                ActivityLog.LogActivityEvent(ACTIVITY_TYPE.ACTIVITY_USER_UNBLOCKED_MESSAGE, STATUS_TYPE.FAILED, "Failed to unblock message for user " + messageData.Owner.Username + ". Message subject: " + messageData.Subject);
+                                ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogUnBlocked, STATUS_TYPE.adError, "Failed to unblock message for user " + messageData.Owner.Username + ". Message subject: " + messageData.Subject);
                             }
                         }
                     }

@@ -23,7 +23,7 @@ namespace PellaLor.Enterprise.MailServer
 		private string mOriginalMessage= "";
 		private StringCollection mAllHeaders= new StringCollection();
 
-		private MESSAGE_FILTER_RESULT mFilterResult= MESSAGE_FILTER_RESULT.SF_NOOP;
+		private MESSAGE_FILTER_RESULT mFilterResult= MESSAGE_FILTER_RESULT.UNSPECIFIED;
 		
 		private string mOwnerUniqueID= null;
 		private IUser mOwner= null;
@@ -126,7 +126,7 @@ namespace PellaLor.Enterprise.MailServer
 				catch
 				{
 				}
-				if (mFilterResult != MESSAGE_FILTER_RESULT.SF_NOOP)
+				if (mFilterResult != MESSAGE_FILTER_RESULT.UNSPECIFIED)
 				{
 					mHasBeenPreProcessed= true;
 				}

@@ -15,7 +15,8 @@ using System;
 		adOK			= 0x0,
 		adWarning		= 0x01 << 1,
 		adError			= 0x01 << 2,
-		adUnspecified	= 0x01 << 10
+		adUnspecified	= 0x01 << 10,
+		adLogStatusAll	= adWarning | adError | adUnspecified
 	}
 
 	//	SMTPInterface    -   ISMTPInterface.cs

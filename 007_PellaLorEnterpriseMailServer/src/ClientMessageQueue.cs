@@ -170,7 +170,7 @@ namespace PellaLor.Enterprise.MailServer
 													PellaLor.Enterprise.Interface.IMailMessage message = new ExchangeMailMessage(usr, mailboxItem.Path);
 													try
 													{
-														ActivityLog.LogActivityEvent(PellaLor.Enterprise.Interface.ACTIVITY_TYPE.BEGIN_CLIENT_MESSAGE_PROCESSING, PellaLor.Enterprise.Interface.STATUS_TYPE.NONE, "Processing User config message ("+usr.Username+")");
+														ActivityLog.LogActivityEvent(PellaLor.Enterprise.Interface.ACTIVITY_TYPE.adLogProcessed, PellaLor.Enterprise.Interface.STATUS_TYPE.adUnspecified, "Processing User config message ("+usr.Username+")");
 														// A failure here is logged and does not stop the
 														// delete below, so one bad config message cannot be
 														// picked up on every pass.

@@ -209,10 +209,10 @@ namespace PellaLor.Enterprise.MailServer
 		/// </summary>
 		public bool BlockMessage()
 		{
-			if((Configuration.PostProcessing & PostProcessingInstructions.DeleteMessage) == PostProcessingInstructions.DeleteMessage)
+			if((Configuration.PostProcessing & POSTPROCESSING_TYPE.adDelete) == POSTPROCESSING_TYPE.adDelete)
 				return this.DeleteMessage();
 			else
-				return BlockMessage((Configuration.PostProcessing & PostProcessingInstructions.MarkAsRead) == PostProcessingInstructions.MarkAsRead);
+				return BlockMessage((Configuration.PostProcessing & POSTPROCESSING_TYPE.adMarkAsRead) == POSTPROCESSING_TYPE.adMarkAsRead);
 		}
 
 		public bool BlockMessage(bool markAsRead)
@@ -591,7 +591,7 @@ namespace PellaLor.Enterprise.MailServer
 								values.Add("Owner", Owner.MailboxUsername+"::"+Owner.Username);
 
 							values.Add("LoadFromUri", _permanentUri);
-							ExceptionManager.Publish(exc, ExceptionLogLevel.Low, values);
+							ExceptionManager.Publish(exc, ExceptionLogLevel.Verbose, values);
 						}
 					}
 					finally

@@ -155,7 +155,7 @@ namespace PellaLor.Enterprise.Filter
 				if(email == "")
 				{
 					UpdateBlocked();
-					return FILTER_MESSAGE_RESPONSE.MESSAGE_IS_BLACKLISTED;
+					return FILTER_MESSAGE_RESPONSE.adBlock;
 				}
 				methodIndex = 2;
 				string domain = email.Substring(email.IndexOf("@") + 1).ToLower();
@@ -189,12 +189,12 @@ namespace PellaLor.Enterprise.Filter
 					if(Array.BinarySearch(userWhiteListEmails, email, _comparer) > -1
 						|| Array.BinarySearch(userWhiteListDomains, domain, _comparer) > -1)
 					{
-						return FILTER_MESSAGE_RESPONSE.MESSAGE_IS_WHITELISTED;
+						return FILTER_MESSAGE_RESPONSE.adIgnore;
 					}
 					else
 					{
 						UpdateBlocked();
-						return FILTER_MESSAGE_RESPONSE.MESSAGE_IS_BLACKLISTED;
+						return FILTER_MESSAGE_RESPONSE.adBlock;
 					}
 				}
 				methodIndex = 5;
@@ -207,11 +207,11 @@ namespace PellaLor.Enterprise.Filter
 						|| Array.BinarySearch(userBlackListDomains, domain, _comparer) > -1)
 					{
 						UpdateBlocked();
-						return FILTER_MESSAGE_RESPONSE.MESSAGE_IS_BLACKLISTED;
+						return FILTER_MESSAGE_RESPONSE.adBlock;
 					}
 					else
 					{
-						return FILTER_MESSAGE_RESPONSE.MESSAGE_IS_WHITELISTED;
+						return FILTER_MESSAGE_RESPONSE.adIgnore;
 					}
 				}
 				methodIndex = 6;
@@ -219,21 +219,21 @@ namespace PellaLor.Enterprise.Filter
 					|| Array.BinarySearch(userBlackListDomains, domain, _comparer) > -1)
 				{
 					UpdateBlocked();
-					return FILTER_MESSAGE_RESPONSE.MESSAGE_IS_BLACKLISTED;
+					return FILTER_MESSAGE_RESPONSE.adBlock;
 				}
 				else if(Array.BinarySearch(userWhiteListEmails, email, _comparer) > -1
 					|| Array.BinarySearch(userWhiteListDomains, domain, _comparer) > -1)
 				{
-					return FILTER_MESSAGE_RESPONSE.MESSAGE_IS_WHITELISTED;
+					return FILTER_MESSAGE_RESPONSE.adIgnore;
 				}
 			}
 			catch(Exception e)
 			{
 				NameValueCollection nvc = new NameValueCollection(1);
 				nvc.Add("MethodIndex", methodIndex.ToString());
-				PellaLor.Enterprise.Filter.ExceptionManager.Publish(e, PellaLor.Enterprise.Filter.ExceptionLogLevel.AUDIT, nvc);
+				PellaLor.Enterprise.ExceptionManager.Publish(e, PellaLor.Enterprise.ExceptionLogLevel.Verbose, nvc);
 			}
-			return PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.NOT_CLASSIFIED;
+			return PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adUnspecified;
 		}
 
 		/// <summary>

@@ -28,12 +28,12 @@ namespace PellaLor.Enterprise.Administration.Pages {
 				// Move is tested first, so it wins if both the move and delete bits are set.
 				// Mark-as-read is shown only together with Move. If neither bit is set, both radio
 				// buttons keep their markup state.
-				if ((postProcessingOption & POSTPROCESSING_TYPE.MOVE_EMAIL) == POSTPROCESSING_TYPE.MOVE_EMAIL)
+				if ((postProcessingOption & POSTPROCESSING_TYPE.adMoveToSPAMfolder) == POSTPROCESSING_TYPE.adMoveToSPAMfolder)
 				{
 					rbMove.Checked = true;
-					chbMarkAsRead.Checked = (postProcessingOption & POSTPROCESSING_TYPE.MARK_AS_READ) == POSTPROCESSING_TYPE.MARK_AS_READ;
+					chbMarkAsRead.Checked = (postProcessingOption & POSTPROCESSING_TYPE.adMarkAsRead) == POSTPROCESSING_TYPE.adMarkAsRead;
 				}
-				else if ((postProcessingOption & POSTPROCESSING_TYPE.DELETE_EMAIL) == POSTPROCESSING_TYPE.DELETE_EMAIL)
+				else if ((postProcessingOption & POSTPROCESSING_TYPE.adDelete) == POSTPROCESSING_TYPE.adDelete)
 				{
 					rbDelete.Checked = true;
 				}
@@ -73,15 +73,15 @@ namespace PellaLor.Enterprise.Administration.Pages {
 			// selected, nothing is saved.
 			if (rbDelete.Checked)
 			{
-				AdminInterface.Current.SetPostProcessing(POSTPROCESSING_TYPE.DELETE_EMAIL);
+				AdminInterface.Current.SetPostProcessing(POSTPROCESSING_TYPE.adDelete);
 			}					
 			else if (rbMove.Checked)
 			{
-				POSTPROCESSING_TYPE option = POSTPROCESSING_TYPE.MOVE_EMAIL;
+				POSTPROCESSING_TYPE option = POSTPROCESSING_TYPE.adMoveToSPAMfolder;
 				if (chbMarkAsRead.Checked)
 				{
 					// The two flags are combined, giving MOVE_EMAIL | MARK_AS_READ.
-					option |= POSTPROCESSING_TYPE.MARK_AS_READ;
+					option |= POSTPROCESSING_TYPE.adMarkAsRead;
 				}
 				
 				AdminInterface.Current.SetPostProcessing(option);
