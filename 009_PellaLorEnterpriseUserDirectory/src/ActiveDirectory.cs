@@ -38,7 +38,7 @@ namespace PellaLor.Enterprise.UserDirectory
         /// hidden from address lists. The matching-rule OID tests bit 2 of userAccountControl, so
         /// disabled accounts are left out.
         /// </summary>
-        internal const string LDAPQUERY_SEARCH_MAILENABLED = "(|(&(mailnickname=*)(objectCategory=publicFolder)(msExchHideFromAddressLists=FALSE))(&(mailnickname=*)(msExchHomeServerName=*/cn={0})(|(objectCategory=person)(objectClass=user))(!userAccountControl:1.2.840.113556.1.4.803:=2)))";
+        internal const string LDAPQUERY_SEARCH_MAILENABLED = "(|(&(mailnickname=*)(objectCategory=publicFolder)(msExchHideFromAddressLists=FALSE))(&(mailnickname=*)(msExchHomeServerName=*/cn={0})(|(objectCategory=person)(objectClass=user))(!(userAccountControl:1.2.840.113556.1.4.803:=2))))";
         internal static USER_ENABLED_STATE DefaultUserState()
         {
             try
@@ -367,7 +367,7 @@ namespace PellaLor.Enterprise.UserDirectory
         {
             // The connection uses the default naming context, which triggers the root DSE read on
             // first use.
-            using (DirectorySearcher dirSearch = new DirectorySearcher("LDAP://" + DEFAULT_NAMING_CONTEXT))
+            using (DirectorySearcher dirSearch = new DirectorySearcher(new DirectoryEntry("LDAP://" + LOCAL_DOMAIN + "/" + DEFAULT_NAMING_CONTEXT)))
             {
                 dirSearch.Filter = LDAPQuery;
 
@@ -398,7 +398,7 @@ namespace PellaLor.Enterprise.UserDirectory
         /// <returns>Returns a <code>SearchResultCollection</code> for the user</returns>
         internal SearchResultCollection SelectADObjects(string LDAPQuery)
         {
-            using (DirectorySearcher dirSearch = new DirectorySearcher("LDAP://" + DEFAULT_NAMING_CONTEXT))
+            using (DirectorySearcher dirSearch = new DirectorySearcher(new DirectoryEntry("LDAP://" + LOCAL_DOMAIN + "/" + DEFAULT_NAMING_CONTEXT)))
             {
                 dirSearch.Filter = LDAPQuery;
                 //Load the properties we need from the search result
@@ -450,7 +450,7 @@ namespace PellaLor.Enterprise.UserDirectory
                 mailbox = properties["mailNickname"][0].ToString();
             // objectGuid must be present, otherwise this throws. The ID is the GUID bytes as
             // lower-case hex.
-            string uid = ActiveDirectoryUser.ConvertToOctetString((byte[])properties["objectGuid"][0]);
+            string uid = ActiveDirectoryUser.ConvertToOctetString(properties["objectGuid"][0] as byte[] ?? Encoding.UTF8.GetBytes(properties["objectGuid"][0].ToString()));
 
             return new ActiveDirectoryUser(uid, properties["sAMAccountName"] != null ? properties["sAMAccountName"][0].ToString() : properties["userPrincipalName"] != null ? properties["userPrincipalName"][0].ToString() : properties["name"][0].ToString(), fullname, PrimarySMTP, proxyaddresses, mailbox);
         }
