@@ -36,10 +36,10 @@ namespace PellaLor.Enterprise
 
 			internal Section( string path )
 			{
-				// SW_REGISTRY_ROOT already ends in a backslash, so a path such as
-				// @"\Enterprise\Settings\X" produces a doubled separator. The excludeBase overload
-				// takes a full path and does no prefixing at all.
-				this.keyPath = SW_REGISTRY_ROOT + path;
+				// SW_REGISTRY_ROOT already ends in a backslash, so the path's own leading and
+				// trailing separators are trimmed. The excludeBase overload takes a full path and
+				// does no prefixing at all.
+				this.keyPath = SW_REGISTRY_ROOT + path.Trim( '\\' );
 				Reload();
 			}
 			
@@ -1070,9 +1070,8 @@ namespace PellaLor.Enterprise
                     try { conn.Close(); } catch {}
                 }
             }
-			// This key has no group part, so it matches none of the "USERSETTINGS::user::group"
-			// entries. Cached groups stay until they expire.
-			CacheManager.Current.Remove( "USERSETTINGS::" + uniqueUserId );
+			// Every cached "USERSETTINGS::user::group" entry of this user is dropped.
+			CacheManager.Current.RemoveStartingWith( "USERSETTINGS::" + uniqueUserId + "::" );
 		}
 
 		#endregion

@@ -188,9 +188,9 @@ namespace PellaLor.Enterprise
 		{
 			//Add general informations
 			if(additionalInfo == null) additionalInfo = new NameValueCollection();
-			// GetEntryAssembly returns null when called from unmanaged code, which makes this line
-			// throw.
-			string prefix = Assembly.GetEntryAssembly().GetName().Name;
+			// GetEntryAssembly returns null when called from unmanaged code or in a domain a host
+			// made (ASP.NET, a test runner); this assembly's name stands in then.
+			string prefix = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Name;
 			try
 			{
 				additionalInfo.Add(prefix+".MachineName", System.Environment.MachineName);

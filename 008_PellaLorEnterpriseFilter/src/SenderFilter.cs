@@ -18,8 +18,8 @@ namespace PellaLor.Enterprise.Filter
 		internal const string SW_REGISTRY_ROOT = @"Software\PellaLor\Enterprise\Modules\SF\{6A87ADB0-C5AD-48cf-963D-C14F71732C5F}";
 
 		/// <summary>
-		/// Global lists are shared by all instances, filled once by LoadSettings and kept sorted
-		/// with _comparer so BinarySearch can use them.
+		/// Global lists are shared by all instances, filled by LoadSettings (again after
+		/// SetFilterSettings) and kept sorted with _comparer so BinarySearch can use them.
 		/// </summary>
 		private static string[] _globalWhiteListEmail = new string[] {};
 		private static string[] _globalWhiteListDomain = new string[] {};
@@ -384,6 +384,7 @@ namespace PellaLor.Enterprise.Filter
 
 			rk.Close();
 
+			_loaded = false;
 			LoadSettings();
 		}
 

@@ -108,6 +108,16 @@ namespace PellaLor.Enterprise.Cache
 			}
 		}
 		
+		public void RemoveStartingWith(string prefix)
+		{
+			ArrayList keys = new ArrayList();
+			lock(cacheData)
+			{
+				foreach (string key in cacheData.Keys) if (key.StartsWith(prefix)) keys.Add(key);
+			}
+			foreach (string key in keys) Remove(key);
+		}
+		
 		#endregion
 		
 		#region default indexer

@@ -238,10 +238,10 @@ namespace PellaLor.Enterprise.Diagnostics
 				
 					if(Key!=null)
 					{
-						// The value must be a multi-string; if it is missing or of another type,
-						// the cast throws, the catch publishes the exception and the earlier list
-						// stays.
-						ActiveTraceModules=(string[]) Key.GetValue("TraceModules", "");
+						// The value must be a multi-string; a missing one is an empty list. If it
+						// is of another type, the cast throws, the catch publishes the exception
+						// and the earlier list stays.
+						ActiveTraceModules=(string[]) Key.GetValue("TraceModules", new string[0]);
 						
 						// The monitor and the file listener are set up only on the first
 						// successful load; later reloads only refresh the module list.

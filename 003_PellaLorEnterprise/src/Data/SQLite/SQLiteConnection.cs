@@ -110,7 +110,7 @@ namespace PellaLor.Enterprise.Data.SQLite
 
 	/// <summary>
 	/// Reads rows. A TIMESTAMP column holds DateTime.ToFileTimeUtc() values and reads back as that
-	/// DateTime.
+	/// DateTime; an INTEGER column reads as int, as the callers cast it.
 	/// </summary>
 	public sealed class SQLiteDataReader : IDisposable
 	{
@@ -131,7 +131,8 @@ namespace PellaLor.Enterprise.Data.SQLite
 			{
 				string type = reader.GetDataTypeName( i );
 				if ( type == "TIMESTAMP" || type == "DATETIME" ) return DateTime.FromFileTime( reader.GetInt64( i ) );
-				return reader.GetValue( i );
+				object value = reader.GetValue( i );
+				return type == "INTEGER" && value is long ? (object) Convert.ToInt32( value ) : value;
 			}
 		}
 

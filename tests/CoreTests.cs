@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Microsoft.Win32;
+using PellaLor.Enterprise;
+using PellaLor.Enterprise.Cache;
+using PellaLor.Enterprise.Common.Cache;
+using PellaLor.Enterprise.Data;
+using PellaLor.Enterprise.Data.SQLite;
+using PellaLor.Enterprise.Diagnostics;
+using PellaLor.Enterprise.Interface;
+using Xunit;
+
+namespace PellaLor.Tests
+{
+	public class CoreTests
+	{
+		// Runs a check in a new application domain with a registry of its own, where Configuration,
+		// the logs and the other statics start afresh and read that registry, as in a newly
+		// installed service. The check hands back what it saw through SetData("result").
+		static object InNewDomain(CrossAppDomainDelegate check)
+		{
+			// This domain has opened its registry folder; the new one opens the folder named now.
+			Registry.LocalMachine.OpenSubKey("Software");
+			string registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+			try
+			{
+				AppDomain domain = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
+				domain.DoCallBack(check);
+				return domain.GetData("result");
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+			}
+		}
+
+		[Fact]
+		public void ConfigurationLoadsTheRegistryAndSharesSections()
+		{
+			object[] seen = (object[])InNewDomain(() =>
+			{
+				RegistryKey key = Registry.LocalMachine.CreateSubKey(Configuration.SW_REGISTRY_SETTINGS);
+				key.SetValue("AdminPW", "secret");
+				key.SetValue("EnginePort", 2999);
+				key.SetValue("Trace", (int)DIAGNOSTICS_TRACE_TYPE.adCache);
+				key.CreateSubKey("Filters").SetValue("{B-2}", 1);
+				key.CreateSubKey("Filters").SetValue("{A-1}", 0);
+				key.CreateSubKey("UnitTest").SetValue("Installer", "set");
+				Configuration.GetSection("UnitTest").SetString("Admin", "set too");
+				AppDomain.CurrentDomain.SetData("result", new object[] { Configuration.AdminPassword, Configuration.EnginePort, Configuration.Trace,
+					string.Join(",", Configuration.FilterOrder), Configuration.GetSection("UnitTest").GetString("Installer", null),
+					Configuration.GetSpecialSection(@"Enterprise\Settings\UnitTest").GetString("Admin", null) });
+			});
+			Assert.Equal(new object[] { "secret", 2999, DIAGNOSTICS_TRACE_TYPE.adCache, "a-1,b-2", "set", "set too" }, seen);
+		}
+
+		[Fact]
+		public void UserPropertiesAreStoredAndCleared()
+		{
+			StringDictionary properties = new StringDictionary();
+			properties["UWLE"] = "o'neil@example.com";
+			Configuration.SetUserProperties("User-1", "Group", ref properties);
+			Assert.Equal("o'neil@example.com", Configuration.GetUserProperties("User-1", "Group")["uwle"]);
+			Configuration.ClearUserSettings("User-1");
+			Assert.Equal(0, Configuration.GetUserProperties("User-1", "Group").Count);
+		}
+
+		static object[] Row(PeriodicalStatistics data, string filter)
+		{
+			return data.StatisticsData.Select("FilterGUID = '" + filter + "'").Select(r => r.ItemArray).SingleOrDefault();
+		}
+
+		[Fact]
+		public void StatisticsCountPerDayHourUserAndFilter()
+		{
+			string filter = Guid.NewGuid().ToString("D");
+			DateTime hour = DateTime.Today.AddHours(DateTime.Now.Hour);
+			Statistics.Collect.UpdateProcessed("stats-user", "a@example.com", filter);
+			Statistics.Collect.UpdateProcessed("stats-user", "a@example.com", filter);
+			Statistics.Collect.UpdateBlocked("stats-user", "a@example.com", filter);
+			Statistics.Collect.UpdateIgnored("stats-user", "a@example.com", filter);
+			Statistics.Collect.UpdateUserBlocked("stats-user", "a@example.com", filter);
+			Statistics.Collect.UpdateUserUnBlocked("stats-user", "a@example.com", filter);
+			object[] expected = { DateTime.Today, filter, 2L, 1L, 1L, 1L, 1L, "stats-user" };
+			// The updates run on the thread pool.
+			for (int i = 0; i < 100 && !expected.SequenceEqual(Row(Statistics.Collect.GetGlobalUserStatistics("stats-user", DateTime.Today.AddDays(-1), DateTime.Today), filter) ?? new object[0]); i++)
+				Thread.Sleep(100);
+			Assert.Equal(expected, Row(Statistics.Collect.GetGlobalUserStatistics("stats-user", DateTime.Today.AddDays(-1), DateTime.Today), filter));
+			Assert.Equal(new object[] { hour, filter, 2L, 1L, 1L, 1L, 1L, "GLOBAL" }, Row(Statistics.Collect.GetGlobalPeriodStatistcs(DateTime.Today, DateTime.Today.AddDays(1)), filter));
+			Assert.Equal(DateTime.Today, Row(Statistics.Collect.GetGlobalPeriodStatistcs(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)), filter)[0]);
+			TopLists.TopStatisticsRow[] top = Statistics.Collect.GetTopStatistics(DateTime.Today, DateTime.Today).TopStatistics.Select("UserName = 'stats-user' AND TopStatisticsName = 'Processed'");
+			Assert.True((long)top.Single()["Count"] >= 2);
+		}
+
+		[Fact]
+		public void LogsGoWhereTheirSettingsSay()
+		{
+			string[] seen = (string[])InNewDomain(() =>
+			{
+				string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+				Directory.CreateDirectory(dir);
+				Configuration.GetSection("ActivityLog").SetString("LogfilePath", dir);
+				Configuration.GetSection("").SetBoolean("TraceLog", true);
+				using (Configuration.Section errors = Configuration.GetSpecialSection(@"Enterprise\ExceptionHandling"))
+				{
+					errors.BeginEdit();
+					errors.SetInt32("File", 1);
+					errors.SetInt32("Web", 0);
+					errors.SetInt32("LogLevel", (int)ExceptionLogLevel.Medium);
+					errors.SetString("LogFile", Path.Combine(dir, "errors.txt"));
+					errors.EndEdit();
+				}
+				ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogBlocked, STATUS_TYPE.adOK, "message blocked");
+				ExceptionManager.Publish(new Exception("below the level"));
+				ExceptionManager.Publish(new Exception("important"), ExceptionLogLevel.Important);
+				ExceptionManager.SetLogSettings(EXCEPTION_HANDLING_TYPE.adDisabled | EXCEPTION_HANDLING_TYPE.adFile);
+				ExceptionManager.Publish(new Exception("while disabled"), ExceptionLogLevel.Important);
+				Tracelog.WriteLinkSync("it's traced");
+				string activity = Path.Combine(dir, DateTime.Today.ToString("yyyyMMdd") + ".log");
+				for (int i = 0; i < 50 && (!File.Exists(activity) || !File.ReadAllText(activity).Contains("message blocked")); i++)
+					Thread.Sleep(100);
+				string traced;
+				using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(typeof(Tracelog).Assembly.Location), "Tracelog.dat") + ";New=False"))
+				{
+					conn.Open();
+					SQLiteCommand command = conn.CreateCommand();
+					command.CommandText = "SELECT FldText FROM TActivity ORDER BY rowid DESC LIMIT 1";
+					traced = command.ExecuteScalar().ToString();
+				}
+				AppDomain.CurrentDomain.SetData("result", new[] { File.ReadAllText(activity), File.ReadAllText(Path.Combine(dir, "errors.txt")), traced });
+				Directory.Delete(dir, true);
+			});
+			Assert.Matches(@"^\d{8} \d\d:\d\d:\d\d\tStartup\tLogStatusAll\t\r?\n\d{8} \d\d:\d\d:\d\d\tBlocked\tOK\tmessage blocked\r?\n$", seen[0].TrimStart('\uFEFF'));
+			Assert.Contains("Message=\"important\"", seen[1]);
+			Assert.DoesNotContain("below the level", seen[1]);
+			Assert.DoesNotContain("while disabled", seen[1]);
+			Assert.Equal("it's traced", seen[2]);
+		}
+
+		[Fact]
+		public void TraceReloadsItsModulesWhenTheKeyChanges()
+		{
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(Configuration.SW_REGISTRY_SETTINGS);
+			key.DeleteValue("TraceModules", false);
+			FieldInfo modules = typeof(Trace).GetField("ActiveTraceModules", BindingFlags.NonPublic | BindingFlags.Static);
+			Trace.WriteLine("no modules listed yet");
+			key.SetValue("TraceModules", new[] { "PellaLor.Tests" });
+			// The registry monitor polls the key every second.
+			for (int i = 0; i < 50 && ((string[])modules.GetValue(null)).Length == 0; i++)
+			{
+				Thread.Sleep(100);
+				Trace.WriteLine("again");
+			}
+			key.DeleteValue("TraceModules");
+			Assert.Equal(new[] { "PellaLor.Tests" }, (string[])modules.GetValue(null));
+		}
+
+		[Fact]
+		public void CachesExpireAsTheirCommentsSay()
+		{
+			CacheManager cache = CacheManager.Current;
+			cache.Add("core-sliding", "s", TimeSpan.FromSeconds(1));
+			cache.Add("core-absolute", "a", DateTime.Now.AddSeconds(1));
+			Thread.Sleep(500);
+			Assert.Equal("s", cache["core-sliding"]);
+			Thread.Sleep(600);
+			// Each read restarts the sliding window.
+			Assert.Equal(new object[] { "s", null }, new[] { cache["core-sliding"], cache["core-absolute"] });
+			Thread.Sleep(1600);
+			Assert.Null(cache["core-sliding"]);
+
+			// ObjectCache drops expired items only in its hourly sweep.
+			ObjectCache.Add("core-object", "o", DateTime.Now.AddSeconds(-1));
+			Assert.Equal("o", ObjectCache.Get("core-object"));
+			object instance = typeof(ObjectCache).GetField("cacheObject", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			typeof(ObjectCache).GetMethod("cacheTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(instance, new object[] { null, null });
+			Assert.Null(ObjectCache.Get("core-object"));
+		}
+
+		[Fact]
+		public void SemaphoreLetsOnlyItsCountOfHoldersIn()
+		{
+			PellaLor.Enterprise.Common.Semaphore gate = new PellaLor.Enterprise.Common.Semaphore(2);
+			int inside = 0, most = 0;
+			object sync = new object();
+			Thread[] threads = Enumerable.Range(0, 5).Select(i => new Thread(() =>
+			{
+				gate.Request();
+				int now = Interlocked.Increment(ref inside);
+				lock (sync) most = Math.Max(most, now);
+				Thread.Sleep(100);
+				Interlocked.Decrement(ref inside);
+				gate.Release();
+			})).ToArray();
+			foreach (Thread t in threads) t.Start();
+			foreach (Thread t in threads) t.Join();
+			Assert.Equal(2, most);
+		}
+	}
+}
