@@ -1,5 +1,6 @@
 using System;
 using ADODB;
+using PellaLor.Enterprise.Interface;
 using System.Collections;
 
 namespace PellaLor.Enterprise.MailServer
