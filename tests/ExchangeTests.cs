@@ -221,14 +221,5 @@ namespace PellaLor.Tests
 			Assert.Equal("file://./backofficestorage/example.local/public folders/sales/PellaLor", ExchangeServer.FormatPublicFolderItemPath("sales", "example.local", "PellaLor"));
 			Assert.Same(fx.Engine.MailServer, ExchangeServer.Current);
 		}
-
-		[Fact]
-		public void UserStateIsWrittenToTheHiddenFolder()
-		{
-			IUser carol = User("carol");
-			carol.DisableToolbar();
-			fx.Engine.MailServer.UpdateUserState(carol);
-			Assert.Equal(new object[] { "True", "False" }, new[] { "filter", "toolbar" }.Select(f => Field("example.local/MBX/carol/" + Sem, "http://www.pellalor.com/enterprise/" + f + "/enabled")));
-		}
 	}
 }

@@ -146,29 +146,10 @@ namespace PellaLor.Enterprise.MailServer
 		}
 
 		/// <summary>
-		/// Writes the user's filter and toolbar state onto the mailbox's hidden client folder, where the
-		/// toolbar reads it.
+		/// The user directory keeps the filter and toolbar state; the store holds no copy of it.
 		/// </summary>
 		public void UpdateUserState(IUser user)
 		{
-			try
-			{
-				string folderUri = FormatItemPath(user.MailboxUsername, user.MailboxDomainName, "NON_IPM_SUBTREE/SEM-{542B1694-52FE-457d-AE04-28119274CAB6}");
-				ADODB.Connection connection = new ADODB.ConnectionClass();
-				connection.Provider = "ExOLEDB.DataSource";
-				connection.Open(folderUri, "", "", -1);
-				ADODB.Record folder = new ADODB.RecordClass();
-				folder.Open(folderUri, connection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adCreateCollection | ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
-				folder.Fields["http://www.pellalor.com/enterprise/filter/enabled"].Value = user.FilterEnabled;
-				folder.Fields["http://www.pellalor.com/enterprise/toolbar/enabled"].Value = user.ToolbarEnabled;
-				folder.Fields.Update();
-				folder.Close();
-				connection.Close();
-			}
-			catch(Exception exc)
-			{
-				ExceptionManager.Publish(exc);
-			}
 		}
 		#endregion
 
