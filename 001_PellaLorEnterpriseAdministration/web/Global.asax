@@ -1,0 +1,1 @@
+<%@ Application Inherits="PellaLor.Enterprise.Administration.Global" %>

@@ -1,0 +1,16 @@
+<%@ Page AutoEventWireup="false" Inherits="PellaLor.Enterprise.Administration.Pages.MailboxesPage" %>
+<pl:HeaderCtrl ID="HeaderCtrl1" runat="server" />
+<form id="Form1" runat="server">
+<pl:ListSorter ID="lstSorter" runat="server" SortFields="Username|User name,Fullname|Full name,FilterEnabled|Filter" />
+<asp:DataGrid ID="dgUsers" runat="server" AutoGenerateColumns="false" AllowPaging="true">
+<Columns>
+<asp:BoundColumn DataField="[UID]" HeaderText="UID" />
+<asp:BoundColumn DataField="[Username]" HeaderText="User name" />
+<asp:BoundColumn DataField="[Fullname]" HeaderText="Full name" />
+<asp:TemplateColumn HeaderText="Filter"><ItemTemplate><input type="checkbox" name="chkFilter" value="<%# DataBinder.Eval(Container.DataItem, "[UID]") %>" <%# (bool)DataBinder.Eval(Container.DataItem, "[FilterEnabled]") ? "checked" : "" %> /></ItemTemplate></asp:TemplateColumn>
+</Columns>
+<PagerStyle Mode="NumericPages" />
+</asp:DataGrid>
+<asp:Button ID="btnSave" runat="server" Text="Save" />
+</form>
+<pl:FooterCtrl ID="FooterCtrl1" runat="server" />

@@ -1,0 +1,6 @@
+<%@ Page AutoEventWireup="false" Inherits="PellaLor.Enterprise.Administration.Pages.StatisticsReportsPage" %>
+<pl:HeaderCtrl ID="HeaderCtrl1" runat="server" />
+<form id="Form1" runat="server">
+<h2>Statistics reports</h2>
+</form>
+<pl:FooterCtrl ID="FooterCtrl1" runat="server" />

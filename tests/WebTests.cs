@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace PellaLor.Tests
+{
+	/// <summary>
+	/// Requests the admin site over HTTP. It must be running with the service behind it
+	/// (root start.sh, or PELLALOR_SITE naming another address).
+	/// </summary>
+	public class WebTests
+	{
+		static readonly string Site = Environment.GetEnvironmentVariable("PELLALOR_SITE") ?? "http://127.0.0.1:8080/";
+
+		static HttpWebResponse Send(string path, string form)
+		{
+			HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Site + path);
+			r.Timeout = 120000;
+			if (form != null)
+			{
+				byte[] body = Encoding.UTF8.GetBytes(form);
+				r.Method = "POST";
+				r.ContentType = "application/x-www-form-urlencoded";
+				using (Stream s = r.GetRequestStream()) s.Write(body, 0, body.Length);
+			}
+			return (HttpWebResponse)r.GetResponse();
+		}
+
+		static string Get(string path, string form = null)
+		{
+			using (HttpWebResponse w = Send(path, form))
+			using (StreamReader sr = new StreamReader(w.GetResponseStream()))
+			{
+				Assert.Equal(HttpStatusCode.OK, w.StatusCode);
+				return sr.ReadToEnd();
+			}
+		}
+
+		/// <summary>Posts the page's hidden fields back with the given name=value pairs.</summary>
+		static string PostBack(string path, string page, params string[] pairs)
+		{
+			StringBuilder f = new StringBuilder();
+			foreach (Match m in Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\"[^>]*value=\"([^\"]*)\""))
+				f.Append(m.Groups[1].Value).Append('=').Append(Uri.EscapeDataString(WebUtility.HtmlDecode(m.Groups[2].Value))).Append('&');
+			for (int i = 0; i < pairs.Length; i += 2)
+				f.Append(Uri.EscapeDataString(pairs[i])).Append('=').Append(Uri.EscapeDataString(pairs[i + 1])).Append('&');
+			return Get(path, f.ToString());
+		}
+
+		static string Name(string page, string pattern)
+		{
+			Match m = Regex.Match(page, pattern);
+			Assert.True(m.Success, pattern);
+			return m.Groups[1].Value;
+		}
+
+		[Fact]
+		public void HomePageShowsRegistrationDetails()
+		{
+			string page = Get("default.aspx");
+			string company = Name(page, "id=\"lblRegCompany\">([^<]*)<");
+			Assert.NotEqual("", company);
+			Assert.NotEqual("Registry error", company);
+			Assert.Matches("id=\"lblRegId\">[0-9a-f-]{36}<", page);
+		}
+
+		[Fact]
+		public void FiltersGridListsBothFilters()
+		{
+			string page = Get("filters.aspx").ToLowerInvariant();
+			Assert.Contains("4e3e5411-9a5d-4280-84da-4a6a0cd3ba92", page);
+			Assert.Contains("6a87adb0-c5ad-48cf-963d-c14f71732c5f", page);
+		}
+
+		[Fact]
+		public void UserSearchWithoutMatchSaysNoUserFound()
+		{
+			string page = Get("filtersusersettings.aspx");
+			string result = PostBack("filtersusersettings.aspx", page,
+				Name(page, "<select name=\"([^\"]+)\">\\s*<option value=\"Equals\""), "Equals",
+				Name(page, "maxlength=\"30\" name=\"([^\"]+)\""), "no-such-user",
+				Name(page, "<input type=\"submit\" name=\"([^\"]+)\" value=\"Search\""), "Search");
+			Assert.Contains("No user found", result);
+		}
+
+		[Fact]
+		public void MailboxesListShowsFilterCheckboxes()
+		{
+			Assert.Contains("name=\"chkFilter\"", Get("mailboxes.aspx"));
+		}
+
+		[Fact]
+		public void ProductKeyWithWrongCheckCharacterIsRefused()
+		{
+			string page = Get("productkeysadd.aspx");
+			string result = PostBack("productkeysadd.aspx", page, "txtNp1", "ABCDP", "txtNp2", "ABCDP",
+				"txtNp3", "ABCDA", "txtNp4", "ABCDP", "txtNp5", "ABCDP", "btnAddProductKey", "Add");
+			Assert.Contains("Group 3 is not valid.", result);
+			Assert.DoesNotContain("Group 1 is not valid.", result);
+			Assert.DoesNotContain("id=\"cvError\"", result);
+		}
+
+		[Fact]
+		public void StatisticsGraphIsPng()
+		{
+			string page = Get("statistics.aspx?pStart=week");
+			string src = WebUtility.HtmlDecode(Name(page, "id=\"imgGraph\" src=\"([^\"]+)\""));
+			using (HttpWebResponse w = Send(src, null))
+			{
+				Assert.Equal("image/png", w.ContentType);
+				byte[] head = new byte[4];
+				Assert.Equal(4, w.GetResponseStream().Read(head, 0, 4));
+				Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, head);
+			}
+		}
+
+		[Fact]
+		public void SupportPageOpensWithMenus()
+		{
+			string page = Get("support.aspx");
+			Assert.Contains("<span class=\"active\"><nobr><a href=\"default.aspx\">Home", page);
+			Assert.Contains("<span class=\"active\"><nobr><a href=\"support.aspx\">", page);
+		}
+	}
+}
