@@ -20,8 +20,10 @@ namespace PellaLor.Enterprise.Administration
 		{
 			// Each mode has its own entry: "INSTALLATION_DETAILS_0" holds the shallow registry
 			// read and "INSTALLATION_DETAILS_1" holds the full set from AdminInterface.
+			// HttpRuntime.Cache is the site's application cache and also works in the service,
+			// where AdminInterface reads the shallow set.
 			string strCacheKeyAll = "INSTALLATION_DETAILS_" + (shallow ? "0" : "1");
-			DataSet dsValue       = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
+			DataSet dsValue       = HttpRuntime.Cache.Get(strCacheKeyAll) as DataSet;
 
 			if (dsValue == null)
 			{
@@ -80,13 +82,14 @@ namespace PellaLor.Enterprise.Administration
 						dtInstallation.Columns.Add("Email",		  typeof(string));
 						dtInstallation.EndInit();
 
+						// "EMail" as Configuration reads it: Mono matches value names case-sensitively.
 						dtInstallation.BeginLoadData();
 						dtInstallation.Rows.Add(new object[] { 
 																 _mainKey.GetValue("Company",
 																 "Registry error").ToString(),
 																 _mainKey.GetValue("Contact",
 																 "Registry error").ToString(),
-																 _mainKey.GetValue("Email",
+																 _mainKey.GetValue("EMail",
 																 "Registry error").ToString()
 															 });
 						dtInstallation.EndLoadData();
@@ -136,7 +139,7 @@ namespace PellaLor.Enterprise.Administration
 				// One-day sliding expiration: the entry stays while it is read at least once every
 				// 24 hours. Cache.Add keeps an entry another request added first under the same
 				// key.
-				HttpContext.Current.Cache.Add(strCacheKeyAll, 
+				HttpRuntime.Cache.Add(strCacheKeyAll, 
 					dsValue, 
 					null, 
 					System.Web.Caching.Cache.NoAbsoluteExpiration, 

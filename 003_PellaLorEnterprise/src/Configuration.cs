@@ -580,9 +580,9 @@ namespace PellaLor.Enterprise
 		{
 			get 
 			{ 
-				// The stored value is an int from the registry, with -1 when missing.
-				// Convert.ToBoolean of any nonzero int is true, so both a missing value and -1
-				// read as enabled.
+				// The stored value is "True" or "False" from the registry, with -1 when missing.
+				// Convert.ToBoolean of any nonzero int is true, so a missing value reads as
+				// enabled.
 				try { return Convert.ToBoolean( _properties["defaultmailboxenabledstate"] ); } 
 				catch { return true; }
 			}
@@ -674,10 +674,6 @@ namespace PellaLor.Enterprise
 				_properties["toolbarimg"] = key.GetValue( "ToolbarImage", "" ).ToString();
 				_properties["toolbaruri"] = key.GetValue( "ToolbarURI", "http://www.mailfilter-vendor.example" ).ToString();
 				_properties["log"] = Convert.ToInt32( key.GetValue( "Log", 0 ) ) == 1 ? true : false;
-				// The value name here is "defaultmailboxenabledstate", but the setter writes
-				// "DefaultMailboxEnabledState" under the Installation key, not under Settings.
-				// Registry names ignore case, but the two keys differ.
-				_properties["defaultmailboxenabledstate"] = Convert.ToInt32( key.GetValue( "defaultmailboxenabledstate", -1 ) );
 				_properties["postprocessing"] = Convert.ToInt32( key.GetValue( "postprocessing", 4 ) );
 
 				int trace = Convert.ToInt32( key.GetValue( "Trace", 0 ) );
@@ -713,6 +709,8 @@ namespace PellaLor.Enterprise
 			if ( key != null )
 			{
 				_properties["email"] = key.GetValue( "EMail", "" ).ToString();
+				// Read where the setter writes it, as "True" or "False".
+				_properties["defaultmailboxenabledstate"] = key.GetValue( "DefaultMailboxEnabledState", -1 );
 				_properties["company"] = key.GetValue( "Company", "" ).ToString();
 				_properties["contact"] = key.GetValue( "Contact", "" ).ToString();
 				_properties["identity"] = key.GetValue( "Identity", "" ).ToString();

@@ -5,10 +5,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.Configuration;
-using PellaLor.Enterprise.Configuration;
 using PellaLor.Enterprise.Data;
-using PellaLor.Enterprise.Administration.Exchange;
-using SFEWAGlobal;
 
 namespace PellaLor.Enterprise.Administration.Controls
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Drawing;
-using PellaLor.Enterprise.Configuration;
 
 namespace PellaLor.Enterprise.Administration.Graph
 {

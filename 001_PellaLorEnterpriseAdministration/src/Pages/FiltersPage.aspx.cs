@@ -37,6 +37,13 @@ namespace PellaLor.Enterprise.Administration.Pages {
 				BindData();
 			}
 
+			// The editor of the filter the request names is built on every request, before
+			// postback events fire: first shown, it binds the stored settings; on a postback its
+			// posted values are read and its Save click is handled.
+			if (Request["GUID"] != null) {
+				BindEditPage(Request["GUID"]);
+			}
+
 			// The three ViewState keys are always written together, so checking one is enough
 			// before reading all three.
 			if (ViewState["_EditGUID"] != null) {
@@ -136,29 +143,12 @@ namespace PellaLor.Enterprise.Administration.Pages {
 			// The clicked row is shown as selected.
 			grFilters.SelectedIndex = e.Item.ItemIndex;
 
-			// Page.Cache is application-wide, so "Filter-CurrentEdit" is shared by every user. A
-			// click on the filter already recorded there changes nothing.
-			if (Page.Cache["Filter-CurrentEdit"] == null ||
-				Page.Cache["Filter-CurrentEdit"].ToString() != e.Item.Cells[0].Text)
+			// A click on the filter already open changes nothing. Any other filter is opened by a
+			// request naming it, as Filter.aspx is, so that its editor shows the stored settings.
+			// Cell 0 of the grid row must hold the filter GUID text.
+			if (Request["GUID"] != e.Item.Cells[0].Text)
 			{
-				pnlEdit.Visible = true;
-				pnlEdit.Controls.Clear();
-				
-				DataSet ds = DataInterface.GetInstallationDetails(false);
-
-				// Cell 0 of the grid row must hold the filter GUID text.
-				DataRow[] dr = ds.Tables["Filter"].Select("FilterGUID = '"+e.Item.Cells[0].Text+"'");
-				
-				if (dr.Length == 0)
-				{
-					return;
-				}
-				
-				// The chosen filter is stored in both the fields and ViewState for the next
-				// postback.
-				ViewState["_EditGUID"] = editGUID = e.Item.Cells[0].Text;
-				ViewState["_EditMod"]  = editModule = dr[0]["FilterAdminTypeName"].ToString();
-				ViewState["_EditFN"]   = editFN = dr[0]["FilterFilename"].ToString();
+				Response.Redirect(Request.FilePath + "?GUID=" + e.Item.Cells[0].Text);
 			}
 		}
 		
