@@ -5,6 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 LIVE="FullyQualifiedName~WebTests|FullyQualifiedName~EngineServiceTests"
+getent hosts "$(hostname)" >/dev/null || echo "127.0.0.1 $(hostname)" >> /etc/hosts
 bash stubs/ldap/start.sh
 MONO_REGISTRY_PATH=$(mktemp -d) dotnet test tests/PellaLor.Tests.csproj --filter "FullyQualifiedName!~WebTests&FullyQualifiedName!~EngineServiceTests"
 mkdir -p run
