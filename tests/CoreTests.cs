@@ -145,19 +145,29 @@ namespace PellaLor.Tests
 		[Fact]
 		public void TraceReloadsItsModulesWhenTheKeyChanges()
 		{
-			RegistryKey key = Registry.LocalMachine.CreateSubKey(Configuration.SW_REGISTRY_SETTINGS);
-			key.DeleteValue("TraceModules", false);
-			FieldInfo modules = typeof(Trace).GetField("ActiveTraceModules", BindingFlags.NonPublic | BindingFlags.Static);
-			Trace.WriteLine("no modules listed yet");
-			key.SetValue("TraceModules", new[] { "PellaLor.Tests" });
-			// The registry monitor polls the key every second.
-			for (int i = 0; i < 50 && ((string[])modules.GetValue(null)).Length == 0; i++)
+			string[] seen = (string[])InNewDomain(() =>
 			{
-				Thread.Sleep(100);
-				Trace.WriteLine("again");
-			}
-			key.DeleteValue("TraceModules");
-			Assert.Equal(new[] { "PellaLor.Tests" }, (string[])modules.GetValue(null));
+				RegistryKey key = Registry.LocalMachine.CreateSubKey(Configuration.SW_REGISTRY_SETTINGS);
+				key.SetValue("TraceModules", new[] { "PellaLor.Tests" });
+				Trace.WriteLine("listed module", "first");
+				System.Diagnostics.TextWriterTraceListener file = (System.Diagnostics.TextWriterTraceListener)System.Diagnostics.Trace.Listeners["SEMTraceListener"];
+				string path = ((FileStream)((StreamWriter)file.Writer).BaseStream).Name;
+				key.SetValue("TraceModules", new[] { "Another.Module" });
+				FieldInfo modules = typeof(Trace).GetField("ActiveTraceModules", BindingFlags.NonPublic | BindingFlags.Static);
+				// The registry monitor polls the key every second.
+				for (int i = 0; i < 50 && ((string[])modules.GetValue(null))[0] != "Another.Module"; i++)
+				{
+					Thread.Sleep(100);
+					Trace.WriteLine("while the key changes");
+				}
+				Trace.WriteLine("not listed any more");
+				file.Close();
+				AppDomain.CurrentDomain.SetData("result", new[] { File.ReadAllText(path), string.Join(",", (string[])modules.GetValue(null)) });
+				File.Delete(path);
+			});
+			Assert.Equal("Another.Module", seen[1]);
+			Assert.StartsWith("first: listed module", seen[0]);
+			Assert.DoesNotContain("not listed any more", seen[0]);
 		}
 
 		[Fact]

@@ -87,6 +87,19 @@ namespace PellaLor.Tests
 		}
 
 		[Fact]
+		public void SenderFilterEditorRemovesTheSelectedEntry()
+		{
+			const string editor = "filters.aspx?GUID=6a87adb0-c5ad-48cf-963d-c14f71732c5f";
+			string page = Get(editor);
+			string list = "<select name=\"Wd\"[^>]*>(?:(?!</select>).)*";
+			// The whitelist domains' text box, Add and Remove selected buttons are unnamed controls 5 to 7.
+			page = PostBack(editor, page, "ctl05", "remove.example", "ctl06", "Add");
+			Assert.Contains("<option value=\"remove.example\">", Regex.Match(page, list, RegexOptions.Singleline).Value);
+			page = PostBack(editor, page, "Wd", "remove.example", "ctl07", "Remove selected");
+			Assert.DoesNotContain("remove.example", Regex.Match(page, list, RegexOptions.Singleline).Value);
+		}
+
+		[Fact]
 		public void MailboxesListShowsFilterCheckboxes()
 		{
 			Assert.Contains("name=\"chkFilter\"", Get("mailboxes.aspx"));

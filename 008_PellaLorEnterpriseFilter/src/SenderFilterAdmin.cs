@@ -131,15 +131,19 @@ namespace PellaLor.Enterprise.Filter
 
 			TblMain = new Table();
 			We = new ListBox();
+			We.ID = "We";
 			We.EnableViewState = true;
 			We.SelectionMode = ListSelectionMode.Single;
 			Wd = new ListBox();
+			Wd.ID = "Wd";
 			Wd.EnableViewState = true;
 			Wd.SelectionMode = ListSelectionMode.Single;
 			Be = new ListBox();
+			Be.ID = "Be";
 			Be.EnableViewState = true;
 			Be.SelectionMode = ListSelectionMode.Single;
 			Bd = new ListBox();
+			Bd.ID = "Bd";
 			Bd.EnableViewState = true;
 			Bd.SelectionMode = ListSelectionMode.Single;
 			txtWeAdd = new TextBox();

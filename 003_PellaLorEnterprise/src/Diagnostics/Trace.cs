@@ -8,8 +8,9 @@ using PellaLor.Enterprise;
 namespace PellaLor.Enterprise.Diagnostics
 {
 	/// <summary>
-	/// Mirrors the members of System.Diagnostics.Trace; the properties forward to it, and each call
-	/// checks whether the calling assembly is listed in the TraceModules registry value.
+	/// Mirrors the members of System.Diagnostics.Trace; the properties forward to it, and each write,
+	/// assert and fail call is handed on to it only when the calling assembly is listed in the
+	/// TraceModules registry value.
 	/// </summary>
 	public class Trace
 	{
@@ -27,43 +28,43 @@ namespace PellaLor.Enterprise.Diagnostics
 		{
 			// GetCallingAssembly is called in the public method so that it names the caller's
 			// assembly, not this one.
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Write(message, category);
 		}
 
 		public static void Write(object value)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Write(value);
 		}
 
 		public static void Write(string message)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Write(message);
 		}
 
 		public static void Write(object value, string category)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Write(value, category);
 		}
 		
 
 		public static void WriteIf(bool condition, object value, string category)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteIf(condition, value, category);
 		}
 		
 		public static void WriteIf(bool condition, string message, string category)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteIf(condition, message, category);
 		}
 
 		public static void WriteIf(bool condition, object value)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteIf(condition, value);
 		}
 
 		public static void WriteIf(bool condition, string message)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteIf(condition, message);
 		}
 		
 		
@@ -73,43 +74,43 @@ namespace PellaLor.Enterprise.Diagnostics
 
 		public static void WriteLine(string message, string category)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteLine(message, category);
 		}
 
 		public static void WriteLine(object value)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteLine(value);
 		}
 
 		public static void WriteLine(string message)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteLine(message);
 		}
 
 		public static void WriteLine(object value, string category)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteLine(value, category);
 		}
 		
 
 		public static void WriteLineIf(bool condition, object value, string category)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteLineIf(condition, value, category);
 		}
 		
 		public static void WriteLineIf(bool condition, string message, string category)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteLineIf(condition, message, category);
 		}
 
 		public static void WriteLineIf(bool condition, object value)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteLineIf(condition, value);
 		}
 
 		public static void WriteLineIf(bool condition, string message)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.WriteLineIf(condition, message);
 		}
 		#endregion
 
@@ -117,17 +118,17 @@ namespace PellaLor.Enterprise.Diagnostics
 
 		public static void Assert(bool condition)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Assert(condition);
 		}
 
 		public static void Assert(bool condition, string message)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Assert(condition, message);
 		}
 
 		public static void Assert(bool condition, string message, string detailMessage)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Assert(condition, message, detailMessage);
 		}
 		#endregion
 
@@ -135,12 +136,12 @@ namespace PellaLor.Enterprise.Diagnostics
 
 		public static void Fail(string message)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Fail(message);
 		}
 
 		public static void Fail(string message, string detailMessage)
 		{
-			TraceIsActive(Assembly.GetCallingAssembly().GetName().Name);
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Fail(message, detailMessage);
 		}
 		#endregion
 
