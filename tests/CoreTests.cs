@@ -150,6 +150,9 @@ namespace PellaLor.Tests
 				RegistryKey key = Registry.LocalMachine.CreateSubKey(Configuration.SW_REGISTRY_SETTINGS);
 				key.SetValue("TraceModules", new[] { "PellaLor.Tests" });
 				Trace.WriteLine("listed module", "first");
+				Trace.Indent();
+				Trace.WriteLine("indented");
+				Trace.Unindent();
 				System.Diagnostics.TextWriterTraceListener file = (System.Diagnostics.TextWriterTraceListener)System.Diagnostics.Trace.Listeners["SEMTraceListener"];
 				string path = ((FileStream)((StreamWriter)file.Writer).BaseStream).Name;
 				key.SetValue("TraceModules", new[] { "Another.Module" });
@@ -166,7 +169,7 @@ namespace PellaLor.Tests
 				File.Delete(path);
 			});
 			Assert.Equal("Another.Module", seen[1]);
-			Assert.StartsWith("first: listed module", seen[0]);
+			Assert.StartsWith("first: listed module" + Environment.NewLine + "    indented" + Environment.NewLine, seen[0]);
 			Assert.DoesNotContain("not listed any more", seen[0]);
 		}
 

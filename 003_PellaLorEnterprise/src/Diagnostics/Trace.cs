@@ -9,8 +9,8 @@ namespace PellaLor.Enterprise.Diagnostics
 {
 	/// <summary>
 	/// Mirrors the members of System.Diagnostics.Trace; the properties forward to it, and each write,
-	/// assert and fail call is handed on to it only when the calling assembly is listed in the
-	/// TraceModules registry value.
+	/// assert, fail, indent, unindent, flush and close call is handed on to it only when the calling
+	/// assembly is listed in the TraceModules registry value.
 	/// </summary>
 	public class Trace
 	{
@@ -197,18 +197,22 @@ namespace PellaLor.Enterprise.Diagnostics
 
 		public static void Indent()
 		{
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Indent();
 		}
 
 		public static void Unindent()
 		{
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Unindent();
 		}
 
 		public static void Close()
 		{
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Close();
 		}
 
 		public static void Flush()
 		{
+			if (TraceIsActive(Assembly.GetCallingAssembly().GetName().Name)) System.Diagnostics.Trace.Flush();
 		}
 
 		#endregion
