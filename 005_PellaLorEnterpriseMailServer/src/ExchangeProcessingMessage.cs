@@ -107,11 +107,23 @@ namespace PellaLor.Enterprise.MailServer
 			
 			// Open a ADODB.Stream object and load the message body
 			Stream stream = new StreamClass();
-			stream.Open( messageRecord, ConnectModeEnum.adModeRead, StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "" );
-			stream.Position = 0;
-			stream.Charset = "ascii";
-			mOriginalMessage= stream.ReadText( -1 );
-			stream.Close();
+			try
+			{
+				stream.Open( messageRecord, ConnectModeEnum.adModeRead, StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "" );
+				stream.Position = 0;
+				stream.Charset = "ascii";
+				mOriginalMessage= stream.ReadText( -1 );
+			}
+			finally
+			{
+				try
+				{
+					stream.Close();
+				}
+				catch
+				{
+				}
+			}
 
 			int localFilterResult= 0;	// 0 is the same as SF_NOOP.
 

@@ -30,16 +30,18 @@ namespace PellaLor.Enterprise.MailServer
 			{
 				if (null == _serverHandle)
 				{
-					_serverHandle= (IExchangeServer)Activator.GetObject(typeof(IExchangeServer),
+					IExchangeServer serverHandle= (IExchangeServer)Activator.GetObject(typeof(IExchangeServer),
 						"tcp://"+Environment.MachineName+":2410/PellaLorExServer");
-					if (null == _serverHandle)
+					if (null == serverHandle)
 					{
 						throw new ApplicationException("Unable to connect to PellaLor Exchange Server Module");
 					}
 
-					_delegate= new ProcessMessageDelegate(_serverHandle.ProcessMessage);
-					_timerDelegate= new ProcessTimerDelegate(_serverHandle.ProcessTimer);
-					_clientDelegate= new ProcessClientMessageDelegate(_serverHandle.ProcessClientMessage);
+					_delegate= new ProcessMessageDelegate(serverHandle.ProcessMessage);
+					_timerDelegate= new ProcessTimerDelegate(serverHandle.ProcessTimer);
+					_clientDelegate= new ProcessClientMessageDelegate(serverHandle.ProcessClientMessage);
+					// Set last: the callers check it without the lock before using the delegates.
+					_serverHandle= serverHandle;
 				}
 			}
 		}

@@ -219,7 +219,7 @@ namespace PellaLor.Enterprise.MailServer
 		/// Checks if this object can be pooled.
 		/// </summary>
 		/// <returns>true</returns>
-		protected internal bool CanBePooled()
+		protected override bool CanBePooled()
 		{
 			return true;
 		}
