@@ -78,11 +78,11 @@ namespace PellaLor.Tests
 		}
 
 		// The mail server's part: the item lands in the folder, then the store calls the sink.
-		string Save(string folder, string from, string subject, string body, int flags)
+		string Save(string folder, string from, string subject, string body, int flags, string headers = "Cc: carol@example.local\r\n")
 		{
 			string name = Guid.NewGuid().ToString("D") + ".EML";
 			Directory.CreateDirectory(Folder(folder));
-			File.WriteAllText(Path.Combine(Folder(folder), name), "From: Some One <" + from + ">\r\nTo: ann@example.local\r\nCc: carol@example.local\r\nSubject: " + subject + "\r\n\r\n" + body + "\r\n");
+			File.WriteAllText(Path.Combine(Folder(folder), name), "From: Some One <" + from + ">\r\nTo: ann@example.local\r\n" + headers + "Subject: " + subject + "\r\n\r\n" + body + "\r\n");
 			string url = "file://./backofficestorage/example.local/" + folder + "/" + name;
 			try
 			{
@@ -124,6 +124,13 @@ namespace PellaLor.Tests
 			Assert.Equal(File.ReadAllText(item), seen[5]);
 			Assert.Equal("See you at noon\r\n", seen[6]);
 			Assert.True(File.Exists(item));
+
+			// A list's Sender header leaves the From address the sender; no Cc gives no Cc.
+			AppDomain.CurrentDomain.SetData("RecordingFilter", null);
+			Save("MBX/ann/Inbox", "friend@ok.example", "List", "News", Committed | Delivered, "Sender: list@lists.example\r\n");
+			WaitFor(() => AppDomain.CurrentDomain.GetData("RecordingFilter") != null);
+			seen = (object[])AppDomain.CurrentDomain.GetData("RecordingFilter");
+			Assert.Equal(new object[] { "friend@ok.example", new string[0] }, new[] { seen[1], seen[3] });
 		}
 
 		[Fact]

@@ -56,12 +56,12 @@ namespace PellaLor.Enterprise.MailServer
 
 			StoreConnection = new ADODB.ConnectionClass(); 
 			StoreConnection.Provider = "ExOleDB.DataSource";
+			ADODB.Record rec = new ADODB.RecordClass();
 			try
 			{
 				methodPosition = 1;
 				StoreConnection.Open(loadFromUri, "", "", -1);
 				methodPosition = 2;
-				ADODB.Record rec = new ADODB.RecordClass();
 				rec.Open(loadFromUri, StoreConnection, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 				methodPosition = 3;
 				// Reads the enabled flag only when the clean field exists.
@@ -77,7 +77,7 @@ namespace PellaLor.Enterprise.MailServer
 				methodPosition = 4;
 				// Sender fallbacks in order: fromemail, sender, from header, reply-to. From the
 				// display forms only the text between < and > is kept, so "Ann <a@b>" gives "a@b".
-				if(rec.Fields["urn:shemas:httpmail:fromemail"] != null && rec.Fields["urn:shemas:httpmail:fromemail"].Value != null)
+				if(rec.Fields["urn:schemas:httpmail:fromemail"] != null && rec.Fields["urn:schemas:httpmail:fromemail"].Value != null)
 					_from = rec.Fields["urn:schemas:httpmail:fromemail"].Value.ToString();
 				else if(rec.Fields["urn:schemas:httpmail:sender"] != null && rec.Fields["urn:schemas:httpmail:sender"].Value != null)
 				{
@@ -143,6 +143,16 @@ namespace PellaLor.Enterprise.MailServer
 				values.Add("LoadFromUri", loadFromUri);
 
 				ExceptionManager.Publish(exc, ExceptionLogLevel.Medium, values);
+				try
+				{
+					rec.Close();
+				}
+				catch{}
+				try
+				{
+					StoreConnection.Close();
+				}
+				catch{}
 				// The caller receives the exception. ProcessMessage catches it and skips the
 				// delete for that item.
 				throw exc;
@@ -189,9 +199,9 @@ namespace PellaLor.Enterprise.MailServer
 
 		public bool DeleteMessage()
 		{
+			ADODB.Record mailboxItem = new ADODB.RecordClass();
 			try
 			{
-				ADODB.Record mailboxItem = new ADODB.RecordClass();
 				mailboxItem.Open(_permanentUri, this.StoreConnection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 				mailboxItem.DeleteRecord(this.PermanentLocation, false);
 				mailboxItem.Close();
@@ -200,6 +210,11 @@ namespace PellaLor.Enterprise.MailServer
 			catch(Exception exc)
 			{
 				ExceptionManager.Publish(exc);
+				try
+				{
+					mailboxItem.Close();
+				}
+				catch{}
 			}
 			return false;
 		}
@@ -282,9 +297,8 @@ namespace PellaLor.Enterprise.MailServer
 					catch(Exception exc) 
 					{
 						ExceptionManager.Publish(exc);
+						return false;
 					}
-				// Returns true even if the retried move failed, because that failure is only
-				// logged.
 				return true;
 			}
 			catch(Exception exc)
@@ -314,8 +328,8 @@ namespace PellaLor.Enterprise.MailServer
 		{
 			get
 			{
-				// Throws if the message had no bcc field, since _bcc stays null in that case. The
-				// same holds for CcEmail and ToEmail.
+				if(_bcc == null)
+					return new string[0];
 				return _bcc.Split(';');
 			}
 		}
@@ -324,6 +338,8 @@ namespace PellaLor.Enterprise.MailServer
 		{
 			get
 			{
+				if(_cc == null)
+					return new string[0];
 				return _cc.Split(';');
 			}
 		}
@@ -357,10 +373,10 @@ namespace PellaLor.Enterprise.MailServer
 		private void GetOriginalMessage(ref ADODB.Record adoRecord)
 		{
 			int methodPosition = 1;
+			ADODB.Stream str = new ADODB.StreamClass();
 			try
 			{
 				methodPosition = 2;
-				ADODB.Stream str = new ADODB.StreamClass();
 				str.Open(adoRecord, ConnectModeEnum.adModeRead, StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "");
 				methodPosition = 3;
 				str.Position = 0;
@@ -383,6 +399,11 @@ namespace PellaLor.Enterprise.MailServer
 				values.Add("LoadFromUri", _permanentUri);
 
 				ExceptionManager.Publish(exc, ExceptionLogLevel.Medium, values);
+				try
+				{
+					str.Close();
+				}
+				catch{}
 			}
 		}
 
@@ -447,10 +468,16 @@ namespace PellaLor.Enterprise.MailServer
 					CDO.Message message = new CDO.MessageClass();
 					ADODB.Record rec = new ADODB.RecordClass();
 					rec.Open(_permanentUri, StoreConnection, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
-					((CDO.IMessage)message).DataSource.OpenObject(rec, "_Record");
-					mvarBodyPlainText = ((CDO.IMessage)message).TextBody;
-					message = null;
-					rec.Close();
+					try
+					{
+						((CDO.IMessage)message).DataSource.OpenObject(rec, "_Record");
+						mvarBodyPlainText = ((CDO.IMessage)message).TextBody;
+						message = null;
+					}
+					finally
+					{
+						rec.Close();
+					}
 				}
 				return mvarBodyPlainText;
 			}
@@ -468,6 +495,8 @@ namespace PellaLor.Enterprise.MailServer
 		{
 			get
 			{
+				if(_to == null)
+					return new string[0];
 				return _to.Split(';');
 			}
 		}
