@@ -188,12 +188,27 @@ namespace PellaLor.Tests
 		public void ClientMessageUpdatesTheUsersListsAndIsDeleted()
 		{
 			IUser ann = User("ann");
+			int open = ADODB.Connection.OpenCount;
 			string item = Save("MBX/ann/" + Sem + "/" + Sender + "/UPDATECFG", "ann@example.local", "cfg",
 				"<UWLE:friend@ok.example||UWLD:||UBLE:spammer2@bad.example||UBLD:||>", Committed | NewItem);
 			WaitFor(() => !File.Exists(item));
 			StringDictionary props = fx.Engine.MailServer.GetFilterProperties(Sender, ann);
 			Assert.Equal(new[] { "friend@ok.example", "spammer2@bad.example" }, new[] { props["UWLE"], props["UBLE"] });
+			// The polling passes close the store connections they open.
+			WaitFor(() => ADODB.Connection.OpenCount <= open);
 		}
+
+		// A client message whose mailbox the store lacks is dropped; the user's next one is served.
+		[Fact]
+		public void ClientMessageOfAMailboxTheStoreLacksLeavesTheUserServed()
+		{
+			string folder = "MBX/bob/" + Sem + "/" + Sender + "/UPDATECFG";
+			((ExchangeServer)fx.Engine.MailServer).ProcessClientMessage("file://./backofficestorage/example.local/" + folder + "/gone.EML", Committed | NewItem);
+			Thread.Sleep(2000);
+			string item = Save(folder, "robert.brown@example.local", "cfg", "<UWLE:friend@ok.example||UWLD:||UBLE:||UBLD:||>", Committed | NewItem);
+			WaitFor(() => !File.Exists(item));
+		}
+
 
 		[Fact]
 		public void ClientMessagesAreReadOnceAndHeadersAppend()

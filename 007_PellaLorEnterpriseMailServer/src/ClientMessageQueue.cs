@@ -145,13 +145,13 @@ namespace PellaLor.Enterprise.MailServer
 
 								ADODB.ConnectionClass connection = new ADODB.ConnectionClass();
 								connection.Provider = "ExOLEDB.DataSource";
-								connection.Open(userFolderPath, "", "", -1);
 								// True if any subfolder held items. In that case the user is
 								// queued again so the folder is checked once more; otherwise the
 								// user is released.
 								bool sleepBeforeNextCheck = false;
 								try
 								{
+									connection.Open(userFolderPath, "", "", -1);
 									MailboxItem[] folders = GetSubFolders(userFolderPath, ref connection);
 									foreach(MailboxItem mailboxFolder in folders)
 									{
@@ -181,6 +181,7 @@ namespace PellaLor.Enterprise.MailServer
 														ExceptionManager.Publish(exc);
 													}
 													((ExchangeMailMessage)message).DeleteMessage();
+													message.Dispose();
 												}
 												catch(Exception exc)
 												{
@@ -193,6 +194,11 @@ namespace PellaLor.Enterprise.MailServer
 								catch(Exception exc)
 								{
 									ExceptionManager.Publish(exc);
+								}
+								finally
+								{
+									if(connection.State != (int)ADODB.ObjectStateEnum.adStateClosed)
+										connection.Close();
 								}
 								// This re-enqueue bypasses Enqueue, so no pulse is sent. It is
 								// picked up once some other Enqueue pulse wakes a worker.

@@ -19,11 +19,12 @@ namespace ADODB
 
 	/// <summary>
 	/// Inside BeginTrans/CommitTrans the field updates of records opened on this connection wait for the commit;
-	/// RollbackTrans drops them.
+	/// RollbackTrans drops them. Open fails for a URL the store lacks; OpenCount is the number open now.
 	/// </summary>
 	public class Connection
 	{
 		public string Provider;
+		public static int OpenCount;
 		private int state = (int)ObjectStateEnum.adStateClosed;
 		private List<Action> pending;
 
@@ -34,11 +35,17 @@ namespace ADODB
 
 		public void Open(string ConnectionString, string UserID, string Password, int Options)
 		{
+			if (!Store.Exists(Store.Resolve(ConnectionString)))
+				throw new COMException("URL does not exist: " + ConnectionString, Store.UrlDoesNotExist);
+			if (state == (int)ObjectStateEnum.adStateClosed)
+				System.Threading.Interlocked.Increment(ref OpenCount);
 			state = (int)ObjectStateEnum.adStateOpen;
 		}
 
 		public void Close()
 		{
+			if (state == (int)ObjectStateEnum.adStateOpen)
+				System.Threading.Interlocked.Decrement(ref OpenCount);
 			state = (int)ObjectStateEnum.adStateClosed;
 			pending = null;
 		}
