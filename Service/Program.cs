@@ -32,7 +32,7 @@ namespace PellaLor.Enterprise.Service
 
 			UnixSignal.WaitAny( new UnixSignal[] { new UnixSignal( Signum.SIGINT ), new UnixSignal( Signum.SIGTERM ) } );
 			engine.Stop();
-			// The mail-server module's queue workers are foreground threads that never end, and
+			// The client message queue's workers are foreground threads that never end, and
 			// Mono's Environment.Exit hangs on threads waiting in Monitor.Wait: end the process here.
 			Syscall._exit( 0 );
 		}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using PellaLor.Enterprise;
 using PellaLor.Enterprise.Interface;
@@ -209,6 +210,15 @@ namespace PellaLor.Tests
 			WaitFor(() => !File.Exists(item));
 		}
 
+		[Fact]
+		public void InboundQueueWorkersEndWhenDisposed()
+		{
+			Type type = typeof(ExchangeServer).Assembly.GetType("PellaLor.Enterprise.MailServer.Exchange.InboundQueue");
+			IDisposable queue = (IDisposable)Activator.CreateInstance(type, 2);
+			Thread[] workers = (Thread[])type.GetField("mThreads", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(queue);
+			queue.Dispose();
+			Assert.DoesNotContain(workers, w => w.IsAlive);
+		}
 
 		[Fact]
 		public void ClientMessagesAreReadOnceAndHeadersAppend()

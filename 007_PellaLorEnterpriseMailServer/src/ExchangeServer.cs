@@ -13,7 +13,7 @@ namespace PellaLor.Enterprise.MailServer
 	/// The Exchange mail server module. The engine creates it and injects itself; the store event sink
 	/// reaches it as "PellaLorExServer" on TCP port 2410 and hands it the URLs of new items.
 	/// </summary>
-	public class ExchangeServer : MarshalByRefObject, IMailServerModule, IExchangeServer
+	public class ExchangeServer : MarshalByRefObject, IMailServerModule, IExchangeServer, IDisposable
 	{
 		private static ExchangeServer _current = null;
 		private IEngine _engine = null;
@@ -174,5 +174,13 @@ namespace PellaLor.Enterprise.MailServer
 			get { return new Guid("{2DF1A166-6704-4e88-A8CA-05A00DBC6BE7}"); }
 		}
 		#endregion
+
+		/// <summary>
+		/// The engine's Stop ends the inbound queue's workers.
+		/// </summary>
+		public void Dispose()
+		{
+			_inboundQueue.Dispose();
+		}
 	}
 }

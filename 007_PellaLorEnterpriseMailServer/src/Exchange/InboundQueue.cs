@@ -15,6 +15,7 @@ namespace PellaLor.Enterprise.MailServer.Exchange
 		private Queue mQueue = Queue.Synchronized(new Queue(10, 1.5f));
 		private Thread[] mThreads;
 		private int mMaxThreads = 10;
+		private bool mStopping = false;
 		public InboundQueue(int threadCount)
 		{
 			mMaxThreads = threadCount;
@@ -34,10 +35,15 @@ namespace PellaLor.Enterprise.MailServer.Exchange
 
 		private void CloseThreads()
 		{
+			lock (this.mSyncObject)
+			{
+				mStopping = true;
+				Monitor.PulseAll(this.mSyncObject);
+			}
 			for (int i = 0; i < mMaxThreads; i++)
 			{
-				// Workers loop forever, so each join gives up after one second and the threads
-				// keep running.
+				// Each worker ends once its current message is done; the join waits up to one
+				// second for it.
 				mThreads[i].Join(new TimeSpan(0, 0, 1));
 			}
 			mThreads = null;
@@ -66,7 +72,7 @@ namespace PellaLor.Enterprise.MailServer.Exchange
 			{
 				// Loop, not if, because PulseAll wakes every worker and only one gets the single
 				// item.
-				while (mQueue.Count == 0)
+				while (mQueue.Count == 0 && !mStopping)
 				{
 					Monitor.Wait(this.mSyncObject);
 				}
@@ -90,7 +96,7 @@ namespace PellaLor.Enterprise.MailServer.Exchange
 			string userId = "";
 			string password = "";
 			string message;
-			while (true)
+			while (!mStopping)
 			{
 				message = DeQueueMessage();
 				if (message != null && message != "")
