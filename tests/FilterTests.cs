@@ -100,6 +100,16 @@ namespace PellaLor.Tests
 			counters.SetValue("User blocked", 2);
 			counters.SetValue("User unblocked", 1);
 			Assert.Equal(new object[] { 7L, 3L, 2L, 1L }, filter.GetFilterStatistics().Tables[0].Rows[0].ItemArray);
+
+			// Each message scored counts as processed; one scored at the threshold also as blocked.
+			IMailMessage scored = new Mail("a@b.example", "");
+			StringDictionary none = new StringDictionary();
+			Assert.Equal(FILTER_MESSAGE_RESPONSE.adUnspecified, filter.FilterMessage(ref scored, ref none));
+			PellaLor.Stubs.CommunityRating rating = new PellaLor.Stubs.CommunityRating();
+			rating.Vote(scored.OrginalMessage, 100);
+			try { Assert.Equal(FILTER_MESSAGE_RESPONSE.adBlock, filter.FilterMessage(ref scored, ref none)); }
+			finally { rating.Vote(scored.OrginalMessage, -100); }
+			Assert.Equal(new object[] { 9L, 4L, 2L, 1L }, filter.GetFilterStatistics().Tables[0].Rows[0].ItemArray);
 		}
 	}
 }

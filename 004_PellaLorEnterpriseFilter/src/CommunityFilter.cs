@@ -95,10 +95,10 @@ namespace PellaLor.Enterprise.Filter
                 RegistryKey rk = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_ROOT, true);
                 if (rk == null)
                 {
-                    // CreateSubKey's handle is discarded and the method calls itself to reopen the
+                    // CreateSubKey's handle is closed and the method calls itself to reopen the
                     // new key writable. This recursion ends only once OpenSubKey succeeds; if the
                     // key can be created but not opened for writing, it never ends.
-                    Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT);
+                    Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT).Close();
                     this.IncrementStats(statisticsName);
                 }
                 else
@@ -131,6 +131,7 @@ namespace PellaLor.Enterprise.Filter
             int debugLoc = 0;
             try
             {
+                UpdateProcessed();
                 // Instantiate mail rater object using COM interop
                 if (this._mailRaterType == null)
                 {
@@ -197,6 +198,7 @@ namespace PellaLor.Enterprise.Filter
                 {
                     // Any score at or above the threshold deletes the message. With the default of
                     // 50, a score of 50 is deleted and 49 is delivered.
+                    UpdateBlocked();
                     return FILTER_MESSAGE_RESPONSE.adBlock;
                 }
 
