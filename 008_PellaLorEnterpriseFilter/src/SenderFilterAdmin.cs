@@ -314,11 +314,12 @@ namespace PellaLor.Enterprise.Filter
 				DataRow dr = base.FilterSettings.Tables[0].Rows[0];
 				if (!dr.IsNull("GWLE"))
 				{
-					// Pieces are trimmed and blank ones dropped, so "a, ,b" yields two items.
+					// Pieces are trimmed, lowercased as typed entries are, and blank ones dropped, so
+					// "a, ,b" yields two items.
 					string[] s = dr["GWLE"].ToString().Split(',');
 					foreach (string m in s)
 						if (m.Trim() != "")
-							We.Items.Add(m.Trim());
+							We.Items.Add(m.Trim().ToLower());
 				}
 
 				if (!dr.IsNull("GWLD"))
@@ -326,7 +327,7 @@ namespace PellaLor.Enterprise.Filter
 					string[] s = dr["GWLD"].ToString().Split(',');
 					foreach (string m in s)
 						if (m.Trim() != "")
-							Wd.Items.Add(m.Trim());
+							Wd.Items.Add(m.Trim().ToLower());
 				}
 
 				if (!dr.IsNull("GBLE"))
@@ -334,7 +335,7 @@ namespace PellaLor.Enterprise.Filter
 					string[] s = dr["GBLE"].ToString().Split(',');
 					foreach (string m in s)
 						if (m.Trim() != "")
-							Be.Items.Add(m.Trim());
+							Be.Items.Add(m.Trim().ToLower());
 				}
 
 				if (!dr.IsNull("GBLD"))
@@ -342,7 +343,7 @@ namespace PellaLor.Enterprise.Filter
 					string[] s = dr["GBLD"].ToString().Split(',');
 					foreach (string m in s)
 						if (m.Trim() != "")
-							Bd.Items.Add(m.Trim());
+							Bd.Items.Add(m.Trim().ToLower());
 				}
 			}
 		}
@@ -390,9 +391,11 @@ namespace PellaLor.Enterprise.Filter
 				if (null == addTxt || null == sameList || null == otherList)
 					return;
 
-				// Lowercasing makes the duplicate checks below case-insensitive only against
-				// entries added here. Entries loaded from settings keep their stored case.
-				string ss = addTxt.Text.ToLower();
+				// Entries loaded from settings are lowercased too, so the duplicate checks below
+				// are case-insensitive. A blank entry is not added.
+				string ss = addTxt.Text.Trim().ToLower();
+				if (ss == "")
+					return;
 				// ListItem.Add(string) sets Text and Value to the same string, so looking up by
 				// Value matches the displayed entry.
 				if (null == sameList.Items.FindByValue(ss))
