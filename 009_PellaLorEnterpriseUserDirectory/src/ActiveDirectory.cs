@@ -296,7 +296,7 @@ namespace PellaLor.Enterprise.UserDirectory
                                     if (!_users.ContainsKey(key))
                                         _users.Add(key, returnValue);
                                 }
-                                lock (_userUIDUsersReference.SyncRoot)
+                                lock (_users.SyncRoot)
                                 {
                                     if (!_userUIDUsersReference.ContainsKey(returnValue.UniqueID))
                                         _userUIDUsersReference.Add(returnValue.UniqueID, key);
@@ -338,9 +338,8 @@ namespace PellaLor.Enterprise.UserDirectory
                         comm.CommandText = "UPDATE TUsers SET FldUsername = '" + EscapeSqlValue(update.Username) + "',FldFullname = '" + EscapeSqlValue(update.Fullname) + "',FldKey = '" + EscapeSqlValue(update.MailboxUsername.ToLower()) + "@" + EscapeSqlValue(update.MailboxDomainName.ToLower()) + "',FldFilterEnabled = " + (update.FilterEnabled ? "1" : "0") + ",FldToolbarEnabled = " + (update.ToolbarEnabled ? "1" : "0") + " WHERE FldUniqueId ='" + EscapeSqlValue(update.UniqueID) + "'";
                         if (comm.ExecuteNonQuery() == 0)
                         {
-                            // The domain is not lower-cased here, unlike in the UPDATE, so a first
-                            // insert can store a mixed-case domain in FldKey.
-                            comm.CommandText = "INSERT INTO TUsers (FldUniqueId, FldUserName, FldFullname, FldKey, FldFilterEnabled, FldToolbarEnabled ) VALUES ('" + EscapeSqlValue(update.UniqueID) + "','" + EscapeSqlValue(update.Username) + "','" + EscapeSqlValue(update.Fullname) + "','" + EscapeSqlValue(update.MailboxUsername.ToLower()) + "@" + EscapeSqlValue(update.MailboxDomainName) + "'," + (update.FilterEnabled ? "1" : "0") + "," + (update.ToolbarEnabled ? "1" : "0") + ")";
+                            // The key is lower-cased here as in the UPDATE.
+                            comm.CommandText = "INSERT INTO TUsers (FldUniqueId, FldUserName, FldFullname, FldKey, FldFilterEnabled, FldToolbarEnabled ) VALUES ('" + EscapeSqlValue(update.UniqueID) + "','" + EscapeSqlValue(update.Username) + "','" + EscapeSqlValue(update.Fullname) + "','" + EscapeSqlValue(update.MailboxUsername.ToLower()) + "@" + EscapeSqlValue(update.MailboxDomainName.ToLower()) + "'," + (update.FilterEnabled ? "1" : "0") + "," + (update.ToolbarEnabled ? "1" : "0") + ")";
                             comm.ExecuteNonQuery();
                         }
                     }
@@ -427,9 +426,9 @@ namespace PellaLor.Enterprise.UserDirectory
         {
             string fullname = "";
 
-            if (properties["givenName"] != null)
+            if (properties.Contains("givenName"))
                 fullname += properties["givenName"][0].ToString();
-            if (properties["sn"] != null)
+            if (properties.Contains("sn"))
                 fullname += (fullname != "" ? " " : "") + properties["sn"][0].ToString();
             if (fullname == "")
                 fullname = properties["Name"][0].ToString();
@@ -443,16 +442,16 @@ namespace PellaLor.Enterprise.UserDirectory
             string[] proxyaddresses = otherSMTP.ToArray(typeof(string)) as string[];
 
             string PrimarySMTP = "";
-            if (properties["mail"] != null)
+            if (properties.Contains("mail"))
                 PrimarySMTP = properties["mail"][0].ToString();
             string mailbox = "";
-            if (properties["mailNickname"] != null)
+            if (properties.Contains("mailNickname"))
                 mailbox = properties["mailNickname"][0].ToString();
             // objectGuid must be present, otherwise this throws. The ID is the GUID bytes as
             // lower-case hex.
             string uid = ActiveDirectoryUser.ConvertToOctetString(properties["objectGuid"][0] as byte[] ?? Encoding.UTF8.GetBytes(properties["objectGuid"][0].ToString()));
 
-            return new ActiveDirectoryUser(uid, properties["sAMAccountName"] != null ? properties["sAMAccountName"][0].ToString() : properties["userPrincipalName"] != null ? properties["userPrincipalName"][0].ToString() : properties["name"][0].ToString(), fullname, PrimarySMTP, proxyaddresses, mailbox);
+            return new ActiveDirectoryUser(uid, properties.Contains("sAMAccountName") ? properties["sAMAccountName"][0].ToString() : properties.Contains("userPrincipalName") ? properties["userPrincipalName"][0].ToString() : properties["name"][0].ToString(), fullname, PrimarySMTP, proxyaddresses, mailbox);
         }
 
         #region IUserDirectoryModule Members
@@ -467,7 +466,7 @@ namespace PellaLor.Enterprise.UserDirectory
                 IUser o = _users[mailboxUsername.ToLower() + "@" + mailboxDomainName.ToLower()] as IUser;
                 if (o == null)
                 {
-                    o = GetFromCache(mailboxUsername.ToLower() + "@" + mailboxDomainName, true);
+                    o = GetFromCache(mailboxUsername.ToLower() + "@" + mailboxDomainName.ToLower(), true);
                     if (o == null)
                     {
                         // Only the alias is searched. The domain is not part of the filter, and
@@ -488,7 +487,7 @@ namespace PellaLor.Enterprise.UserDirectory
                                 else
                                     _users.Add(key, o);
                             }
-                            lock (_userUIDUsersReference.SyncRoot)
+                            lock (_users.SyncRoot)
                             {
                                 if (_userUIDUsersReference.ContainsKey(o.UniqueID))
                                     _userUIDUsersReference[o.UniqueID] = key;
@@ -514,9 +513,8 @@ namespace PellaLor.Enterprise.UserDirectory
                 // table is returned as it stands.
                 if (timeBetweenRefresh.TotalMinutes > 30) //Check cache age
                 {
-                    // This lock is on the type, not on the SyncRoot locks used elsewhere, so it
-                    // does not exclude the indexer or GetUserFromUniqueID.
-                    lock (typeof(ActiveDirectory))
+                    // Every write to either table, and the snapshot below, holds this one lock.
+                    lock (_users.SyncRoot)
                     {
                         //Building a search filter
                         string ldapQuery = String.Format(LDAPQUERY_SEARCH_MAILENABLED, System.Environment.MachineName);
@@ -551,18 +549,21 @@ namespace PellaLor.Enterprise.UserDirectory
                                     }
                             }
                         }
+                        result.Dispose();
                         this._usersLastRefresh = DateTime.Now;
 
                     };
 
                 }
-                // The snapshot is built from the current table. Another thread adding a user while
-                // it is enumerated can throw.
-                IUser[] returnValue = new IUser[_users.Count];
-                int position = 0;
-                foreach (string key in _users.Keys)
-                    returnValue[position++] = _users[key] as IUser;
-                return returnValue;
+                // The snapshot is built from the current table.
+                lock (_users.SyncRoot)
+                {
+                    IUser[] returnValue = new IUser[_users.Count];
+                    int position = 0;
+                    foreach (string key in _users.Keys)
+                        returnValue[position++] = _users[key] as IUser;
+                    return returnValue;
+                }
 
             }
         }
@@ -683,7 +684,7 @@ namespace PellaLor.Enterprise.UserDirectory
                         else
                             _users.Add(key, o);
                     }
-                    lock (_userUIDUsersReference.SyncRoot)
+                    lock (_users.SyncRoot)
                     {
                         if (_userUIDUsersReference.ContainsKey(o.UniqueID))
                             _userUIDUsersReference[o.UniqueID] = key;

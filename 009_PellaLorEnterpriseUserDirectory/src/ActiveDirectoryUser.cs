@@ -81,7 +81,7 @@ namespace PellaLor.Enterprise.UserDirectory
             // Removes the three-character RDN prefix, e.g. "CN=Ann Lee" becomes "Ann Lee".
             _fullName = user.Name.Remove(0, 3);
 
-            _samAccountName = user.Properties["sAMAccountName"] != null ? user.Properties["sAMAccountName"].Value.ToString() : user.Properties["Name"].Value.ToString();
+            _samAccountName = user.Properties["sAMAccountName"].Value != null ? user.Properties["sAMAccountName"].Value.ToString() : user.Properties["Name"].Value.ToString();
             _sid = user.NativeGuid;
             
             // mailNickname and mail must both have a value, otherwise this throws.
