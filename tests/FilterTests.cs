@@ -60,10 +60,14 @@ namespace PellaLor.Tests
 				Assert.True(save);
 				Assert.Equal(new[] { "friend@spam.example", "", "bad@good.example", "pest.example" }, new[] { "UWLE", "UWLD", "UBLE", "UBLD" }.Select(n => properties[n]));
 
+				DataRow before = filter.GetFilterStatistics().Tables[0].Rows[0];
 				string[] senders = { "other@spam.example", "friend@spam.example", "ok@good.example", "bad@good.example", "x@pest.example", "x@elsewhere.example", "" };
 				Assert.Equal(new[] { FILTER_MESSAGE_RESPONSE.adBlock, FILTER_MESSAGE_RESPONSE.adIgnore, FILTER_MESSAGE_RESPONSE.adIgnore, FILTER_MESSAGE_RESPONSE.adBlock,
 					FILTER_MESSAGE_RESPONSE.adBlock, FILTER_MESSAGE_RESPONSE.adUnspecified, FILTER_MESSAGE_RESPONSE.adBlock },
 					senders.Select(s => { IMailMessage m = new Mail(s, ""); return filter.FilterMessage(ref m, ref properties); }).ToArray());
+				// Each message counts as processed, each blocked one as blocked too.
+				DataRow after = filter.GetFilterStatistics().Tables[0].Rows[0];
+				Assert.Equal(new[] { 7L, 4L }, new[] { (long)after[0] - (long)before[0], (long)after[1] - (long)before[1] });
 			}
 			finally
 			{

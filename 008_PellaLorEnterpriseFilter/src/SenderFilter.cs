@@ -29,10 +29,25 @@ namespace PellaLor.Enterprise.Filter
 
 		private void UpdateProcessed()
 		{
+			IncrementStats("Processed");
 		}
 
 		private void UpdateBlocked()
 		{
+			IncrementStats("Blocked");
+		}
+
+		/// <summary>
+		/// Adds one to a counter under SW_REGISTRY_ROOT, which GetFilterStatistics reports.
+		/// </summary>
+		private void IncrementStats(string statisticsName)
+		{
+			lock (typeof(SenderFilter))
+			{
+				RegistryKey rk = Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT);
+				rk.SetValue(statisticsName, Convert.ToInt64(rk.GetValue(statisticsName, 0)) + 1);
+				rk.Close();
+			}
 		}
 
 		private System.Collections.CaseInsensitiveComparer _comparer = new CaseInsensitiveComparer();
