@@ -104,13 +104,15 @@ namespace PellaLor.Tests
 			{
 				string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 				Directory.CreateDirectory(dir);
+				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(dir, "events"));
 				Configuration.GetSection("ActivityLog").SetString("LogfilePath", dir);
 				Configuration.GetSection("").SetBoolean("TraceLog", true);
 				using (Configuration.Section errors = Configuration.GetSpecialSection(@"Enterprise\ExceptionHandling"))
 				{
 					errors.BeginEdit();
 					errors.SetInt32("File", 1);
-					errors.SetInt32("Web", 0);
+					errors.SetInt32("Web", 1);
+					errors.SetString("WebUrl", "http://127.0.0.1:1/errhandler.asmx");
 					errors.SetInt32("LogLevel", (int)ExceptionLogLevel.Medium);
 					errors.SetString("LogFile", Path.Combine(dir, "errors.txt"));
 					errors.EndEdit();
@@ -132,7 +134,9 @@ namespace PellaLor.Tests
 					command.CommandText = "SELECT FldText FROM TActivity ORDER BY rowid DESC LIMIT 1";
 					traced = command.ExecuteScalar().ToString();
 				}
-				AppDomain.CurrentDomain.SetData("result", new[] { File.ReadAllText(activity), File.ReadAllText(Path.Combine(dir, "errors.txt")), traced });
+				string events = string.Concat(Directory.GetFiles(Path.Combine(dir, "events"), "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+				AppDomain.CurrentDomain.SetData("result", new[] { File.ReadAllText(activity), File.ReadAllText(Path.Combine(dir, "errors.txt")), traced, events });
 				Directory.Delete(dir, true);
 			});
 			Assert.Matches(@"^\d{8} \d\d:\d\d:\d\d\tStartup\tLogStatusAll\t\r?\n\d{8} \d\d:\d\d:\d\d\tBlocked\tOK\tmessage blocked\r?\n$", seen[0].TrimStart('\uFEFF'));
@@ -140,6 +144,8 @@ namespace PellaLor.Tests
 			Assert.DoesNotContain("below the level", seen[1]);
 			Assert.DoesNotContain("while disabled", seen[1]);
 			Assert.Equal("it's traced", seen[2]);
+			// The error-report service cannot be reached, so the report goes to the event log.
+			Assert.Contains("Message=\"important\"", seen[3]);
 		}
 
 		[Fact]

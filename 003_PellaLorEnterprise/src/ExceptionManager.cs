@@ -73,6 +73,7 @@ namespace PellaLor.Enterprise
 
 		static private Hashtable ExceptionConfig
 		{
+			[MethodImpl(MethodImplOptions.Synchronized)]
 			get
 			{
 				if (_configData == null) LoadConfiguration();
@@ -113,10 +114,11 @@ namespace PellaLor.Enterprise
 		/// them from registry values under SW_REGISTRY_EXCEPTION. If the key is absent the defaults
 		/// stay.
 		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private static void LoadConfiguration()
 		{	
-			// The field is assigned before the lock is taken, so another thread can read the table
-			// while it is still being filled.
+			// The field is assigned before the table is filled; ExceptionConfig synchronizes on the
+			// type as this method does, so no thread reads the table through it until it is filled.
 			_configData = new Hashtable();
 			lock(_configData.SyncRoot)
 			{
@@ -167,6 +169,7 @@ namespace PellaLor.Enterprise
 									continue;
 							}
 						}
+						keyData.Close();
 					}
 				}
 				catch(Exception e)
@@ -500,13 +503,14 @@ namespace PellaLor.Enterprise
 			}
 			catch(Exception e)
 			{
-				// The failure is reported on the 1st failure and then every 20th (20, 40, ...), so
-				// a dead endpoint does not flood the event log.
-				_webSendFailureCount ++;
-				if(_webSendFailureCount == 1 || _webSendFailureCount%20 == 0)
+				// The send failure itself is reported on the 1st failure and then every 20th (20, 40,
+				// ...); rethrown, it makes Publish write the exception to the event log instead.
+				int failures = Interlocked.Increment(ref _webSendFailureCount);
+				if(failures == 1 || failures%20 == 0)
 				{
 					PublishMessage(new Exception("Failed to send error message to:"+url, e));
 				}
+				throw;
 			}
 		}
 
@@ -573,9 +577,10 @@ namespace PellaLor.Enterprise
 				// exclusion.
 				lock(typeof(ExceptionManager))
 				{
-					StreamWriter f = new StreamWriter(filepath, true, System.Text.Encoding.Default);
-					f.Write(logmessage);
-					f.Close();
+					using (StreamWriter f = new StreamWriter(filepath, true, System.Text.Encoding.Default))
+					{
+						f.Write(logmessage);
+					}
 				}
 			}
 			catch(Exception e)
