@@ -201,6 +201,45 @@ namespace PellaLor.Tests
 			Assert.Null(ObjectCache.Get("core-object"));
 		}
 
+		// Runs two adds of one key while the test holds the cache's lock, so both pass any check made
+		// before that lock and then go on one after the other; gives back what either threw.
+		static Exception AddTwiceWhileLocked(object sync, ThreadStart add)
+		{
+			Exception failure = null;
+			Thread[] adds = Enumerable.Range(0, 2).Select(i => new Thread(() => { try { add(); } catch (Exception e) { failure = e; } })).ToArray();
+			lock (sync)
+			{
+				foreach (Thread t in adds) t.Start();
+				for (int i = 0; i < 500 && adds.Any(t => t.ThreadState != ThreadState.WaitSleepJoin); i++)
+					Thread.Sleep(10);
+			}
+			foreach (Thread t in adds) t.Join();
+			return failure;
+		}
+
+		[Fact]
+		public void CachesTakeANewKeyFromTwoThreadsAtOnce()
+		{
+			CacheManager cache = CacheManager.Current;
+			object data = typeof(CacheManager).GetField("cacheData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cache);
+			Assert.Null(AddTwiceWhileLocked(data, () => cache.Add("core-twice", "c", TimeSpan.FromMinutes(1))));
+			Assert.Equal("c", cache["core-twice"]);
+			// Reads of a key that another thread keeps adding and removing see it whole or not at all.
+			bool stop = false;
+			Thread writer = new Thread(() => { while (!Volatile.Read(ref stop)) { cache.Add("core-busy", "b", TimeSpan.FromMinutes(1)); cache.Remove("core-busy"); } });
+			writer.Start();
+			Exception read = Record.Exception(() => { for (int end = Environment.TickCount + 500; Environment.TickCount < end; ) Assert.Contains(cache["core-busy"], new object[] { "b", null }); });
+			Volatile.Write(ref stop, true);
+			writer.Join();
+			Assert.Null(read);
+
+			ObjectCache.Get("core-twice");
+			object instance = typeof(ObjectCache).GetField("cacheObject", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			System.Collections.Hashtable items = (System.Collections.Hashtable)typeof(ObjectCache).GetField("cacheItems", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(instance);
+			Assert.Null(AddTwiceWhileLocked(items.SyncRoot, () => ObjectCache.Add("core-twice", "o", TimeSpan.FromMinutes(1))));
+			Assert.Equal("o", ObjectCache.Get("core-twice"));
+		}
+
 		[Fact]
 		public void SemaphoreLetsOnlyItsCountOfHoldersIn()
 		{

@@ -36,11 +36,14 @@ namespace PellaLor.Enterprise.Cache
 		{
 			get
 			{
-				if (manager == null) 
+				lock(typeof(CacheManager))
 				{
-					manager = new CacheManager();
+					if (manager == null) 
+					{
+						manager = new CacheManager();
+					}
+					return manager;
 				}
-				return manager;
 			}
 		}
 		
@@ -75,20 +78,26 @@ namespace PellaLor.Enterprise.Cache
 		{
 			// An existing key is removed first because HybridDictionary.Add throws on a duplicate
 			// key.
-			if (cacheData.Contains(key)) {
-				Remove(key);
+			lock(cacheData)
+			{
+				if (cacheData.Contains(key)) {
+					Remove(key);
+				}
+				
+				AddInternal(key, value, new ExpireAbsolute(expires));
 			}
-			
-			AddInternal(key, value, new ExpireAbsolute(expires));
 		}
 		
 		public void Add(string key, object value, TimeSpan expiresIn)
 		{
-			if (cacheData.Contains(key)) {
-				Remove(key);
+			lock(cacheData)
+			{
+				if (cacheData.Contains(key)) {
+					Remove(key);
+				}
+				
+				AddInternal(key, value, new ExpireSliding(expiresIn));
 			}
-			
-			AddInternal(key, value, new ExpireSliding(expiresIn));
 		}
 		
 		#endregion
@@ -100,11 +109,11 @@ namespace PellaLor.Enterprise.Cache
 			lock(cacheData)
 			{
 				cacheData.Remove(key);
-			}
 			
-			lock(dataExpires)
-			{
-				dataExpires.Remove(key);
+				lock(dataExpires)
+				{
+					dataExpires.Remove(key);
+				}
 			}
 		}
 		
@@ -125,19 +134,22 @@ namespace PellaLor.Enterprise.Cache
 		{
 			get
 			{
-				if (cacheData.Contains(key)) {
-					if (dataExpires.Contains(key)) {
-						// An expired entry still present reads as null until the sweep removes it;
-						// reading a live sliding entry restarts its window.
-						if (((IExpires)dataExpires[key]).IsExpired) {							
-							return null;
-						} else {
-							((IExpires)dataExpires[key]).Notify();
+				lock(cacheData)
+				{
+					if (cacheData.Contains(key)) {
+						if (dataExpires.Contains(key)) {
+							// An expired entry still present reads as null until the sweep removes it;
+							// reading a live sliding entry restarts its window.
+							if (((IExpires)dataExpires[key]).IsExpired) {							
+								return null;
+							} else {
+								((IExpires)dataExpires[key]).Notify();
+							}
 						}
+						return cacheData[key];
+					} else {
+						return null;
 					}
-					return cacheData[key];
-				} else {
-					return null;
 				}
 			}
 		}

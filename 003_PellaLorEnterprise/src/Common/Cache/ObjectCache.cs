@@ -100,11 +100,14 @@ namespace PellaLor.Enterprise.Common.Cache
 		{
 			get
 			{
-				if (cacheObject == null) 
+				lock(typeof(ObjectCache))
 				{
-					cacheObject = new ObjectCache();
+					if (cacheObject == null) 
+					{
+						cacheObject = new ObjectCache();
+					}
+					return cacheObject;
 				}
-				return cacheObject;
 			}
 		}
 		
@@ -116,18 +119,18 @@ namespace PellaLor.Enterprise.Common.Cache
 		
 		private void cacheTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			object[] keys = new Object[cacheItems.Keys.Count];
-			CacheItem item;
-			
-			// Keys are copied first so items can be removed while looping.
-			cacheItems.Keys.CopyTo(keys, 0);
-			
-			foreach (object key in keys)
+			lock (cacheItems.SyncRoot)
 			{
-				item = cacheItems[key] as CacheItem;
-				if (item != null && item.Expired) {
-					lock (cacheItems.SyncRoot)
-					{
+				object[] keys = new Object[cacheItems.Keys.Count];
+				CacheItem item;
+				
+				// Keys are copied first so items can be removed while looping.
+				cacheItems.Keys.CopyTo(keys, 0);
+				
+				foreach (object key in keys)
+				{
+					item = cacheItems[key] as CacheItem;
+					if (item != null && item.Expired) {
 						cacheItems.Remove(key);
 					}
 				}
@@ -136,26 +139,23 @@ namespace PellaLor.Enterprise.Common.Cache
 		
 		private void AddItem(string key, CacheItem item)
 		{
-			if (cacheItems.ContainsKey(key))
+			lock (cacheItems.SyncRoot)
 			{
-				// An absolute item replaces the entry; a relative one only passes its data into
-				// the existing entry, which keeps its type and expiry and restarts its window.
-				if (item.CacheType == CacheItemType.adCacheAbsolute) {
-					lock (cacheItems.SyncRoot)
-					{
+				if (cacheItems.ContainsKey(key))
+				{
+					// An absolute item replaces the entry; a relative one only passes its data into
+					// the existing entry, which keeps its type and expiry and restarts its window.
+					if (item.CacheType == CacheItemType.adCacheAbsolute) {
 						cacheItems.Remove(key);
 						cacheItems.Add(key, item);
 					}
+					else {
+						((CacheItem)cacheItems[key]).Data = item.Data;
+					}
 				}
-				else {
-					((CacheItem)cacheItems[key]).Data = item.Data;
-				}
-			}
-			else
-				lock (cacheItems.SyncRoot)
-				{
+				else
 					cacheItems.Add(key, item);
-				}
+			}
 		}
 		
 		private object GetItemData(string key)
