@@ -227,8 +227,11 @@ namespace PellaLor.Enterprise.Diagnostics
 
 
 			// BinarySearch needs the list sorted with this same case-insensitive invariant
-			// comparer, which ReloadSettings does; an empty list gives false.
-			return (Array.BinarySearch(ActiveTraceModules, callerName, System.Collections.CaseInsensitiveComparer.DefaultInvariant) > -1);
+			// comparer, which ReloadSettings does under the same lock; an empty list gives false.
+			lock (typeof(Trace))
+			{
+				return (Array.BinarySearch(ActiveTraceModules, callerName, System.Collections.CaseInsensitiveComparer.DefaultInvariant) > -1);
+			}
 		}
 
 		private static void ReloadSettings()
@@ -236,7 +239,7 @@ namespace PellaLor.Enterprise.Diagnostics
 			lock (typeof(Trace))
 			{
 				string KeyPath= @"Software\PellaLor\Enterprise\Settings";
-				RegistryKey Key;
+				RegistryKey Key = null;
 				try
 				{
 					Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(KeyPath);
@@ -286,6 +289,7 @@ namespace PellaLor.Enterprise.Diagnostics
 					}
 				}
 				catch (Exception ex) {
+					if (Key != null) Key.Close();
 					ExceptionManager.Publish(ex);
 				}
 				// Cleared even after a failure, so a failed load is not retried until the registry
