@@ -104,13 +104,15 @@ namespace PellaLor.Tests
 			{
 				string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 				Directory.CreateDirectory(dir);
+				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(dir, "events"));
 				Configuration.GetSection("ActivityLog").SetString("LogfilePath", dir);
 				Configuration.GetSection("").SetBoolean("TraceLog", true);
 				using (Configuration.Section errors = Configuration.GetSpecialSection(@"Enterprise\ExceptionHandling"))
 				{
 					errors.BeginEdit();
 					errors.SetInt32("File", 1);
-					errors.SetInt32("Web", 0);
+					errors.SetInt32("Web", 1);
+					errors.SetString("WebUrl", "http://127.0.0.1:1/errhandler.asmx");
 					errors.SetInt32("LogLevel", (int)ExceptionLogLevel.Medium);
 					errors.SetString("LogFile", Path.Combine(dir, "errors.txt"));
 					errors.EndEdit();
@@ -132,7 +134,9 @@ namespace PellaLor.Tests
 					command.CommandText = "SELECT FldText FROM TActivity ORDER BY rowid DESC LIMIT 1";
 					traced = command.ExecuteScalar().ToString();
 				}
-				AppDomain.CurrentDomain.SetData("result", new[] { File.ReadAllText(activity), File.ReadAllText(Path.Combine(dir, "errors.txt")), traced });
+				string events = string.Concat(Directory.GetFiles(Path.Combine(dir, "events"), "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+				AppDomain.CurrentDomain.SetData("result", new[] { File.ReadAllText(activity), File.ReadAllText(Path.Combine(dir, "errors.txt")), traced, events });
 				Directory.Delete(dir, true);
 			});
 			Assert.Matches(@"^\d{8} \d\d:\d\d:\d\d\tStartup\tLogStatusAll\t\r?\n\d{8} \d\d:\d\d:\d\d\tBlocked\tOK\tmessage blocked\r?\n$", seen[0].TrimStart('\uFEFF'));
@@ -140,6 +144,8 @@ namespace PellaLor.Tests
 			Assert.DoesNotContain("below the level", seen[1]);
 			Assert.DoesNotContain("while disabled", seen[1]);
 			Assert.Equal("it's traced", seen[2]);
+			// The error-report service cannot be reached, so the report goes to the event log.
+			Assert.Contains("Message=\"important\"", seen[3]);
 		}
 
 		[Fact]
@@ -193,6 +199,45 @@ namespace PellaLor.Tests
 			object instance = typeof(ObjectCache).GetField("cacheObject", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 			typeof(ObjectCache).GetMethod("cacheTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(instance, new object[] { null, null });
 			Assert.Null(ObjectCache.Get("core-object"));
+		}
+
+		// Runs two adds of one key while the test holds the cache's lock, so both pass any check made
+		// before that lock and then go on one after the other; gives back what either threw.
+		static Exception AddTwiceWhileLocked(object sync, ThreadStart add)
+		{
+			Exception failure = null;
+			Thread[] adds = Enumerable.Range(0, 2).Select(i => new Thread(() => { try { add(); } catch (Exception e) { failure = e; } })).ToArray();
+			lock (sync)
+			{
+				foreach (Thread t in adds) t.Start();
+				for (int i = 0; i < 500 && adds.Any(t => t.ThreadState != ThreadState.WaitSleepJoin); i++)
+					Thread.Sleep(10);
+			}
+			foreach (Thread t in adds) t.Join();
+			return failure;
+		}
+
+		[Fact]
+		public void CachesTakeANewKeyFromTwoThreadsAtOnce()
+		{
+			CacheManager cache = CacheManager.Current;
+			object data = typeof(CacheManager).GetField("cacheData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cache);
+			Assert.Null(AddTwiceWhileLocked(data, () => cache.Add("core-twice", "c", TimeSpan.FromMinutes(1))));
+			Assert.Equal("c", cache["core-twice"]);
+			// Reads of a key that another thread keeps adding and removing see it whole or not at all.
+			bool stop = false;
+			Thread writer = new Thread(() => { while (!Volatile.Read(ref stop)) { cache.Add("core-busy", "b", TimeSpan.FromMinutes(1)); cache.Remove("core-busy"); } });
+			writer.Start();
+			Exception read = Record.Exception(() => { for (int end = Environment.TickCount + 500; Environment.TickCount < end; ) Assert.Contains(cache["core-busy"], new object[] { "b", null }); });
+			Volatile.Write(ref stop, true);
+			writer.Join();
+			Assert.Null(read);
+
+			ObjectCache.Get("core-twice");
+			object instance = typeof(ObjectCache).GetField("cacheObject", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			System.Collections.Hashtable items = (System.Collections.Hashtable)typeof(ObjectCache).GetField("cacheItems", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(instance);
+			Assert.Null(AddTwiceWhileLocked(items.SyncRoot, () => ObjectCache.Add("core-twice", "o", TimeSpan.FromMinutes(1))));
+			Assert.Equal("o", ObjectCache.Get("core-twice"));
 		}
 
 		[Fact]
