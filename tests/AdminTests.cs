@@ -10,6 +10,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using System.Web;
+using System.Web.SessionState;
 using System.Web.UI;
 using Microsoft.Win32;
 using PellaLor.Enterprise;
@@ -230,12 +231,14 @@ namespace PellaLor.Tests
 			Assert.Empty(admin.GetUserPeriodStatistics("no-such-user", DateTime.Today.AddDays(-30), DateTime.Today).PeriodStatistics.Rows);
 		}
 
-		/// <summary>Runs a page for a request to url and returns what it sent.</summary>
+		/// <summary>Runs a page for a request to url in session s1 and returns what it sent.</summary>
 		static byte[] Run(Func<Page> create, string url)
 		{
 			HttpContext.Current = null;
 			Page page = create();
 			HttpContext context = new HttpContext(new HttpRequest("", url, new Uri(url).Query.TrimStart('?')), new HttpResponse(new StringWriter()));
+			SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("s1", new SessionStateItemCollection(),
+				null, 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
 			MemoryStream sent = new MemoryStream();
 			context.Response.Filter = sent;
 			page.ProcessRequest(context);
@@ -313,7 +316,7 @@ namespace PellaLor.Tests
 			UserList list = new UserList();
 			foreach (string name in new[] { "Ann Lee", "Lee Ann", "Annabel", "50% Ann" })
 				list.User.AddUserRow(name, name.ToLower(), name, true, false);
-			HttpRuntime.Cache["MAILBOXES_UL"] = list;
+			HttpRuntime.Cache["MAILBOXES_UL" + "s1"] = list;
 			Func<SearchType, string, string> search = (type, word) =>
 			{
 				SearchPage page = null;
@@ -331,7 +334,7 @@ namespace PellaLor.Tests
 			}
 			finally
 			{
-				HttpRuntime.Cache.Remove("MAILBOXES_UL");
+				HttpRuntime.Cache.Remove("MAILBOXES_UL" + "s1");
 			}
 		}
 	}

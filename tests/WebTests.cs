@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -15,10 +16,14 @@ namespace PellaLor.Tests
 	{
 		static readonly string Site = Environment.GetEnvironmentVariable("PELLALOR_SITE") ?? "http://127.0.0.1:8080/";
 
-		static HttpWebResponse Send(string path, string form)
+		// Each instance is one browser with its own session; a test may open a second one.
+		readonly CookieContainer cookies = new CookieContainer();
+
+		HttpWebResponse Send(string path, string form)
 		{
 			HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Site + path);
 			r.Timeout = 120000;
+			r.CookieContainer = cookies;
 			if (form != null)
 			{
 				byte[] body = Encoding.UTF8.GetBytes(form);
@@ -29,7 +34,7 @@ namespace PellaLor.Tests
 			return (HttpWebResponse)r.GetResponse();
 		}
 
-		static string Get(string path, string form = null)
+		string Get(string path, string form = null)
 		{
 			using (HttpWebResponse w = Send(path, form))
 			using (StreamReader sr = new StreamReader(w.GetResponseStream()))
@@ -40,7 +45,7 @@ namespace PellaLor.Tests
 		}
 
 		/// <summary>Posts the page's hidden fields back with the given name=value pairs.</summary>
-		static string PostBack(string path, string page, params string[] pairs)
+		string PostBack(string path, string page, params string[] pairs)
 		{
 			StringBuilder f = new StringBuilder();
 			foreach (Match m in Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\"[^>]*value=\"([^\"]*)\""))
@@ -103,6 +108,44 @@ namespace PellaLor.Tests
 		public void MailboxesListShowsFilterCheckboxes()
 		{
 			Assert.Contains("name=\"chkFilter\"", Get("mailboxes.aspx"));
+		}
+
+		[Fact]
+		public void MailboxesSaveSendsOnlyThisAdministratorsChanges()
+		{
+			// Carol King's UID. This session turns her filter off; b, which opened the list before,
+			// then saves it untouched, which must not turn it on again.
+			const string carol = "677569642d6361722d30303030303033";
+			WebTests b = new WebTests();
+			string mine = Get("mailboxes.aspx"), theirs = b.Get("mailboxes.aspx");
+			Assert.Contains("value=\"" + carol + "\" checked", mine);
+			PostBack("mailboxes.aspx", mine, Ticked(mine, carol));
+			b.PostBack("mailboxes.aspx", theirs, Ticked(theirs, null));
+			bool kept = !Get("mailboxes.aspx").Contains("value=\"" + carol + "\" checked");
+			b.PostBack("mailboxes.aspx", theirs, Ticked(theirs, null));
+			Assert.True(kept);
+		}
+
+		/// <summary>The page's ticked mailboxes but one, and Save.</summary>
+		static string[] Ticked(string page, string untick)
+		{
+			return Regex.Matches(page, "name=\"chkFilter\" value=\"([^\"]*)\" checked").Cast<Match>()
+				.Select(m => m.Groups[1].Value).Where(u => u != untick)
+				.SelectMany(u => new[] { "chkFilter", u }).Concat(new[] { "btnSave", "Save" }).ToArray();
+		}
+
+		[Fact]
+		public void MailboxSearchResultsStayWithTheirAdministrator()
+		{
+			// The searcher's field, method, word and Search are unnamed controls 0 to 3, the
+			// sorter's Update control 4.
+			string page = Get("mailboxessearch.aspx");
+			page = PostBack("mailboxessearch.aspx", page, "ctl00", "Username", "ctl01", "Equals", "ctl02", "alee", "ctl03", "Search");
+			WebTests b = new WebTests();
+			b.PostBack("mailboxessearch.aspx", b.Get("mailboxessearch.aspx"), "ctl00", "Username", "ctl01", "Equals", "ctl02", "bbrown", "ctl03", "Search");
+			page = PostBack("mailboxessearch.aspx", page, "ctl04", "Update");
+			Assert.Contains(">alee<", page);
+			Assert.DoesNotContain(">bbrown<", page);
 		}
 
 		[Fact]

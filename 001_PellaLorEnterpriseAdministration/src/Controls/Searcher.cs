@@ -134,7 +134,7 @@ namespace PellaLor.Enterprise.Administration.Controls
 			UserList ul;
 			string search = "";
 
-			ul = this.Page.Cache["MAILBOXES_UL"] as UserList;
+			ul = this.Page.Cache["MAILBOXES_UL" + this.Page.Session.SessionID] as UserList;
             if (ul == null)
                 ul = AdminInterface.Current.GetUserList();
 
@@ -178,10 +178,10 @@ namespace PellaLor.Enterprise.Administration.Controls
 
 			// Cache.Add keeps an existing entry instead of replacing it, so the old results are
 			// removed first.
-			this.Page.Cache.Remove("SEARCHER_LASTRESULTS");
+			this.Page.Cache.Remove("SEARCHER_LASTRESULTS" + this.Page.Session.SessionID);
 
 			// Sliding expiration: the results stay cached until five minutes pass without access.
-			this.Page.Cache.Add("SEARCHER_LASTRESULTS", clone.Tables["User"],
+			this.Page.Cache.Add("SEARCHER_LASTRESULTS" + this.Page.Session.SessionID, clone.Tables["User"],
 				null, System.Web.Caching.Cache.NoAbsoluteExpiration, 
 				new TimeSpan(0, 5, 0), System.Web.Caching.CacheItemPriority.Normal, null);
 
@@ -222,8 +222,8 @@ namespace PellaLor.Enterprise.Administration.Controls
 		public DataTable LastResults
 		{
 			// Null when no search has run or the cached results have expired.
-			get { return this.Page.Cache["SEARCHER_LASTRESULTS"] as DataTable; }
-			set { this.Page.Cache["SEARCHER_LASTRESULTS"] = value; }
+			get { return this.Page.Cache["SEARCHER_LASTRESULTS" + this.Page.Session.SessionID] as DataTable; }
+			set { this.Page.Cache["SEARCHER_LASTRESULTS" + this.Page.Session.SessionID] = value; }
 		}
 
 		#endregion

@@ -198,18 +198,18 @@ namespace PellaLor.Enterprise.Administration.Pages {
 			}
 			
 			// The GUID is recorded even when no editor control was created.
-			Page.Cache["Filter-CurrentEdit"] = GUID;
+			Page.Cache["Filter-CurrentEdit" + Session.SessionID] = GUID;
 		}
 		
 		private void btnSave_Click(object sender, System.EventArgs e)
 		{
-			if (Page.Cache["Filter-CurrentEdit"] != null)
+			if (Page.Cache["Filter-CurrentEdit" + Session.SessionID] != null)
 			{
 				// The type test skips saving when the editor is null or is not a
 				// BaseSPAMfilterWebAdmin.
 				if (editControl is BaseSPAMfilterWebAdmin) {
 					AdminInterface.Current.SetFilterSettings(
-						Page.Cache["Filter-CurrentEdit"].ToString(), 
+						Page.Cache["Filter-CurrentEdit" + Session.SessionID].ToString(), 
 						((BaseSPAMfilterWebAdmin)editControl).FilterSettings);
 				}
 			}

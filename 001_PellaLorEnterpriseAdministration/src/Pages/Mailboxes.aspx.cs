@@ -44,7 +44,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 			{
 				// A first visit drops any cached list, so the grid starts from fresh data rather
 				// than a copy up to five minutes old.
-				Page.Cache.Remove("MAILBOXES_UL");
+				Page.Cache.Remove("MAILBOXES_UL" + Session.SessionID);
                 this.BindData();
 			}
 
@@ -59,13 +59,13 @@ namespace PellaLor.Enterprise.Administration.Pages
 		{
 			try 
 			{
-				UserList list = Page.Cache["MAILBOXES_UL"] as UserList;
+				UserList list = Page.Cache["MAILBOXES_UL" + Session.SessionID] as UserList;
                 if (list == null)
                 {
                     list = AdminInterface.Current.GetUserList();
                     // Sliding five-minute expiry: each read keeps the list alive, so unsaved
                     // checkbox edits held in it survive while the admin keeps working.
-                    Page.Cache.Add("MAILBOXES_UL",list, null, System.Web.Caching.Cache.NoAbsoluteExpiration, 
+                    Page.Cache.Add("MAILBOXES_UL" + Session.SessionID,list, null, System.Web.Caching.Cache.NoAbsoluteExpiration, 
 						new TimeSpan(0, 5, 0), System.Web.Caching.CacheItemPriority.Normal, null);
                 }
 				if ( list == null)
@@ -163,7 +163,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 			string chkFilter = Request.Form["chkFilter"]+",";
 			if ( chkFilter != null )
 			{
-				UserList list  = Page.Cache["MAILBOXES_UL"] as UserList;
+				UserList list  = Page.Cache["MAILBOXES_UL" + Session.SessionID] as UserList;
 				if (list == null)
 				{
 					list  = AdminInterface.Current.GetUserList();
@@ -198,13 +198,13 @@ namespace PellaLor.Enterprise.Administration.Pages
 						}
 				}
 				// Written back so that the edits persist across postbacks until they are saved.
-				this.Page.Cache["MAILBOXES_UL"] = list;
+				this.Page.Cache["MAILBOXES_UL" + Session.SessionID] = list;
 			}          
 		}	
 		private void btnSave_Click(object sender, System.EventArgs e)
 		{
 			UpdateListData();
-			UserList list = this.Page.Cache["MAILBOXES_UL"] as UserList;
+			UserList list = this.Page.Cache["MAILBOXES_UL" + Session.SessionID] as UserList;
 			if ( list == null )
 			{
 				return;
@@ -225,7 +225,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 				changes.AcceptChanges();
 				AdminInterface.Current.SetUserList(changes);
 				// Removing the cache makes the next bind reload the saved state.
-				base.Cache.Remove("MAILBOXES_UL");
+				base.Cache.Remove("MAILBOXES_UL" + Session.SessionID);
 			} 
 			catch ( Exception ex )
 			{

@@ -95,15 +95,15 @@ namespace PellaLor.Enterprise.Administration.Pages
 		private void dgTopProcessed_ItemCommand(object source, DataGridCommandEventArgs e)
 		{
 			PeriodicalStatistics Uss = AdminInterface.Current.GetUserPeriodStatistics(e.Item.Cells[0].Text, DateTime.Today.AddDays(-30), DateTime.Today);
-			// The selection is stored in the application cache under a fixed key, so every session
-			// sees the same current mailbox.
-			Page.Cache["SUsers-Current"] = Uss;
+			// The selection is stored in the application cache under a key of this session, so each
+			// session keeps its own current mailbox.
+			Page.Cache["SUsers-Current" + Session.SessionID] = Uss;
 			BindUser();
 		}
 		
 		private void BindUser()
 		{
-			PeriodicalStatistics Uss = (Page.Cache["SUsers-Current"] as PeriodicalStatistics);
+			PeriodicalStatistics Uss = (Page.Cache["SUsers-Current" + Session.SessionID] as PeriodicalStatistics);
 			// Null, missing or empty statistics clear the details and hide the graph.
 			if(Uss == null || Uss.PeriodStatistics == null || Uss.PeriodStatistics.Rows.Count == 0)
 			{
@@ -164,7 +164,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 			// one.
 			if(rowCount == 0)
 			{
-				Page.Cache.Remove("SUsers-Current");
+				Page.Cache.Remove("SUsers-Current" + Session.SessionID);
 				Validator.IsValid = false;
 				Validator.ErrorMessage = "Mailbox not found";
 				return;
@@ -177,7 +177,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 				PeriodicalStatistics Us = AdminInterface.Current.GetUserPeriodStatistics(r["UID"].ToString(), DateTime.Today.AddDays(-30), DateTime.Today);
 				if(Us.PeriodStatistics.Rows.Count > 0)
 				{
-					Page.Cache["SUsers-Current"] = Us;
+					Page.Cache["SUsers-Current" + Session.SessionID] = Us;
 					BindUser();
 					break;
 				}
