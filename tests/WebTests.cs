@@ -138,14 +138,21 @@ namespace PellaLor.Tests
 		public void MailboxSearchResultsStayWithTheirAdministrator()
 		{
 			// The searcher's field, method, word and Search are unnamed controls 0 to 3, the
-			// sorter's Update control 4.
+			// sorter's Update and page size controls 4 and 6 (-1: all rows).
 			string page = Get("mailboxessearch.aspx");
 			page = PostBack("mailboxessearch.aspx", page, "ctl00", "Username", "ctl01", "Equals", "ctl02", "alee", "ctl03", "Search");
 			WebTests b = new WebTests();
 			b.PostBack("mailboxessearch.aspx", b.Get("mailboxessearch.aspx"), "ctl00", "Username", "ctl01", "Equals", "ctl02", "bbrown", "ctl03", "Search");
-			page = PostBack("mailboxessearch.aspx", page, "ctl04", "Update");
+			page = PostBack("mailboxessearch.aspx", page, "ctl06", "-1", "ctl04", "Update");
 			Assert.Contains(">alee<", page);
 			Assert.DoesNotContain(">bbrown<", page);
+		}
+
+		[Fact]
+		public void MailboxSearchSaveWithoutResultsSaysSo()
+		{
+			string page = Get("mailboxessearch.aspx");
+			Assert.Contains("Unable to save changes", PostBack("mailboxessearch.aspx", page, "btnSave", "Save"));
 		}
 
 		[Fact]

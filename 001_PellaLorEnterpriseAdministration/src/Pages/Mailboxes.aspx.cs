@@ -95,6 +95,8 @@ namespace PellaLor.Enterprise.Administration.Pages
 						dgUsers.CurrentPageIndex = 0;
 					}
 				}
+				// UpdateListData maps the posted checkboxes by this sort, not by a later choice.
+				ViewState["Sort"] = sortCmd;
 				if( sortCmd != "" )
 					dgUsers.DataSource = list.Tables["User"].Select("", sortCmd);
 				else
@@ -158,8 +160,8 @@ namespace PellaLor.Enterprise.Administration.Pages
 		/// </summary>
 		private void UpdateListData()
 		{
-			// The appended comma lets each UID be matched as "UID," without also matching longer
-			// UIDs that begin with the same digits.
+			// The commas around each UID let it be matched as ",UID," without also matching longer
+			// UIDs that begin or end with the same digits.
 			string chkFilter = Request.Form["chkFilter"]+",";
 			if ( chkFilter != null )
 			{
@@ -169,18 +171,18 @@ namespace PellaLor.Enterprise.Administration.Pages
 					list  = AdminInterface.Current.GetUserList();
 				}
 				// Example: page size 10 on page index 2 covers sorted rows 20 to 29.
-				int firstIndex = (pageSize ==-1)?0:(pageSize * dgUsers.CurrentPageIndex);
-				int lastIndex = (pageSize == -1) ? list.User.Rows.Count : firstIndex + pageSize;
+				int firstIndex = dgUsers.AllowPaging ? (dgUsers.PageSize * dgUsers.CurrentPageIndex) : 0;
+				int lastIndex = dgUsers.AllowPaging ? firstIndex + dgUsers.PageSize : list.User.Rows.Count;
 				
-				// Must use the same sort as BindData, or checkbox i would be applied to the wrong
-				// mailbox.
-				UserList.UserRow[] ur = list.User.Select("", sortCmd) as UserList.UserRow[];
+				// Must use the paging and sort the grid was bound with, or checkbox i would be
+				// applied to the wrong mailbox.
+				UserList.UserRow[] ur = list.User.Select("", (string)ViewState["Sort"]) as UserList.UserRow[];
 				for ( int i = firstIndex; i < lastIndex && i < ur.Length; i++ )
 				{
 					UserList.UserRow user = ur[i];
 						if ( user != null )
 						{
-							if ( chkFilter.IndexOf(user.UID+",") > -1 )
+							if ( (","+chkFilter).IndexOf(","+user.UID+",") > -1 )
 							{
 								if ( user.FilterEnabled == false )
 								{

@@ -89,15 +89,19 @@ namespace PellaLor.Enterprise.Administration.Pages
 		}
 
 		/// <summary>
-		/// A page size of -1 turns paging off. Rows are sorted the same way UpdateListData sorts
-		/// them, so checkbox positions stay aligned.
+		/// A page size of -1 turns paging off. The sort is kept in view state, so UpdateListData
+		/// sorts the posted rows the way they were bound and checkbox positions stay aligned.
+		/// Without a stored result nothing is bound.
 		/// </summary>
 		private void Bind()
 		{
+			if (Searcher.LastResults == null)
+				return;
 			this.dgUsers.AllowPaging = this.lstSorter.PageSize != -1;
-			this.dgUsers.PageSize = this.lstSorter.PageSize;
-			this.dgUsers.DataSource = Searcher.LastResults.Select("",
-				this.lstSorter.SortField + " " + this.lstSorter.SortDirection);
+			if (this.dgUsers.AllowPaging)
+				this.dgUsers.PageSize = this.lstSorter.PageSize;
+			ViewState["Sort"] = this.lstSorter.SortField + " " + this.lstSorter.SortDirection;
+			this.dgUsers.DataSource = Searcher.LastResults.Select("", (string)ViewState["Sort"]);
 			this.dgUsers.DataBind();
 		}
 
@@ -145,17 +149,18 @@ namespace PellaLor.Enterprise.Administration.Pages
 				DataTable dt = Searcher.LastResults;
 				if ( dt == null )
 					return;
-				int firstIndex = (lstSorter.PageSize ==-1)?0:(lstSorter.PageSize * dgUsers.CurrentPageIndex);
-				// When paging is off, every row in the result is in range.
-				int lastIndex = dgUsers.AllowPaging ? firstIndex + lstSorter.PageSize : (int) dt.Rows.Count;
+				// The posted page is the one last bound, so its paging and sort are used, not the
+				// sorter's new choice. When paging is off, every row in the result is in range.
+				int firstIndex = dgUsers.AllowPaging ? (dgUsers.PageSize * dgUsers.CurrentPageIndex) : 0;
+				int lastIndex = dgUsers.AllowPaging ? firstIndex + dgUsers.PageSize : (int) dt.Rows.Count;
 				
-				DataRow[] ur = dt.Select("", lstSorter.SortField + " " + lstSorter.SortDirection);
+				DataRow[] ur = dt.Select("", (string)ViewState["Sort"]);
 				for (int i = firstIndex; i < lastIndex && i < ur.Length; i++)
 				{
 					DataRow user = ur[i];
 					if (user != null)
 					{
-						if (chkFilter.IndexOf(user["UID"].ToString()+",") > -1)
+						if (("," + chkFilter).IndexOf("," + user["UID"].ToString() + ",") > -1)
 						{
 							if ( (bool)user["FilterEnabled"] == false )
 							{
