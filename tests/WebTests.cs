@@ -181,6 +181,13 @@ namespace PellaLor.Tests
 		}
 
 		[Fact]
+		public void StatisticsPeriodWithBadOrMissingDateShowsFromTheEarliestDate()
+		{
+			Assert.Contains("pStart=0&amp;", Get("statistics.aspx?pStart=no-date&pEnd=2024-01-01"));
+			Assert.Contains("pStart=0&amp;", Get("statistics.aspx?pStart=2024-01-01"));
+		}
+
+		[Fact]
 		public void SupportPageOpensWithMenus()
 		{
 			string page = Get("support.aspx");

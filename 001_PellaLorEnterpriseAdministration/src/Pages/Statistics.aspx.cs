@@ -71,13 +71,13 @@ namespace PellaLor.Enterprise.Administration.Pages
 							try
 							{
 								pStart = Convert.ToDateTime(ps);
-								pEnd = Convert.ToDateTime(Request["pEnd"]);
+								pEnd = DateTime.Parse(Request["pEnd"]);
 							}
 							catch 
 							{ 
-								// An unreadable date gives a range from the earliest date up to
-								// today.
-								pStart = DateTime.MinValue;
+								// An unreadable or missing date gives a range from the earliest date
+								// a file time holds up to today.
+								pStart = DateTime.FromFileTimeUtc(0);
 								pEnd = DateTime.Today;
 							}
 							lblPageTitle.Text = "Period " + pStart.ToString() + " - " + pEnd.ToString();
