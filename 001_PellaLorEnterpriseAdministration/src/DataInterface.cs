@@ -124,6 +124,8 @@ namespace PellaLor.Enterprise.Administration
 
 							_partnerKey.Close();
 						}
+						else if (_partnerKey != null)
+							_partnerKey.Close();
 						
 						// The rows hold string values read from the keys, so the DataSet stays
 						// usable after the keys are closed.

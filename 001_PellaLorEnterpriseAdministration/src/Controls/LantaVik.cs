@@ -206,11 +206,10 @@ namespace PellaLor.Enterprise.Administration.Controls
 
                 //---Processed---
                 ValueTmpData = 0;
-                if (dr[this.dataProcessedField] != System.DBNull.Value)
+                if (((this.dataProcessedField == "") ? dr[0] : dr[this.dataProcessedField]) != System.DBNull.Value)
                 {
                     // An empty field name falls back to the column position: Processed is column
-                    // 0, Blocked column 1 and Ignored column 2. The DBNull check above still
-                    // indexes by the empty name.
+                    // 0, Blocked column 1 and Ignored column 2, in the DBNull check above too.
                     ValueTmpData = Convert.ToInt64((this.dataProcessedField == "") ? dr[0] : dr[this.dataProcessedField]);
                     // Processed is kept as the maximum per timestamp rather than summed, while
                     // Blocked and Ignored below are summed over every row.
@@ -219,14 +218,14 @@ namespace PellaLor.Enterprise.Administration.Controls
 
 
                 //---Blocked----
-                if (dr[this.dataBlockedField] != System.DBNull.Value)
+                if (((this.dataBlockedField == "") ? dr[1] : dr[this.dataBlockedField]) != System.DBNull.Value)
                 {
                     ValueTmpData = Convert.ToInt64((this.dataBlockedField == "") ? dr[1] : dr[this.dataBlockedField]);
                     BlockSum = BlockSum + ValueTmpData;
                 }
 
                 //---Ignored---
-                if (dr[this.dataIgnoredField] != System.DBNull.Value)
+                if (((this.dataIgnoredField == "") ? dr[2] : dr[this.dataIgnoredField]) != System.DBNull.Value)
                 {
                     ValueTmpData = Convert.ToInt64((this.dataIgnoredField == "") ? dr[2] : dr[this.dataIgnoredField]);
                     IgnSum = IgnSum + ValueTmpData;

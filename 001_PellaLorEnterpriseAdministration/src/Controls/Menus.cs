@@ -63,7 +63,7 @@ namespace PellaLor.Enterprise.Administration.Controls
                 // active instead, so a parent item stays highlighted on its child pages.
                 node = node.ParentNode.ParentNode;
             }
-            string NodePathName = (node != null) ? node.Attributes.GetNamedItem("Link").InnerText : pagename;
+            string NodePathName = (node != null) ? node.Attributes.GetNamedItem("Link").InnerText.ToLower() : pagename;
             XmlNodeList list = xDoc.DocumentElement.ChildNodes;
 
             // Every child of the root needs Link and Text attributes, otherwise GetNamedItem

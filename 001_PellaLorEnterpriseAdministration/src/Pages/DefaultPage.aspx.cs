@@ -76,7 +76,8 @@ namespace PellaLor.Enterprise.Administration.Pages
 					lblRegContact.Text	= 
 					lblRegCompany.Text  = "Error";
 					lblRegId.Text		= 
-					lblRegEmail.Text	= "Error";
+					lblRegEngine.Text	= 
+					lblDirectory.Text	= "Error";
 				}
 			}
 		}

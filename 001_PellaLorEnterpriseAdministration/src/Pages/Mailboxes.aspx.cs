@@ -38,7 +38,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 		{
 			this.pageSize = lstSorter.PageSize;
 			this.sortCmd = lstSorter.SortField+" "+lstSorter.SortDirection;
-			if ( this.sortCmd == "" )
+			if ( this.sortCmd.Trim() == "" )
 				sortCmd = "FilterEnabled ASC";
 			if ( !IsPostBack )
 			{

@@ -113,7 +113,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 				return;
 			}
 
-			imgGraph.Visible = true;
+			pnlDetails.Visible = imgGraph.Visible = true;
 
 			//Set pic
 			imgGraph.ImageUrl = "g.aspx?UID=" + Uss.PeriodStatistics[0]["UserUID"].ToString() + "&pStart=" + DateTime.Today.AddDays(-30).ToFileTimeUtc() + "&pEnd=" + DateTime.Today.ToFileTimeUtc();
@@ -165,6 +165,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 			if(rowCount == 0)
 			{
 				Page.Cache.Remove("SUsers-Current" + Session.SessionID);
+				BindUser();
 				Validator.IsValid = false;
 				Validator.ErrorMessage = "Mailbox not found";
 				return;
