@@ -38,13 +38,13 @@ namespace PellaLor.Enterprise.Administration.Pages
 		{
 			this.pageSize = lstSorter.PageSize;
 			this.sortCmd = lstSorter.SortField+" "+lstSorter.SortDirection;
-			if ( this.sortCmd == "" )
+			if ( this.sortCmd.Trim() == "" )
 				sortCmd = "FilterEnabled ASC";
 			if ( !IsPostBack )
 			{
 				// A first visit drops any cached list, so the grid starts from fresh data rather
 				// than a copy up to five minutes old.
-				Page.Cache.Remove("MAILBOXES_UL");
+				Page.Cache.Remove("MAILBOXES_UL" + Session.SessionID);
                 this.BindData();
 			}
 
@@ -59,13 +59,13 @@ namespace PellaLor.Enterprise.Administration.Pages
 		{
 			try 
 			{
-				UserList list = Page.Cache["MAILBOXES_UL"] as UserList;
+				UserList list = Page.Cache["MAILBOXES_UL" + Session.SessionID] as UserList;
                 if (list == null)
                 {
                     list = AdminInterface.Current.GetUserList();
                     // Sliding five-minute expiry: each read keeps the list alive, so unsaved
                     // checkbox edits held in it survive while the admin keeps working.
-                    Page.Cache.Add("MAILBOXES_UL",list, null, System.Web.Caching.Cache.NoAbsoluteExpiration, 
+                    Page.Cache.Add("MAILBOXES_UL" + Session.SessionID,list, null, System.Web.Caching.Cache.NoAbsoluteExpiration, 
 						new TimeSpan(0, 5, 0), System.Web.Caching.CacheItemPriority.Normal, null);
                 }
 				if ( list == null)
@@ -95,6 +95,8 @@ namespace PellaLor.Enterprise.Administration.Pages
 						dgUsers.CurrentPageIndex = 0;
 					}
 				}
+				// UpdateListData maps the posted checkboxes by this sort, not by a later choice.
+				ViewState["Sort"] = sortCmd;
 				if( sortCmd != "" )
 					dgUsers.DataSource = list.Tables["User"].Select("", sortCmd);
 				else
@@ -158,29 +160,29 @@ namespace PellaLor.Enterprise.Administration.Pages
 		/// </summary>
 		private void UpdateListData()
 		{
-			// The appended comma lets each UID be matched as "UID," without also matching longer
-			// UIDs that begin with the same digits.
+			// The commas around each UID let it be matched as ",UID," without also matching longer
+			// UIDs that begin or end with the same digits.
 			string chkFilter = Request.Form["chkFilter"]+",";
 			if ( chkFilter != null )
 			{
-				UserList list  = Page.Cache["MAILBOXES_UL"] as UserList;
+				UserList list  = Page.Cache["MAILBOXES_UL" + Session.SessionID] as UserList;
 				if (list == null)
 				{
 					list  = AdminInterface.Current.GetUserList();
 				}
 				// Example: page size 10 on page index 2 covers sorted rows 20 to 29.
-				int firstIndex = (pageSize ==-1)?0:(pageSize * dgUsers.CurrentPageIndex);
-				int lastIndex = (pageSize == -1) ? list.User.Rows.Count : firstIndex + pageSize;
+				int firstIndex = dgUsers.AllowPaging ? (dgUsers.PageSize * dgUsers.CurrentPageIndex) : 0;
+				int lastIndex = dgUsers.AllowPaging ? firstIndex + dgUsers.PageSize : list.User.Rows.Count;
 				
-				// Must use the same sort as BindData, or checkbox i would be applied to the wrong
-				// mailbox.
-				UserList.UserRow[] ur = list.User.Select("", sortCmd) as UserList.UserRow[];
+				// Must use the paging and sort the grid was bound with, or checkbox i would be
+				// applied to the wrong mailbox.
+				UserList.UserRow[] ur = list.User.Select("", (string)ViewState["Sort"]) as UserList.UserRow[];
 				for ( int i = firstIndex; i < lastIndex && i < ur.Length; i++ )
 				{
 					UserList.UserRow user = ur[i];
 						if ( user != null )
 						{
-							if ( chkFilter.IndexOf(user.UID+",") > -1 )
+							if ( (","+chkFilter).IndexOf(","+user.UID+",") > -1 )
 							{
 								if ( user.FilterEnabled == false )
 								{
@@ -198,13 +200,13 @@ namespace PellaLor.Enterprise.Administration.Pages
 						}
 				}
 				// Written back so that the edits persist across postbacks until they are saved.
-				this.Page.Cache["MAILBOXES_UL"] = list;
+				this.Page.Cache["MAILBOXES_UL" + Session.SessionID] = list;
 			}          
 		}	
 		private void btnSave_Click(object sender, System.EventArgs e)
 		{
 			UpdateListData();
-			UserList list = this.Page.Cache["MAILBOXES_UL"] as UserList;
+			UserList list = this.Page.Cache["MAILBOXES_UL" + Session.SessionID] as UserList;
 			if ( list == null )
 			{
 				return;
@@ -225,7 +227,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 				changes.AcceptChanges();
 				AdminInterface.Current.SetUserList(changes);
 				// Removing the cache makes the next bind reload the saved state.
-				base.Cache.Remove("MAILBOXES_UL");
+				base.Cache.Remove("MAILBOXES_UL" + Session.SessionID);
 			} 
 			catch ( Exception ex )
 			{
