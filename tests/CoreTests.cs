@@ -79,7 +79,9 @@ namespace PellaLor.Tests
 		public void StatisticsCountPerDayHourUserAndFilter()
 		{
 			string filter = Guid.NewGuid().ToString("D");
+			string other = Guid.NewGuid().ToString("D");
 			DateTime hour = DateTime.Today.AddHours(DateTime.Now.Hour);
+			Statistics.Collect.UpdateProcessed("stats-user", "b@example.com", other);
 			Statistics.Collect.UpdateProcessed("stats-user", "a@example.com", filter);
 			Statistics.Collect.UpdateProcessed("stats-user", "a@example.com", filter);
 			Statistics.Collect.UpdateBlocked("stats-user", "a@example.com", filter);
@@ -91,6 +93,9 @@ namespace PellaLor.Tests
 			for (int i = 0; i < 100 && !expected.SequenceEqual(Row(Statistics.Collect.GetGlobalUserStatistics("stats-user", DateTime.Today.AddDays(-1), DateTime.Today), filter) ?? new object[0]); i++)
 				Thread.Sleep(100);
 			Assert.Equal(expected, Row(Statistics.Collect.GetGlobalUserStatistics("stats-user", DateTime.Today.AddDays(-1), DateTime.Today), filter));
+			// Today's rows keep each filter of the hour apart.
+			PeriodicalStatistics today = Statistics.Collect.GetGlobalUserStatistics("stats-user", DateTime.Today, DateTime.Today.AddDays(1));
+			Assert.Equal(new object[] { expected, 1L }, new object[] { Row(today, filter), Row(today, other)[2] });
 			Assert.Equal(new object[] { hour, filter, 2L, 1L, 1L, 1L, 1L, "GLOBAL" }, Row(Statistics.Collect.GetGlobalPeriodStatistcs(DateTime.Today, DateTime.Today.AddDays(1)), filter));
 			Assert.Equal(DateTime.Today, Row(Statistics.Collect.GetGlobalPeriodStatistcs(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)), filter)[0]);
 			TopLists.TopStatisticsRow[] top = Statistics.Collect.GetTopStatistics(DateTime.Today, DateTime.Today).TopStatistics.Select("UserName = 'stats-user' AND TopStatisticsName = 'Processed'");

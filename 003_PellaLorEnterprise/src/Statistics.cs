@@ -71,16 +71,19 @@ namespace PellaLor.Enterprise
 		private IncrementStatisticsDelegate IncrementStatisticsField;
 
 		/// <summary>
-		/// Lazily creates the shared instance. The check is not locked, so two first callers racing
-		/// can each build an instance, and each runs ValidateDatabase.
+		/// Lazily creates the shared instance. The check is locked, so two first callers racing
+		/// build one instance between them.
 		/// </summary>
 		public static Statistics Collect
 		{
 			get
 			{
-				if (instance == null)
+				lock (typeof (Statistics))
 				{
-					instance = new Statistics ();
+					if (instance == null)
+					{
+						instance = new Statistics ();
+					}
 				}
 
 				return instance;
@@ -384,7 +387,7 @@ namespace PellaLor.Enterprise
 			{
 				cmdText = "SELECT FldTimeStamp, FldHour, FldUsername, FldFilterGUID, FldProcessed as Processed, FldBlocked as Blocked, FldIgnored as Ignored, FldUserBlocked as UserBlocked, FldUserUnBlocked as UserUnBlocked FROM TStatistics";
 				cmdText += " WHERE FldUserName = '" + EscapeSql (userIdentifier) + "' AND FldTimeStamp = '" + DateTime.Today.ToFileTimeUtc () + "'";
-				cmdText += " GROUP By FldTimeStamp, FldHour, FldTimeStamp";
+				cmdText += " GROUP By FldTimeStamp, FldHour, FldFilterGUID";
 			}
 			else
 			{
