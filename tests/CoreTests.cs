@@ -148,6 +148,34 @@ namespace PellaLor.Tests
 		}
 
 		[Fact]
+		public void ActivityLogTakesNewSettingsWhileItRuns()
+		{
+			object[] seen = (object[])InNewDomain(() =>
+			{
+				string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+				string activity = Path.Combine(dir, DateTime.Today.ToString("yyyyMMdd") + ".log");
+				Action<string> waitFor = message => { for (int i = 0; i < 50 && (!File.Exists(activity) || !File.ReadAllText(activity).Contains(message)); i++) Thread.Sleep(100); };
+				Configuration.GetSection("ActivityLog").SetString("LogfilePath", dir);
+				// Before anything is logged.
+				ActivityLog.SetLogSettings(ACTIVITY_TYPE.adLogBlocked);
+				ACTIVITY_TYPE saved = ActivityLog.GetLogSettings();
+				ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogBlocked, STATUS_TYPE.adOK, "first");
+				waitFor("first");
+				object log = typeof(ActivityLog).GetField("LogInstance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				Thread writer = (Thread)typeof(ActivityLog).GetField("logWriter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log);
+				ActivityLog.SetLogSettings(ACTIVITY_TYPE.adLogBlocked | ACTIVITY_TYPE.adLogIgnored);
+				ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogIgnored, STATUS_TYPE.adOK, "second");
+				waitFor("second");
+				AppDomain.CurrentDomain.SetData("result", new object[] { saved, writer.IsAlive, File.ReadAllText(activity) });
+				Directory.Delete(dir, true);
+			});
+			Assert.Equal(ACTIVITY_TYPE.adLogBlocked, seen[0]);
+			// The first writer has ended, and the next one writes to the same file.
+			Assert.False((bool)seen[1]);
+			Assert.Matches(@"\tBlocked\tOK\tfirst\r?\n.*\tIgnored\tOK\tsecond\r?\n$", (string)seen[2]);
+		}
+
+		[Fact]
 		public void TraceReloadsItsModulesWhenTheKeyChanges()
 		{
 			string[] seen = (string[])InNewDomain(() =>

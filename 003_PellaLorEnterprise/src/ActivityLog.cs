@@ -14,14 +14,16 @@ namespace PellaLor.Enterprise
 
 		public static Ice.ACTIVITY_TYPE GetLogSettings()
 		{
-			// Throws if nothing has been logged yet, because the instance is only created by
-			// LogActivityEvent.
-			return LogInstance.logActivityTypes;
+			// Until something is logged there is no instance (LogActivityEvent creates it), so the
+			// saved setting is read, as Restart would read it.
+			return LogInstance == null ? (Ice.ACTIVITY_TYPE)Configuration.GetSection("ActivityLog").GetInt32("LogActivity", 0) : LogInstance.logActivityTypes;
 		}
 
 		public static void SetLogSettings(Ice.ACTIVITY_TYPE newValue)
 		{
             Configuration.GetSection("ActivityLog").SetInt32("LogActivity", (int)newValue);
+            // Before anything is logged there is no instance; the first event reads the saved setting.
+            if (LogInstance == null) return;
             LogInstance.logActivityTypes = newValue;
             LogInstance.Restart();
 		}
@@ -109,8 +111,9 @@ namespace PellaLor.Enterprise
 
 			if (logWriter != null)
 			{
-				// Waits at most one second for the previous writer; a writer blocked on an empty
-				// queue does not end, so after this a second writer can be reading the same queue.
+				// Interrupting wakes a writer blocked on an empty queue, so it closes its file and
+				// ends; this waits at most one second for that.
+				logWriter.Interrupt();
 				logWriter.Join(new TimeSpan(0,0,1));
 			}
 			logWriter = new Thread(new ThreadStart(WriteMessagesToLog));
@@ -205,15 +208,21 @@ namespace PellaLor.Enterprise
 			{
 				string message = GetNextMessage();
 
-				// The file name is fixed when the first message arrives, so a running writer keeps
-				// appending to the same file even after the hour, day or month changes.
-				StreamWriter logFile = new StreamWriter(GetLogFilename(), true, Encoding.Default);
+				// The file name is worked out again for each message, so a new file starts when the
+				// hour, day or month changes.
+				string filename = GetLogFilename();
+				StreamWriter logFile = new StreamWriter(filename, true, Encoding.Default);
 				while (true)
 				{
 					try
 					{
 						if (message != "")
 						{
+							if (filename != GetLogFilename())
+							{
+								logFile.Close();
+								logFile = new StreamWriter(filename = GetLogFilename(), true, Encoding.Default);
+							}
 							logFile.WriteLine(message);
 						}
 					}
@@ -234,10 +243,12 @@ namespace PellaLor.Enterprise
 						ExceptionManager.Publish(ex);
 					}
 					logFile.Flush();
-					message = this.GetNextMessage();
+					try { message = this.GetNextMessage(); }
+					catch (ThreadInterruptedException) { break; }
 				}
 				logFile.Close();
 			}
+			catch (ThreadInterruptedException) {}
 			catch (Exception ex)
 			{
 				ExceptionManager.PublishMessage("Failed to start activity log: " + ex.Message);
