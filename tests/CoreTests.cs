@@ -51,12 +51,26 @@ namespace PellaLor.Tests
 				key.CreateSubKey("Filters").SetValue("{B-2}", 1);
 				key.CreateSubKey("Filters").SetValue("{A-1}", 0);
 				key.CreateSubKey("UnitTest").SetValue("Installer", "set");
+				// As SetDefaultMailboxEnabledState left it before the service restarted.
+				Registry.LocalMachine.CreateSubKey(Configuration.SW_REGISTRY_INSTALLATION).SetValue("DefaultMailboxEnabledState", "False");
 				Configuration.GetSection("UnitTest").SetString("Admin", "set too");
 				AppDomain.CurrentDomain.SetData("result", new object[] { Configuration.AdminPassword, Configuration.EnginePort, Configuration.Trace,
 					string.Join(",", Configuration.FilterOrder), Configuration.GetSection("UnitTest").GetString("Installer", null),
-					Configuration.GetSpecialSection(@"Enterprise\Settings\UnitTest").GetString("Admin", null) });
+					Configuration.GetSpecialSection(@"Enterprise\Settings\UnitTest").GetString("Admin", null), Configuration.DefaultMailboxFilteringEnabled });
 			});
-			Assert.Equal(new object[] { "secret", 2999, DIAGNOSTICS_TRACE_TYPE.adCache, "a-1,b-2", "set", "set too" }, seen);
+			Assert.Equal(new object[] { "secret", 2999, DIAGNOSTICS_TRACE_TYPE.adCache, "a-1,b-2", "set", "set too", false }, seen);
+		}
+
+		[Fact]
+		public void ConfigurationGivesDefaultsForWhatTheRegistryLacks()
+		{
+			object[] seen = (object[])InNewDomain(() =>
+			{
+				// No Settings key at all, as before the installer has run.
+				Configuration.Section section = Configuration.GetSection("UnitTest");
+				AppDomain.CurrentDomain.SetData("result", new object[] { Configuration.Log, section.GetInt32("Missing", 7), section.GetBoolean("Missing", true) });
+			});
+			Assert.Equal(new object[] { false, 7, true }, seen);
 		}
 
 		[Fact]
@@ -65,6 +79,11 @@ namespace PellaLor.Tests
 			StringDictionary properties = new StringDictionary();
 			properties["UWLE"] = "o'neil@example.com";
 			Configuration.SetUserProperties("User-1", "Group", ref properties);
+			// An unreadable database is an error, not an empty group that stays cached.
+			string file = Path.Combine(Path.GetDirectoryName(typeof(Configuration).Assembly.Location), "UserSettings.dat");
+			File.Move(file, file + ".away");
+			try { Assert.ThrowsAny<Exception>(() => Configuration.GetUserProperties("User-1", "Group")); }
+			finally { File.Delete(file); File.Move(file + ".away", file); }
 			Assert.Equal("o'neil@example.com", Configuration.GetUserProperties("User-1", "Group")["uwle"]);
 			Configuration.ClearUserSettings("User-1");
 			Assert.Equal(0, Configuration.GetUserProperties("User-1", "Group").Count);

@@ -70,7 +70,11 @@ namespace PellaLor.Enterprise
 					foreach( string valueName in valueNames ) this.values.Add( valueName, key.GetValue( valueName ) );
 					key.Close();
 				}
-				else this.values = new Hashtable( 0 );
+				else
+				{
+					this.values = new Hashtable( 0 );
+					this.valueNames = null;
+				}
 			}
 			
 			/// <summary>
@@ -80,8 +84,7 @@ namespace PellaLor.Enterprise
 			public int GetInt32( string valueName )
 			{
 				// A missing name gives Convert.ToInt32(null), which returns 0 and does not throw.
-				// So the default overload only returns its default for values that fail to
-				// convert.
+				// So the default overload checks for the name before converting.
 				return Convert.ToInt32( values[valueName] );
 			}
 
@@ -92,9 +95,8 @@ namespace PellaLor.Enterprise
 			/// </summary>
 			public int GetInt32( string valueName, int defaultValue )
 			{
-				// A missing value in GetInt64 and GetBoolean likewise converts to 0 or false, not
-				// to the supplied default.
-				try { return GetInt32( valueName ); }
+				// GetInt64 and GetBoolean likewise return the supplied default for a missing value.
+				try { return values.ContainsKey( valueName ) ? GetInt32( valueName ) : defaultValue; }
 				catch { return defaultValue; }
 			}
 
@@ -114,7 +116,7 @@ namespace PellaLor.Enterprise
 			/// </summary>
 			public long GetInt64( string valueName, long defaultValue )
 			{
-				try { return GetInt64( valueName ); }
+				try { return values.ContainsKey( valueName ) ? GetInt64( valueName ) : defaultValue; }
 				catch { return defaultValue; }
 			}
 	
@@ -134,7 +136,7 @@ namespace PellaLor.Enterprise
 			/// </summary>
 			public bool GetBoolean( string valueName, bool defaultValue )
 			{
-				try { return GetBoolean( valueName ); }
+				try { return values.ContainsKey( valueName ) ? GetBoolean( valueName ) : defaultValue; }
 				catch { return defaultValue; }
 			}
 
@@ -168,10 +170,9 @@ namespace PellaLor.Enterprise
             public string[] GetMultiString(string valueName)
             {
                 string s = GetString(valueName);
-                // Only the first character of NewLine is used as the separator. With "\r\n", a
-                // stored "a\r\nb" splits into "a" and "\nb".
-                char split = Environment.NewLine[0];
-                return s.Split(split);
+                // The whole of NewLine is the separator, as SetMultiString joins with it.
+                string[] split = { Environment.NewLine };
+                return s.Split(split, StringSplitOptions.None);
             }
 
 			/// <summary>
@@ -301,7 +302,7 @@ namespace PellaLor.Enterprise
 					editKey = Registry.LocalMachine.OpenSubKey( keyPath, true );
 					if ( editKey == null )
 					{
-						Registry.LocalMachine.CreateSubKey( keyPath );
+						Registry.LocalMachine.CreateSubKey( keyPath ).Close();
 						editKey = Registry.LocalMachine.OpenSubKey( keyPath, true );
 					}
 					editing = true;
@@ -553,9 +554,7 @@ namespace PellaLor.Enterprise
 			get 
 			{
 				if ( !_properties.ContainsKey( "log" ) ) return false;
-				// The unboxing cast only works because LoadConfiguration always replaces "" with a
-				// bool when the settings key exists. If that key is missing, the "" default makes
-				// this cast throw.
+				// LoadConfiguration stores a bool, false when the settings key is missing.
 				return (bool) _properties["log"];
 			}
 		}
@@ -659,7 +658,7 @@ namespace PellaLor.Enterprise
 			_properties.Add( "proxy", "" );
 			_properties.Add( "proxyurl", "" );
 			_properties.Add( "proxyport", "" );
-			_properties.Add( "log", "" );
+			_properties.Add( "log", false );
 			_properties.Add( "defaultmailboxenabledstate", "" );
 			_properties.Add( "postprocessing", "" );
 			_properties.Add( "debug", "0" );
@@ -943,9 +942,9 @@ namespace PellaLor.Enterprise
 		/// </summary>
 		public static StringDictionary GetUserProperties( string uniqueUserId, string settingsGroup )
 		{
-			// A miss or an expired entry loads from the database. A failed load still caches an
-			// empty dictionary, so the error is not retried for 30 minutes.
-			StringDictionary properties = CacheManager.Current[ "USERSETTINGS::" + uniqueUserId + "::" + settingsGroup ] as StringDictionary;
+			// A miss or an expired entry loads from the database. A failed load is published and
+			// thrown, so nothing is cached and the caller does not take it for an empty group.
+			StringDictionary properties = CacheManager.Current[ "USERSETTINGS::" + uniqueUserId.ToUpper() + "::" + settingsGroup.ToUpper() ] as StringDictionary;
 			
 			if ( properties == null )
 			{
@@ -957,8 +956,8 @@ namespace PellaLor.Enterprise
                        conn.Open();
                        using ( Data.SQLite.SQLiteCommand com = conn.CreateCommand() )
                        {
-                           // User and group are stored upper-cased, so lookups ignore case. The
-                           // cache key uses the caller's original case, however.
+                           // User and group are stored upper-cased, so lookups ignore case, as the
+                           // upper-cased cache key does.
                            com.CommandText = "SELECT * FROM VUserSettings WHERE FldUserID = '" + EscapeSql( uniqueUserId.ToUpper() ) + "' AND FldGroup='" + EscapeSql( settingsGroup.ToUpper() ) + "'";
                            using ( Data.SQLite.SQLiteDataReader rd = com.ExecuteReader() as Data.SQLite.SQLiteDataReader )
                            {
@@ -974,6 +973,7 @@ namespace PellaLor.Enterprise
                     catch( Exception e )
                     {
                         ExceptionManager.Publish( e );
+                        throw;
                     }
                     finally
                     {
@@ -983,7 +983,7 @@ namespace PellaLor.Enterprise
 			}
 
             // This re-adds the entry even on a cache hit, which restarts its 30-minute lifetime.
-            CacheManager.Current.Add( "USERSETTINGS::" + uniqueUserId + "::" + settingsGroup, properties, new TimeSpan( 0, 0, 30, 0, 0 ) );
+            CacheManager.Current.Add( "USERSETTINGS::" + uniqueUserId.ToUpper() + "::" + settingsGroup.ToUpper(), properties, new TimeSpan( 0, 0, 30, 0, 0 ) );
 			return properties;
 		}
 
@@ -1001,8 +1001,11 @@ namespace PellaLor.Enterprise
                     using ( Data.SQLite.SQLiteCommand com = conn.CreateCommand() )
                     {
                         // Setting a group replaces it entirely: all old rows go first, then the
-                        // current dictionary is written. The statements are not in a transaction,
-                        // so a failure part-way leaves the group partly written.
+                        // current dictionary is written. The statements run in one transaction,
+                        // so a failure part-way rolls back when the connection closes and leaves
+                        // the old group as it was.
+                        com.CommandText = "BEGIN";
+                        com.ExecuteNonQuery();
                         com.CommandText = "DELETE FROM TUserSettings WHERE FldUserID= '" + EscapeSql( uniqueUserId.ToUpper() ) + "' AND FldGroup='" + EscapeSql( settingsGroup.ToUpper() ) + "'";
                         com.ExecuteNonQuery();
                     }
@@ -1026,6 +1029,8 @@ namespace PellaLor.Enterprise
                             com.CommandText = "INSERT INTO TUserSettings (FldUserID, FldGroup, FldName, FldValue) VALUES('"
                                 + EscapeSql( uniqueUserId.ToUpper() ) + "','" + EscapeSql( settingsGroup.ToUpper() ) + "','::LastUpdate','" + DateTime.Now.ToUniversalTime() + "')";
                             com.ExecuteNonQuery();
+                            com.CommandText = "COMMIT";
+                            com.ExecuteNonQuery();
                         }
                 }
                 catch ( Exception e )
@@ -1040,7 +1045,7 @@ namespace PellaLor.Enterprise
 
             // The cache entry is dropped even if the write failed, so the next read reflects
             // whatever the database now holds.
-            CacheManager.Current.Remove( "USERSETTINGS::" + uniqueUserId + "::" + settingsGroup );
+            CacheManager.Current.Remove( "USERSETTINGS::" + uniqueUserId.ToUpper() + "::" + settingsGroup.ToUpper() );
 		}
 
 		/// <summary>
@@ -1069,7 +1074,7 @@ namespace PellaLor.Enterprise
                 }
             }
 			// Every cached "USERSETTINGS::user::group" entry of this user is dropped.
-			CacheManager.Current.RemoveStartingWith( "USERSETTINGS::" + uniqueUserId + "::" );
+			CacheManager.Current.RemoveStartingWith( "USERSETTINGS::" + uniqueUserId.ToUpper() + "::" );
 		}
 
 		#endregion
