@@ -51,12 +51,26 @@ namespace PellaLor.Tests
 				key.CreateSubKey("Filters").SetValue("{B-2}", 1);
 				key.CreateSubKey("Filters").SetValue("{A-1}", 0);
 				key.CreateSubKey("UnitTest").SetValue("Installer", "set");
+				// As SetDefaultMailboxEnabledState left it before the service restarted.
+				Registry.LocalMachine.CreateSubKey(Configuration.SW_REGISTRY_INSTALLATION).SetValue("DefaultMailboxEnabledState", "False");
 				Configuration.GetSection("UnitTest").SetString("Admin", "set too");
 				AppDomain.CurrentDomain.SetData("result", new object[] { Configuration.AdminPassword, Configuration.EnginePort, Configuration.Trace,
 					string.Join(",", Configuration.FilterOrder), Configuration.GetSection("UnitTest").GetString("Installer", null),
-					Configuration.GetSpecialSection(@"Enterprise\Settings\UnitTest").GetString("Admin", null) });
+					Configuration.GetSpecialSection(@"Enterprise\Settings\UnitTest").GetString("Admin", null), Configuration.DefaultMailboxFilteringEnabled });
 			});
-			Assert.Equal(new object[] { "secret", 2999, DIAGNOSTICS_TRACE_TYPE.adCache, "a-1,b-2", "set", "set too" }, seen);
+			Assert.Equal(new object[] { "secret", 2999, DIAGNOSTICS_TRACE_TYPE.adCache, "a-1,b-2", "set", "set too", false }, seen);
+		}
+
+		[Fact]
+		public void ConfigurationGivesDefaultsForWhatTheRegistryLacks()
+		{
+			object[] seen = (object[])InNewDomain(() =>
+			{
+				// No Settings key at all, as before the installer has run.
+				Configuration.Section section = Configuration.GetSection("UnitTest");
+				AppDomain.CurrentDomain.SetData("result", new object[] { Configuration.Log, section.GetInt32("Missing", 7), section.GetBoolean("Missing", true) });
+			});
+			Assert.Equal(new object[] { false, 7, true }, seen);
 		}
 
 		[Fact]
@@ -65,6 +79,11 @@ namespace PellaLor.Tests
 			StringDictionary properties = new StringDictionary();
 			properties["UWLE"] = "o'neil@example.com";
 			Configuration.SetUserProperties("User-1", "Group", ref properties);
+			// An unreadable database is an error, not an empty group that stays cached.
+			string file = Path.Combine(Path.GetDirectoryName(typeof(Configuration).Assembly.Location), "UserSettings.dat");
+			File.Move(file, file + ".away");
+			try { Assert.ThrowsAny<Exception>(() => Configuration.GetUserProperties("User-1", "Group")); }
+			finally { File.Delete(file); File.Move(file + ".away", file); }
 			Assert.Equal("o'neil@example.com", Configuration.GetUserProperties("User-1", "Group")["uwle"]);
 			Configuration.ClearUserSettings("User-1");
 			Assert.Equal(0, Configuration.GetUserProperties("User-1", "Group").Count);
@@ -79,7 +98,9 @@ namespace PellaLor.Tests
 		public void StatisticsCountPerDayHourUserAndFilter()
 		{
 			string filter = Guid.NewGuid().ToString("D");
+			string other = Guid.NewGuid().ToString("D");
 			DateTime hour = DateTime.Today.AddHours(DateTime.Now.Hour);
+			Statistics.Collect.UpdateProcessed("stats-user", "b@example.com", other);
 			Statistics.Collect.UpdateProcessed("stats-user", "a@example.com", filter);
 			Statistics.Collect.UpdateProcessed("stats-user", "a@example.com", filter);
 			Statistics.Collect.UpdateBlocked("stats-user", "a@example.com", filter);
@@ -91,6 +112,9 @@ namespace PellaLor.Tests
 			for (int i = 0; i < 100 && !expected.SequenceEqual(Row(Statistics.Collect.GetGlobalUserStatistics("stats-user", DateTime.Today.AddDays(-1), DateTime.Today), filter) ?? new object[0]); i++)
 				Thread.Sleep(100);
 			Assert.Equal(expected, Row(Statistics.Collect.GetGlobalUserStatistics("stats-user", DateTime.Today.AddDays(-1), DateTime.Today), filter));
+			// Today's rows keep each filter of the hour apart.
+			PeriodicalStatistics today = Statistics.Collect.GetGlobalUserStatistics("stats-user", DateTime.Today, DateTime.Today.AddDays(1));
+			Assert.Equal(new object[] { expected, 1L }, new object[] { Row(today, filter), Row(today, other)[2] });
 			Assert.Equal(new object[] { hour, filter, 2L, 1L, 1L, 1L, 1L, "GLOBAL" }, Row(Statistics.Collect.GetGlobalPeriodStatistcs(DateTime.Today, DateTime.Today.AddDays(1)), filter));
 			Assert.Equal(DateTime.Today, Row(Statistics.Collect.GetGlobalPeriodStatistcs(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)), filter)[0]);
 			TopLists.TopStatisticsRow[] top = Statistics.Collect.GetTopStatistics(DateTime.Today, DateTime.Today).TopStatistics.Select("UserName = 'stats-user' AND TopStatisticsName = 'Processed'");
@@ -146,6 +170,34 @@ namespace PellaLor.Tests
 			Assert.Equal("it's traced", seen[2]);
 			// The error-report service cannot be reached, so the report goes to the event log.
 			Assert.Contains("Message=\"important\"", seen[3]);
+		}
+
+		[Fact]
+		public void ActivityLogTakesNewSettingsWhileItRuns()
+		{
+			object[] seen = (object[])InNewDomain(() =>
+			{
+				string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+				string activity = Path.Combine(dir, DateTime.Today.ToString("yyyyMMdd") + ".log");
+				Action<string> waitFor = message => { for (int i = 0; i < 50 && (!File.Exists(activity) || !File.ReadAllText(activity).Contains(message)); i++) Thread.Sleep(100); };
+				Configuration.GetSection("ActivityLog").SetString("LogfilePath", dir);
+				// Before anything is logged.
+				ActivityLog.SetLogSettings(ACTIVITY_TYPE.adLogBlocked);
+				ACTIVITY_TYPE saved = ActivityLog.GetLogSettings();
+				ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogBlocked, STATUS_TYPE.adOK, "first");
+				waitFor("first");
+				object log = typeof(ActivityLog).GetField("LogInstance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				Thread writer = (Thread)typeof(ActivityLog).GetField("logWriter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log);
+				ActivityLog.SetLogSettings(ACTIVITY_TYPE.adLogBlocked | ACTIVITY_TYPE.adLogIgnored);
+				ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogIgnored, STATUS_TYPE.adOK, "second");
+				waitFor("second");
+				AppDomain.CurrentDomain.SetData("result", new object[] { saved, writer.IsAlive, File.ReadAllText(activity) });
+				Directory.Delete(dir, true);
+			});
+			Assert.Equal(ACTIVITY_TYPE.adLogBlocked, seen[0]);
+			// The first writer has ended, and the next one writes to the same file.
+			Assert.False((bool)seen[1]);
+			Assert.Matches(@"\tBlocked\tOK\tfirst\r?\n.*\tIgnored\tOK\tsecond\r?\n$", (string)seen[2]);
 		}
 
 		[Fact]
