@@ -29,7 +29,7 @@ namespace PellaLor.Enterprise.Filter
         /// Threshold key, read by LoadSettings and GetFilterSettings and written by
         /// SetFilterSettings.
         /// </summary>
-        internal const string SW_REGISTRY_ROOT2 = @"Software\PellaLor\Thresholds";
+        internal const string SW_THRESHOLDS_ROOT = @"Software\PellaLor\Thresholds";
         private Type _mailRaterType = null;
         private object _mailRaterObject = null;
 
@@ -54,7 +54,7 @@ namespace PellaLor.Enterprise.Filter
             // instances.
             lock (typeof(CommunityFilter))
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_ROOT2);
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(SW_THRESHOLDS_ROOT);
                 if (rk != null)
                 {
                     // The value is checked first so that a missing entry leaves the current
@@ -389,7 +389,7 @@ namespace PellaLor.Enterprise.Filter
             DataRow dataRow = filterData.NewRow();
 
             // Get data from registry
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(CommunityFilter.SW_REGISTRY_ROOT2);
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(CommunityFilter.SW_THRESHOLDS_ROOT);
             // When the key is missing, the row is still added with a null threshold. The admin
             // page then leaves every radio button unchecked.
             if (rk != null)
@@ -420,10 +420,10 @@ namespace PellaLor.Enterprise.Filter
 
             // When the key is missing it is created, closed and the method called again to write
             // through a writable handle.
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(CommunityFilter.SW_REGISTRY_ROOT2, true);
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(CommunityFilter.SW_THRESHOLDS_ROOT, true);
             if (rk == null)
             {
-                rk = Registry.LocalMachine.CreateSubKey(CommunityFilter.SW_REGISTRY_ROOT2);
+                rk = Registry.LocalMachine.CreateSubKey(CommunityFilter.SW_THRESHOLDS_ROOT);
                 rk.Close();
                 this.SetFilterSettings(newSettings);
             }
