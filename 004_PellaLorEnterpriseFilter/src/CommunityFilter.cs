@@ -105,8 +105,8 @@ namespace PellaLor.Enterprise.Filter
                 {
                     // A missing counter reads as 0, so the first increment stores 1. It is stored
                     // as a long, matching the Int64 columns in GetFilterStatistics.
-                    long processed = Convert.ToInt64(rk.GetValue(statisticsName, 0));
-                    rk.SetValue(statisticsName, processed+1);
+                    long count = Convert.ToInt64(rk.GetValue(statisticsName, 0));
+                    rk.SetValue(statisticsName, count+1);
                     rk.Close();
                 }
             }
@@ -168,7 +168,7 @@ namespace PellaLor.Enterprise.Filter
 
                 debugLoc = 2;
                 // Check message score
-                object o;
+                object scoreResult;
                 try
                 {
                     // Only probes the property so a failure is logged with whether the message
@@ -184,12 +184,12 @@ namespace PellaLor.Enterprise.Filter
                 // Late-bound call to Score with the raw message and true. The result is converted
                 // to a long and compared to the threshold. Any error here is caught below and the
                 // message counts as not spam.
-                o = this._mailRaterType.InvokeMember("Score", BindingFlags.InvokeMethod, null, this._mailRaterObject, new object[] {message.OrginalMessage, true});
+                scoreResult = this._mailRaterType.InvokeMember("Score", BindingFlags.InvokeMethod, null, this._mailRaterObject, new object[] {message.OrginalMessage, true});
                 debugLoc = 3;
                 
                 // Convert.ToInt64 accepts whatever numeric or string type the COM call returns; a
                 // null result converts to 0.
-                long mailScore = Convert.ToInt64(o);
+                long mailScore = Convert.ToInt64(scoreResult);
                 
                 debugLoc = 4;
 
@@ -222,13 +222,13 @@ namespace PellaLor.Enterprise.Filter
         public override void ProcessClientMessages(string message, ref IMailMessage messageData, ref StringDictionary filterProperties, out bool saveProperties)
         {
             saveProperties = false;
-            int unblocking = 0;
+            int vote = 0;
             // ToLower throws if message is null; this happens before the try block.
             if (message.ToLower() == "unblock")
-                unblocking = -100;
+                vote = -100;
             if (message.ToLower() == "block")
-                unblocking = +100;
-            if (unblocking != 0)
+                vote = +100;
+            if (vote != 0)
             {
                 bool succeeded = false;
                 try
@@ -258,11 +258,11 @@ namespace PellaLor.Enterprise.Filter
                         return;
 
                     // Vote on message
-                    this._mailRaterType.InvokeMember("Vote", BindingFlags.InvokeMethod, null, this._mailRaterObject, new object[] {Environment.NewLine + messageData.OrginalMessage, unblocking});
+                    this._mailRaterType.InvokeMember("Vote", BindingFlags.InvokeMethod, null, this._mailRaterObject, new object[] {Environment.NewLine + messageData.OrginalMessage, vote});
 
                     // Statistics and the success log entry happen only after the vote call returns
                     // without throwing.
-                    if (unblocking > 0)
+                    if (vote > 0)
                     {
                         // We blocked, add stats
                         Statistics.Collect.UpdateUserBlocked(messageData.Owner.UniqueID, messageData.SenderEmail, this.ModuleGUID.ToString("D"));
@@ -292,7 +292,7 @@ namespace PellaLor.Enterprise.Filter
                     {
                         if (!succeeded)
                         {
-                            if (unblocking > 0)
+                            if (vote > 0)
                             {
                                 ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogBlocked, STATUS_TYPE.adError, "Failed to block message for user " + messageData.Owner.Username + ". Message subject: " + messageData.Subject);
                             }
