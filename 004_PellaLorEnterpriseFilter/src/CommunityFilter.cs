@@ -206,8 +206,8 @@ namespace PellaLor.Enterprise.Filter
             }
             catch (Exception eX)
             {
-                // Logged only as a warning, because the method falls back to NOT_SPAM and the mail
-                // is still delivered.
+                // Logged only as a warning, because the method falls back to adUnspecified and the
+                // mail is still delivered.
                 ExceptionManager.Publish(new Exception("Community filter failure, debug code: " + debugLoc, eX), ExceptionLogLevel.Medium);
             }
             // Reached when the score is below the threshold or after any failure, so failures
