@@ -50,7 +50,7 @@ namespace PellaLor.Enterprise.Filter
                 else if (this.RdoHigh.Checked) this.TxtCustom.Text = "60";
                 else if (this.RdoVeryHigh.Checked) this.TxtCustom.Text = "80";
 
-                // The same normalisation as in the postback branch of SenderFilterAdmin_Load; the
+                // The same normalisation as in the postback branch of CommunityFilterAdmin_Load; the
                 // two must stay in step.
                 int value;
                 try
@@ -132,7 +132,7 @@ namespace PellaLor.Enterprise.Filter
         /// </summary>
         private void InitializeComponent() 
         {    
-            this.Load += new System.EventHandler(this.SenderFilterAdmin_Load);
+            this.Load += new System.EventHandler(this.CommunityFilterAdmin_Load);
 
             this.TblMain = new Table();
             this.RdoCustom = new RadioButton();
@@ -226,7 +226,7 @@ namespace PellaLor.Enterprise.Filter
         /// <summary>
         /// UI data binding
         /// </summary>
-        private void SenderFilterAdmin_Load(object sender, System.EventArgs e)
+        private void CommunityFilterAdmin_Load(object sender, System.EventArgs e)
         {
             // Update form values if not postback
             if (!this.Page.IsPostBack)
@@ -295,6 +295,6 @@ namespace PellaLor.Enterprise.Filter
                     this.TxtCustom.Text = "50";
                 }
             }
-        }//SenderFilterAdmin_Load
+        }//CommunityFilterAdmin_Load
     }
 }
