@@ -197,9 +197,9 @@ namespace PellaLor.Enterprise.Filter
 				Array.Sort(userBlackListDomains, _comparer);
 				methodIndex = 4;
 
-				int e1 = Array.BinarySearch(_globalBlackListEmail, email, _comparer);
-				int d1 = Array.BinarySearch(_globalBlackListDomain, domain, _comparer);
-				if(e1 > -1 || d1 > -1)
+				int blackEmailIndex = Array.BinarySearch(_globalBlackListEmail, email, _comparer);
+				int blackDomainIndex = Array.BinarySearch(_globalBlackListDomain, domain, _comparer);
+				if(blackEmailIndex > -1 || blackDomainIndex > -1)
 				{
 					if(Array.BinarySearch(userWhiteListEmails, email, _comparer) > -1
 						|| Array.BinarySearch(userWhiteListDomains, domain, _comparer) > -1)
@@ -214,9 +214,9 @@ namespace PellaLor.Enterprise.Filter
 				}
 				methodIndex = 5;
 
-				int e2 = Array.BinarySearch(_globalWhiteListEmail, email, _comparer);
-				int d2 = Array.BinarySearch(_globalWhiteListDomain, domain, _comparer);
-				if(e2 > -1 || d2 > -1)
+				int whiteEmailIndex = Array.BinarySearch(_globalWhiteListEmail, email, _comparer);
+				int whiteDomainIndex = Array.BinarySearch(_globalWhiteListDomain, domain, _comparer);
+				if(whiteEmailIndex > -1 || whiteDomainIndex > -1)
 				{
 					if(Array.BinarySearch(userBlackListEmails, email, _comparer) > -1
 						|| Array.BinarySearch(userBlackListDomains, domain, _comparer) > -1)
