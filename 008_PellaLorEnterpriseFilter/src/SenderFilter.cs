@@ -70,75 +70,75 @@ namespace PellaLor.Enterprise.Filter
 				RegistryKey rk = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_ROOT);
 				if (rk != null)
 				{
-					object o = rk.GetValue("GWLE");
-					string[] arr;
-					if(o != null)
+					object value = rk.GetValue("GWLE");
+					string[] list;
+					if(value != null)
 					{
-						if(!(o is string[]))
+						if(!(value is string[]))
 						{
-							arr = o.ToString().Split(new char[] { ',' });
+							list = value.ToString().Split(new char[] { ',' });
 						}
 						else
 						{
-							arr = (string[]) o;
+							list = (string[]) value;
 						}
 					}
 					else
 					{
-						arr = new string[]{};
+						list = new string[]{};
 					}
-					_globalWhiteListEmail = arr;
-					o = rk.GetValue("GWLD");
-					if(o != null)
+					_globalWhiteListEmail = list;
+					value = rk.GetValue("GWLD");
+					if(value != null)
 					{
-						if(!(o is string[]))
+						if(!(value is string[]))
 						{
-							arr = o.ToString().Split(new char[] { ',' });
+							list = value.ToString().Split(new char[] { ',' });
 						}
 						else
 						{
-							arr = (string[]) o;
+							list = (string[]) value;
 						}
 					}
 					else
 					{
-						arr = new string[]{};
+						list = new string[]{};
 					}
-					_globalWhiteListDomain = arr;
-					o = rk.GetValue("GBLE");
-					if(o != null)
+					_globalWhiteListDomain = list;
+					value = rk.GetValue("GBLE");
+					if(value != null)
 					{
-						if(!(o is string[]))
+						if(!(value is string[]))
 						{
-							arr = o.ToString().Split(new char[] { ',' });
+							list = value.ToString().Split(new char[] { ',' });
 						}
 						else
 						{
-							arr = (string[]) o;
+							list = (string[]) value;
 						}
 					}
 					else
 					{
-						arr = new string[]{};
+						list = new string[]{};
 					}
-					_globalBlackListEmail = arr;
-					o = rk.GetValue("GBLD");
-					if(o != null)
+					_globalBlackListEmail = list;
+					value = rk.GetValue("GBLD");
+					if(value != null)
 					{
-						if(!(o is string[]))
+						if(!(value is string[]))
 						{
-							arr = o.ToString().Split(new char[] { ',' });
+							list = value.ToString().Split(new char[] { ',' });
 						}
 						else
 						{
-							arr = (string[]) o;
+							list = (string[]) value;
 						}
 					}
 					else
 					{
-						arr = new string[]{};
+						list = new string[]{};
 					}
-					_globalBlackListDomain = arr;
+					_globalBlackListDomain = list;
 					rk.Close();
 					// BinarySearch in FilterMessage needs these arrays sorted with the same
 					// case-insensitive comparer it searches with.
