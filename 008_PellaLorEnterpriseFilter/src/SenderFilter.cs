@@ -154,7 +154,7 @@ namespace PellaLor.Enterprise.Filter
 		/// <summary>
 		/// Precedence: a global block can be overridden by a user allow, and a global allow by a
 		/// user block. Only when neither global list matches do the user lists decide, with block
-		/// checked before allow. Anything unmatched, or any exception, gives NOT_CLASSIFIED.
+		/// checked before allow. Anything unmatched, or any exception, gives adUnspecified.
 		/// </summary>
 		public override FILTER_MESSAGE_RESPONSE FilterMessage(ref IMailMessage message, ref StringDictionary filterProperties)
 		{
