@@ -316,34 +316,34 @@ namespace PellaLor.Enterprise.Filter
 				{
 					// Pieces are trimmed, lowercased as typed entries are, and blank ones dropped, so
 					// "a, ,b" yields two items.
-					string[] s = dr["GWLE"].ToString().Split(',');
-					foreach (string m in s)
-						if (m.Trim() != "")
-							We.Items.Add(m.Trim().ToLower());
+					string[] entries = dr["GWLE"].ToString().Split(',');
+					foreach (string entry in entries)
+						if (entry.Trim() != "")
+							We.Items.Add(entry.Trim().ToLower());
 				}
 
 				if (!dr.IsNull("GWLD"))
 				{
-					string[] s = dr["GWLD"].ToString().Split(',');
-					foreach (string m in s)
-						if (m.Trim() != "")
-							Wd.Items.Add(m.Trim().ToLower());
+					string[] entries = dr["GWLD"].ToString().Split(',');
+					foreach (string entry in entries)
+						if (entry.Trim() != "")
+							Wd.Items.Add(entry.Trim().ToLower());
 				}
 
 				if (!dr.IsNull("GBLE"))
 				{
-					string[] s = dr["GBLE"].ToString().Split(',');
-					foreach (string m in s)
-						if (m.Trim() != "")
-							Be.Items.Add(m.Trim().ToLower());
+					string[] entries = dr["GBLE"].ToString().Split(',');
+					foreach (string entry in entries)
+						if (entry.Trim() != "")
+							Be.Items.Add(entry.Trim().ToLower());
 				}
 
 				if (!dr.IsNull("GBLD"))
 				{
-					string[] s = dr["GBLD"].ToString().Split(',');
-					foreach (string m in s)
-						if (m.Trim() != "")
-							Bd.Items.Add(m.Trim().ToLower());
+					string[] entries = dr["GBLD"].ToString().Split(',');
+					foreach (string entry in entries)
+						if (entry.Trim() != "")
+							Bd.Items.Add(entry.Trim().ToLower());
 				}
 			}
 		}
@@ -393,19 +393,19 @@ namespace PellaLor.Enterprise.Filter
 
 				// Entries loaded from settings are lowercased too, so the duplicate checks below
 				// are case-insensitive. A blank entry is not added.
-				string ss = addTxt.Text.Trim().ToLower();
-				if (ss == "")
+				string entry = addTxt.Text.Trim().ToLower();
+				if (entry == "")
 					return;
 				// ListItem.Add(string) sets Text and Value to the same string, so looking up by
 				// Value matches the displayed entry.
-				if (null == sameList.Items.FindByValue(ss))
+				if (null == sameList.Items.FindByValue(entry))
 				{
 					// An entry may be in only one of the allow and block lists of its kind. On a
 					// clash the message replaces the typed text in the box, and nothing is added.
-					if (null != otherList.Items.FindByValue(ss))
+					if (null != otherList.Items.FindByValue(entry))
 						addTxt.Text = (b.CommandArgument[1] == 'E' ? "email" : "domain") + " exists in " + (b.CommandArgument.StartsWith("W") ? "blacklist" : "whitelist") + " " + (b.CommandArgument[1] == 'E' ? "emails" : "domains");
 					else
-						sameList.Items.Add(ss);
+						sameList.Items.Add(entry);
 				}
 				else
 					addTxt.Text = (b.CommandArgument[1] == 'E' ? "email" : "domain") + " is already in list";
