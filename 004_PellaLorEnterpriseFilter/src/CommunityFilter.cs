@@ -29,7 +29,7 @@ namespace PellaLor.Enterprise.Filter
         /// Threshold key, read by LoadSettings and GetFilterSettings and written by
         /// SetFilterSettings.
         /// </summary>
-        internal const string SW_REGISTRY_ROOT2 = @"Software\PellaLor\Thresholds";
+        internal const string SW_THRESHOLDS_ROOT = @"Software\PellaLor\Thresholds";
         private Type _mailRaterType = null;
         private object _mailRaterObject = null;
 
@@ -54,7 +54,7 @@ namespace PellaLor.Enterprise.Filter
             // instances.
             lock (typeof(CommunityFilter))
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_ROOT2);
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(SW_THRESHOLDS_ROOT);
                 if (rk != null)
                 {
                     // The value is checked first so that a missing entry leaves the current
@@ -105,8 +105,8 @@ namespace PellaLor.Enterprise.Filter
                 {
                     // A missing counter reads as 0, so the first increment stores 1. It is stored
                     // as a long, matching the Int64 columns in GetFilterStatistics.
-                    long processed = Convert.ToInt64(rk.GetValue(statisticsName, 0));
-                    rk.SetValue(statisticsName, processed+1);
+                    long count = Convert.ToInt64(rk.GetValue(statisticsName, 0));
+                    rk.SetValue(statisticsName, count+1);
                     rk.Close();
                 }
             }
@@ -168,7 +168,7 @@ namespace PellaLor.Enterprise.Filter
 
                 debugLoc = 2;
                 // Check message score
-                object o;
+                object scoreResult;
                 try
                 {
                     // Only probes the property so a failure is logged with whether the message
@@ -184,12 +184,12 @@ namespace PellaLor.Enterprise.Filter
                 // Late-bound call to Score with the raw message and true. The result is converted
                 // to a long and compared to the threshold. Any error here is caught below and the
                 // message counts as not spam.
-                o = this._mailRaterType.InvokeMember("Score", BindingFlags.InvokeMethod, null, this._mailRaterObject, new object[] {message.OrginalMessage, true});
+                scoreResult = this._mailRaterType.InvokeMember("Score", BindingFlags.InvokeMethod, null, this._mailRaterObject, new object[] {message.OrginalMessage, true});
                 debugLoc = 3;
                 
                 // Convert.ToInt64 accepts whatever numeric or string type the COM call returns; a
                 // null result converts to 0.
-                long mailScore = Convert.ToInt64(o);
+                long mailScore = Convert.ToInt64(scoreResult);
                 
                 debugLoc = 4;
 
@@ -206,8 +206,8 @@ namespace PellaLor.Enterprise.Filter
             }
             catch (Exception eX)
             {
-                // Logged only as a warning, because the method falls back to NOT_SPAM and the mail
-                // is still delivered.
+                // Logged only as a warning, because the method falls back to adUnspecified and the
+                // mail is still delivered.
                 ExceptionManager.Publish(new Exception("Community filter failure, debug code: " + debugLoc, eX), ExceptionLogLevel.Medium);
             }
             // Reached when the score is below the threshold or after any failure, so failures
@@ -222,13 +222,13 @@ namespace PellaLor.Enterprise.Filter
         public override void ProcessClientMessages(string message, ref IMailMessage messageData, ref StringDictionary filterProperties, out bool saveProperties)
         {
             saveProperties = false;
-            int unblocking = 0;
+            int vote = 0;
             // ToLower throws if message is null; this happens before the try block.
             if (message.ToLower() == "unblock")
-                unblocking = -100;
+                vote = -100;
             if (message.ToLower() == "block")
-                unblocking = +100;
-            if (unblocking != 0)
+                vote = +100;
+            if (vote != 0)
             {
                 bool succeeded = false;
                 try
@@ -258,11 +258,11 @@ namespace PellaLor.Enterprise.Filter
                         return;
 
                     // Vote on message
-                    this._mailRaterType.InvokeMember("Vote", BindingFlags.InvokeMethod, null, this._mailRaterObject, new object[] {Environment.NewLine + messageData.OrginalMessage, unblocking});
+                    this._mailRaterType.InvokeMember("Vote", BindingFlags.InvokeMethod, null, this._mailRaterObject, new object[] {Environment.NewLine + messageData.OrginalMessage, vote});
 
                     // Statistics and the success log entry happen only after the vote call returns
                     // without throwing.
-                    if (unblocking > 0)
+                    if (vote > 0)
                     {
                         // We blocked, add stats
                         Statistics.Collect.UpdateUserBlocked(messageData.Owner.UniqueID, messageData.SenderEmail, this.ModuleGUID.ToString("D"));
@@ -292,7 +292,7 @@ namespace PellaLor.Enterprise.Filter
                     {
                         if (!succeeded)
                         {
-                            if (unblocking > 0)
+                            if (vote > 0)
                             {
                                 ActivityLog.LogActivityEvent(ACTIVITY_TYPE.adLogBlocked, STATUS_TYPE.adError, "Failed to block message for user " + messageData.Owner.Username + ". Message subject: " + messageData.Subject);
                             }
@@ -389,7 +389,7 @@ namespace PellaLor.Enterprise.Filter
             DataRow dataRow = filterData.NewRow();
 
             // Get data from registry
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(CommunityFilter.SW_REGISTRY_ROOT2);
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(CommunityFilter.SW_THRESHOLDS_ROOT);
             // When the key is missing, the row is still added with a null threshold. The admin
             // page then leaves every radio button unchecked.
             if (rk != null)
@@ -420,10 +420,10 @@ namespace PellaLor.Enterprise.Filter
 
             // When the key is missing it is created, closed and the method called again to write
             // through a writable handle.
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(CommunityFilter.SW_REGISTRY_ROOT2, true);
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(CommunityFilter.SW_THRESHOLDS_ROOT, true);
             if (rk == null)
             {
-                rk = Registry.LocalMachine.CreateSubKey(CommunityFilter.SW_REGISTRY_ROOT2);
+                rk = Registry.LocalMachine.CreateSubKey(CommunityFilter.SW_THRESHOLDS_ROOT);
                 rk.Close();
                 this.SetFilterSettings(newSettings);
             }

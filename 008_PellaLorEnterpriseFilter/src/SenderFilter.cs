@@ -70,75 +70,75 @@ namespace PellaLor.Enterprise.Filter
 				RegistryKey rk = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_ROOT);
 				if (rk != null)
 				{
-					object o = rk.GetValue("GWLE");
-					string[] arr;
-					if(o != null)
+					object value = rk.GetValue("GWLE");
+					string[] list;
+					if(value != null)
 					{
-						if(!(o is string[]))
+						if(!(value is string[]))
 						{
-							arr = o.ToString().Split(new char[] { ',' });
+							list = value.ToString().Split(new char[] { ',' });
 						}
 						else
 						{
-							arr = (string[]) o;
+							list = (string[]) value;
 						}
 					}
 					else
 					{
-						arr = new string[]{};
+						list = new string[]{};
 					}
-					_globalWhiteListEmail = arr;
-					o = rk.GetValue("GWLD");
-					if(o != null)
+					_globalWhiteListEmail = list;
+					value = rk.GetValue("GWLD");
+					if(value != null)
 					{
-						if(!(o is string[]))
+						if(!(value is string[]))
 						{
-							arr = o.ToString().Split(new char[] { ',' });
+							list = value.ToString().Split(new char[] { ',' });
 						}
 						else
 						{
-							arr = (string[]) o;
+							list = (string[]) value;
 						}
 					}
 					else
 					{
-						arr = new string[]{};
+						list = new string[]{};
 					}
-					_globalWhiteListDomain = arr;
-					o = rk.GetValue("GBLE");
-					if(o != null)
+					_globalWhiteListDomain = list;
+					value = rk.GetValue("GBLE");
+					if(value != null)
 					{
-						if(!(o is string[]))
+						if(!(value is string[]))
 						{
-							arr = o.ToString().Split(new char[] { ',' });
+							list = value.ToString().Split(new char[] { ',' });
 						}
 						else
 						{
-							arr = (string[]) o;
+							list = (string[]) value;
 						}
 					}
 					else
 					{
-						arr = new string[]{};
+						list = new string[]{};
 					}
-					_globalBlackListEmail = arr;
-					o = rk.GetValue("GBLD");
-					if(o != null)
+					_globalBlackListEmail = list;
+					value = rk.GetValue("GBLD");
+					if(value != null)
 					{
-						if(!(o is string[]))
+						if(!(value is string[]))
 						{
-							arr = o.ToString().Split(new char[] { ',' });
+							list = value.ToString().Split(new char[] { ',' });
 						}
 						else
 						{
-							arr = (string[]) o;
+							list = (string[]) value;
 						}
 					}
 					else
 					{
-						arr = new string[]{};
+						list = new string[]{};
 					}
-					_globalBlackListDomain = arr;
+					_globalBlackListDomain = list;
 					rk.Close();
 					// BinarySearch in FilterMessage needs these arrays sorted with the same
 					// case-insensitive comparer it searches with.
@@ -154,7 +154,7 @@ namespace PellaLor.Enterprise.Filter
 		/// <summary>
 		/// Precedence: a global block can be overridden by a user allow, and a global allow by a
 		/// user block. Only when neither global list matches do the user lists decide, with block
-		/// checked before allow. Anything unmatched, or any exception, gives NOT_CLASSIFIED.
+		/// checked before allow. Anything unmatched, or any exception, gives adUnspecified.
 		/// </summary>
 		public override FILTER_MESSAGE_RESPONSE FilterMessage(ref IMailMessage message, ref StringDictionary filterProperties)
 		{
@@ -197,9 +197,9 @@ namespace PellaLor.Enterprise.Filter
 				Array.Sort(userBlackListDomains, _comparer);
 				methodIndex = 4;
 
-				int e1 = Array.BinarySearch(_globalBlackListEmail, email, _comparer);
-				int d1 = Array.BinarySearch(_globalBlackListDomain, domain, _comparer);
-				if(e1 > -1 || d1 > -1)
+				int blackEmailIndex = Array.BinarySearch(_globalBlackListEmail, email, _comparer);
+				int blackDomainIndex = Array.BinarySearch(_globalBlackListDomain, domain, _comparer);
+				if(blackEmailIndex > -1 || blackDomainIndex > -1)
 				{
 					if(Array.BinarySearch(userWhiteListEmails, email, _comparer) > -1
 						|| Array.BinarySearch(userWhiteListDomains, domain, _comparer) > -1)
@@ -214,9 +214,9 @@ namespace PellaLor.Enterprise.Filter
 				}
 				methodIndex = 5;
 
-				int e2 = Array.BinarySearch(_globalWhiteListEmail, email, _comparer);
-				int d2 = Array.BinarySearch(_globalWhiteListDomain, domain, _comparer);
-				if(e2 > -1 || d2 > -1)
+				int whiteEmailIndex = Array.BinarySearch(_globalWhiteListEmail, email, _comparer);
+				int whiteDomainIndex = Array.BinarySearch(_globalWhiteListDomain, domain, _comparer);
+				if(whiteEmailIndex > -1 || whiteDomainIndex > -1)
 				{
 					if(Array.BinarySearch(userBlackListEmails, email, _comparer) > -1
 						|| Array.BinarySearch(userBlackListDomains, domain, _comparer) > -1)
