@@ -238,11 +238,10 @@ namespace PellaLor.Enterprise.Diagnostics
 		{
 			lock (typeof(Trace))
 			{
-				string KeyPath= @"Software\PellaLor\Enterprise\Settings";
 				RegistryKey Key = null;
 				try
 				{
-					Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(KeyPath);
+					Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Configuration.SW_REGISTRY_SETTINGS);
 				
 					if(Key!=null)
 					{
