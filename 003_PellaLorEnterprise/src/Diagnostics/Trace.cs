@@ -273,9 +273,8 @@ namespace PellaLor.Enterprise.Diagnostics
 									strTraceFile = Path.Combine(strTraceFolder, DateTime.Now.ToString("yyyyMMdd") + "-" + i + ".trace.txt");
 									i++;
 								}
-								strTraceFolder = strTraceFile;
 								
-								System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(strTraceFolder, "SEMTraceListener"));
+								System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(strTraceFile, "SEMTraceListener"));
 								// Each trace line reaches the file at once.
 								System.Diagnostics.Trace.AutoFlush = true;
 							}
