@@ -238,11 +238,10 @@ namespace PellaLor.Enterprise.Diagnostics
 		{
 			lock (typeof(Trace))
 			{
-				string KeyPath= @"Software\PellaLor\Enterprise\Settings";
 				RegistryKey Key = null;
 				try
 				{
-					Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(KeyPath);
+					Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Configuration.SW_REGISTRY_SETTINGS);
 				
 					if(Key!=null)
 					{
@@ -274,9 +273,8 @@ namespace PellaLor.Enterprise.Diagnostics
 									strTraceFile = Path.Combine(strTraceFolder, DateTime.Now.ToString("yyyyMMdd") + "-" + i + ".trace.txt");
 									i++;
 								}
-								strTraceFolder = strTraceFile;
 								
-								System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(strTraceFolder, "SEMTraceListener"));
+								System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(strTraceFile, "SEMTraceListener"));
 								// Each trace line reaches the file at once.
 								System.Diagnostics.Trace.AutoFlush = true;
 							}
