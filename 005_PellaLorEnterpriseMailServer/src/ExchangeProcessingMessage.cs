@@ -125,15 +125,12 @@ namespace PellaLor.Enterprise.MailServer
 				}
 			}
 
-			int localFilterResult= 0;	// 0 is the same as SF_NOOP.
-
 			if (messageRecord.Fields["urn:schemas:mailheader:X-SEM-PREPROCESSING"]!=null
 				&& messageRecord.Fields["urn:schemas:mailheader:X-SEM-PREPROCESSING"].Value!=null)
 			{
 				try
 				{
-					localFilterResult= Convert.ToInt32(messageRecord.Fields["urn:schemas:mailheader:X-SEM-PREPROCESSING"].Value);
-					mFilterResult= (MESSAGE_FILTER_RESULT)localFilterResult;
+					mFilterResult= (MESSAGE_FILTER_RESULT)Convert.ToInt32(messageRecord.Fields["urn:schemas:mailheader:X-SEM-PREPROCESSING"].Value);
 				}
 				catch
 				{
