@@ -94,7 +94,7 @@ namespace PellaLor.Enterprise.MailServer.Exchange
 		{
 			IUser user = null;
 			string userId = "";
-			string password = "";
+			string domain = "";
 			string message;
 			while (!mStopping)
 			{
@@ -104,9 +104,9 @@ namespace PellaLor.Enterprise.MailServer.Exchange
 					try
 					{
 						if(message.StartsWith(@"file://")){
-							userId = password = "";
-							ExchangeServer.ExtractUserDetailsFromString(message, ref userId, ref password);
-							user = ExchangeServer.Current.PellaLorEngine.UserDirectory[userId, password];
+							userId = domain = "";
+							ExchangeServer.ExtractUserDetailsFromString(message, ref userId, ref domain);
+							user = ExchangeServer.Current.PellaLorEngine.UserDirectory[userId, domain];
 						}else{
 							string[] split = message.Split(new char[] { '|' }, 2);
 							user = ExchangeServer.Current.PellaLorEngine.UserDirectory.GetUserFromUniqueID(
