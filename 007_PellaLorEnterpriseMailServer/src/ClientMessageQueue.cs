@@ -148,7 +148,7 @@ namespace PellaLor.Enterprise.MailServer
 								// True if any subfolder held items. In that case the user is
 								// queued again so the folder is checked once more; otherwise the
 								// user is released.
-								bool sleepBeforeNextCheck = false;
+								bool checkAgain = false;
 								try
 								{
 									connection.Open(userFolderPath, "", "", -1);
@@ -161,7 +161,7 @@ namespace PellaLor.Enterprise.MailServer
 											MailboxItem[] items = GetFolderItems(subFolder.Path, ref connection);
 											if(items.Length > 0)
 											{
-												sleepBeforeNextCheck = true;
+												checkAgain = true;
 											}
 											foreach(MailboxItem mailboxItem in items)
 											{
@@ -202,7 +202,7 @@ namespace PellaLor.Enterprise.MailServer
 								}
 								// This re-enqueue bypasses Enqueue, so no pulse is sent. It is
 								// picked up once some other Enqueue pulse wakes a worker.
-								if(sleepBeforeNextCheck)
+								if(checkAgain)
 									itemQueue.Enqueue(messageUri);
 								else
 									activeUsers.Remove(domain.Trim()+"\\"+user.Trim());
