@@ -43,7 +43,7 @@ namespace PellaLor.Enterprise.MailServer
 			threads = new Thread[10];
 			lock(threads.SyncRoot)
 			{
-				for(int i = 0; i < 10; i++)
+				for(int i = 0; i < threads.Length; i++)
 				{
 					threads[i] = new Thread(new ThreadStart(ProcessMessage));
 					threads[i].Start();
