@@ -218,10 +218,10 @@ namespace PellaLor.Enterprise.MailServer
 		{
 			// Single quotes are doubled because the path sits inside a quoted SCOPE string. Only
 			// the direct child folders are returned.
-			string q = string.Format("SELECT \"DAV:href\", \"DAV:displayname\" FROM SCOPE('SHALLOW TRAVERSAL OF \"{0}\"') WHERE \"DAV:isfolder\"=True",fromPath.Replace("'", "''"));
+			string query = string.Format("SELECT \"DAV:href\", \"DAV:displayname\" FROM SCOPE('SHALLOW TRAVERSAL OF \"{0}\"') WHERE \"DAV:isfolder\"=True",fromPath.Replace("'", "''"));
 			ArrayList arrayList = new ArrayList();
 			object recordsAffected;
-			ADODB.Recordset rec = connection.Execute(q, out recordsAffected, -1);
+			ADODB.Recordset rec = connection.Execute(query, out recordsAffected, -1);
 			while(rec.EOF == false)
 			{
 				arrayList.Add(new MailboxItem(rec.Fields["DAV:href"].Value.ToString(), rec.Fields["DAV:displayname"].Value.ToString()));
@@ -235,10 +235,10 @@ namespace PellaLor.Enterprise.MailServer
 		{
 			// Same query as GetSubFolders but for non-folder items, which are the messages in the
 			// folder.
-			string q = string.Format("SELECT \"DAV:href\", \"DAV:displayname\" FROM SCOPE('SHALLOW TRAVERSAL OF \"{0}\"') WHERE \"DAV:isfolder\"=False",fromPath.Replace("'", "''"));
+			string query = string.Format("SELECT \"DAV:href\", \"DAV:displayname\" FROM SCOPE('SHALLOW TRAVERSAL OF \"{0}\"') WHERE \"DAV:isfolder\"=False",fromPath.Replace("'", "''"));
 			ArrayList arrayList = new ArrayList();
 			object recordsAffected;
-			ADODB.Recordset rec = connection.Execute(q, out recordsAffected, -1);
+			ADODB.Recordset rec = connection.Execute(query, out recordsAffected, -1);
 			while(rec.EOF == false)
 			{
 				arrayList.Add(new MailboxItem(rec.Fields["DAV:href"].Value.ToString(), rec.Fields["DAV:displayname"].Value.ToString()));
