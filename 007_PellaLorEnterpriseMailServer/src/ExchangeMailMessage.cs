@@ -416,14 +416,14 @@ namespace PellaLor.Enterprise.MailServer
 				if(_originalMessage == "")
 				{
 					
-					ADODB.Connection conn3 = new ADODB.ConnectionClass();
-					conn3.Provider = "ExOLEDB.DataSource";
+					ADODB.Connection connection = new ADODB.ConnectionClass();
+					connection.Provider = "ExOLEDB.DataSource";
 					int methodPosition = 0;
 					try
 					{
-						conn3.Open(_permanentUri, "", "", -1);
+						connection.Open(_permanentUri, "", "", -1);
 						ADODB.Record rec = new ADODB.RecordClass();
-						rec.Open(_permanentUri, conn3, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+						rec.Open(_permanentUri, connection, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 						GetOriginalMessage(ref rec);
 						rec.Close();
 					}
@@ -444,8 +444,8 @@ namespace PellaLor.Enterprise.MailServer
 					{
 						try
 						{
-							if(conn3.State != (int)ADODB.ObjectStateEnum.adStateClosed)
-								conn3.Close();
+							if(connection.State != (int)ADODB.ObjectStateEnum.adStateClosed)
+								connection.Close();
 						}
 						catch{}
 					}
@@ -516,15 +516,15 @@ namespace PellaLor.Enterprise.MailServer
 		public void SetHeader(string headerName, string headerValue)
 		{
 			int methodPosition = 0;
-			ADODB.Connection conn2 = new ADODB.ConnectionClass();
-			conn2.Provider = "ExOLEDB.DataSource";
+			ADODB.Connection connection = new ADODB.ConnectionClass();
+			connection.Provider = "ExOLEDB.DataSource";
 			try
 			{
-				conn2.Open(_permanentUri, "", "", -1);
+				connection.Open(_permanentUri, "", "", -1);
 				methodPosition = 1;
-				conn2.BeginTrans();
+				connection.BeginTrans();
 				ADODB.Record rec = new ADODB.RecordClass();
-				rec.Open(_permanentUri, conn2, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+				rec.Open(_permanentUri, connection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 				methodPosition = 2;
 				string headers = "";
 				try
@@ -538,7 +538,7 @@ namespace PellaLor.Enterprise.MailServer
 				rec.Fields["http://schemas.microsoft.com/mapi/proptag/x007d001f"].Value = headers;
 				rec.Fields.Update();
 				methodPosition = 3;
-				conn2.CommitTrans();
+				connection.CommitTrans();
 			}
 			catch(Exception exc)
 			{
@@ -554,8 +554,8 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			finally
 			{
-				if(conn2.State != (int)ADODB.ObjectStateEnum.adStateClosed)
-					conn2.Close();
+				if(connection.State != (int)ADODB.ObjectStateEnum.adStateClosed)
+					connection.Close();
 			}
 		}
 
@@ -572,16 +572,16 @@ namespace PellaLor.Enterprise.MailServer
 				if(_clientMessages == null)
 				{
 					
-					ADODB.Connection conn2 = new ADODB.ConnectionClass();
-					conn2.Provider = "ExOLEDB.DataSource";
+					ADODB.Connection connection = new ADODB.ConnectionClass();
+					connection.Provider = "ExOLEDB.DataSource";
 					try
 					{
-						conn2.Open(_permanentUri, "", "", -1);
+						connection.Open(_permanentUri, "", "", -1);
 						methodPosition = 1;
-						conn2.BeginTrans();
+						connection.BeginTrans();
 						methodPosition = 2;
 						ADODB.Record rec = new ADODB.RecordClass();
-						rec.Open(_permanentUri, conn2, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+						rec.Open(_permanentUri, connection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 						methodPosition = 3;
 						int connt = 0;
 						if(rec.Fields["http://www.pellalor.com/enterprise/query/count"] != null)
@@ -604,7 +604,7 @@ namespace PellaLor.Enterprise.MailServer
 						rec.Fields["http://www.pellalor.com/enterprise/query/count"].Value = "0";
 						rec.Fields.Update();
 						methodPosition = 6;
-						conn2.CommitTrans();
+						connection.CommitTrans();
 						methodPosition = 7;
 						rec.Close();
 						_clientMessages = result_.ToArray(typeof(string)) as string[];
@@ -626,8 +626,8 @@ namespace PellaLor.Enterprise.MailServer
 					}
 					finally
 					{
-						if(conn2.State != (int)ADODB.ObjectStateEnum.adStateClosed)
-							conn2.Close();
+						if(connection.State != (int)ADODB.ObjectStateEnum.adStateClosed)
+							connection.Close();
 					}
 				}
 				if(_clientMessages == null)
