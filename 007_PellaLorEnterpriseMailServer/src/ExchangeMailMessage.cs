@@ -583,19 +583,19 @@ namespace PellaLor.Enterprise.MailServer
 						ADODB.Record rec = new ADODB.RecordClass();
 						rec.Open(_permanentUri, connection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 						methodPosition = 3;
-						int connt = 0;
+						int count = 0;
 						if(rec.Fields["http://www.pellalor.com/enterprise/query/count"] != null)
 							if(rec.Fields["http://www.pellalor.com/enterprise/query/count"].Value != null)
-								connt = Convert.ToInt32(rec.Fields["http://www.pellalor.com/enterprise/query/count"].Value);
-						if(connt == 0)
+								count = Convert.ToInt32(rec.Fields["http://www.pellalor.com/enterprise/query/count"].Value);
+						if(count == 0)
 							throw new Exception("no new messages");
 						methodPosition = 4;
-						ArrayList result_ = new ArrayList();
-						for(int i = 0; i < connt; i++)
+						ArrayList result = new ArrayList();
+						for(int i = 0; i < count; i++)
 						{
 							if(rec.Fields["http://www.pellalor.com/enterprise/query/item"+i] != null)
 								if(rec.Fields["http://www.pellalor.com/enterprise/query/item"+i].Value != null)
-									result_.Add(rec.Fields["http://www.pellalor.com/enterprise/query/item"+i].Value.ToString());
+									result.Add(rec.Fields["http://www.pellalor.com/enterprise/query/item"+i].Value.ToString());
 							// Deleted even when its value was null, so no stale item remains for
 							// the next count.
 							rec.Fields.Delete("http://www.pellalor.com/enterprise/query/item"+i);
@@ -607,7 +607,7 @@ namespace PellaLor.Enterprise.MailServer
 						connection.CommitTrans();
 						methodPosition = 7;
 						rec.Close();
-						_clientMessages = result_.ToArray(typeof(string)) as string[];
+						_clientMessages = result.ToArray(typeof(string)) as string[];
 					}
 					catch(Exception exc)
 					{
