@@ -373,18 +373,18 @@ namespace PellaLor.Enterprise.MailServer
 		private void GetOriginalMessage(ref ADODB.Record adoRecord)
 		{
 			int methodPosition = 1;
-			ADODB.Stream str = new ADODB.StreamClass();
+			ADODB.Stream stream = new ADODB.StreamClass();
 			try
 			{
 				methodPosition = 2;
-				str.Open(adoRecord, ConnectModeEnum.adModeRead, StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "");
+				stream.Open(adoRecord, ConnectModeEnum.adModeRead, StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "");
 				methodPosition = 3;
-				str.Position = 0;
+				stream.Position = 0;
 				// Read as ASCII, so bytes outside that range do not survive the decoding.
-				str.Charset = "ascii"; 
-				_originalMessage = str.ReadText(-1);
+				stream.Charset = "ascii"; 
+				_originalMessage = stream.ReadText(-1);
 				methodPosition = 4;
-				str.Close();
+				stream.Close();
 				methodPosition = 5;
 			}
 			catch(Exception exc)
@@ -401,7 +401,7 @@ namespace PellaLor.Enterprise.MailServer
 				ExceptionManager.Publish(exc, ExceptionLogLevel.Medium, values);
 				try
 				{
-					str.Close();
+					stream.Close();
 				}
 				catch{}
 			}
