@@ -43,9 +43,9 @@ namespace PellaLor.Enterprise.MailServer
 			_serverType = serverInstance.ServerType;
 			ArrayList rootPaths = new ArrayList(serverInstance.StorageGroups as Array);
 			_storageGroups = (rootPaths.ToArray(typeof(string)) as string[]);
-			_adsPath = ((object)serverInstance.Fields["ADsPath"].Value).ToString();
-			_distinguishedName = ((object)serverInstance.Fields["distinguishedName"].Value).ToString();
-			_installPath = ((object)serverInstance.Fields["msExchInstallPath"].Value).ToString();
+			_adsPath = serverInstance.Fields["ADsPath"].Value.ToString();
+			_distinguishedName = serverInstance.Fields["distinguishedName"].Value.ToString();
+			_installPath = serverInstance.Fields["msExchInstallPath"].Value.ToString();
 			// Takes the second space-separated word and drops dots, e.g. "Version 6.5 (Build
 			// 7638.2)" gives 65.
 			_version = int.Parse(_exchangeVersion.Split(' ')[1].Replace(".", ""));
