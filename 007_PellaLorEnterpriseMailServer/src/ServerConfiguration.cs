@@ -41,8 +41,8 @@ namespace PellaLor.Enterprise.MailServer
 			_exchangeVersion = serverInstance.ExchangeVersion;
 			_serverName = serverInstance.Name;
 			_serverType = serverInstance.ServerType;
-			ArrayList rootPaths = new ArrayList(serverInstance.StorageGroups as Array);
-			_storageGroups = (rootPaths.ToArray(typeof(string)) as string[]);
+			ArrayList storageGroups = new ArrayList(serverInstance.StorageGroups as Array);
+			_storageGroups = (storageGroups.ToArray(typeof(string)) as string[]);
 			_adsPath = serverInstance.Fields["ADsPath"].Value.ToString();
 			_distinguishedName = serverInstance.Fields["distinguishedName"].Value.ToString();
 			_installPath = serverInstance.Fields["msExchInstallPath"].Value.ToString();
