@@ -43,7 +43,7 @@ namespace PellaLor.Enterprise.MailServer
 			threads = new Thread[10];
 			lock(threads.SyncRoot)
 			{
-				for(int i = 0; i < 10; i++)
+				for(int i = 0; i < threads.Length; i++)
 				{
 					threads[i] = new Thread(new ThreadStart(ProcessMessage));
 					threads[i].Start();
@@ -148,7 +148,7 @@ namespace PellaLor.Enterprise.MailServer
 								// True if any subfolder held items. In that case the user is
 								// queued again so the folder is checked once more; otherwise the
 								// user is released.
-								bool sleepBeforeNextCheck = false;
+								bool checkAgain = false;
 								try
 								{
 									connection.Open(userFolderPath, "", "", -1);
@@ -161,7 +161,7 @@ namespace PellaLor.Enterprise.MailServer
 											MailboxItem[] items = GetFolderItems(subFolder.Path, ref connection);
 											if(items.Length > 0)
 											{
-												sleepBeforeNextCheck = true;
+												checkAgain = true;
 											}
 											foreach(MailboxItem mailboxItem in items)
 											{
@@ -202,7 +202,7 @@ namespace PellaLor.Enterprise.MailServer
 								}
 								// This re-enqueue bypasses Enqueue, so no pulse is sent. It is
 								// picked up once some other Enqueue pulse wakes a worker.
-								if(sleepBeforeNextCheck)
+								if(checkAgain)
 									itemQueue.Enqueue(messageUri);
 								else
 									activeUsers.Remove(domain.Trim()+"\\"+user.Trim());
@@ -218,10 +218,10 @@ namespace PellaLor.Enterprise.MailServer
 		{
 			// Single quotes are doubled because the path sits inside a quoted SCOPE string. Only
 			// the direct child folders are returned.
-			string q = string.Format("SELECT \"DAV:href\", \"DAV:displayname\" FROM SCOPE('SHALLOW TRAVERSAL OF \"{0}\"') WHERE \"DAV:isfolder\"=True",fromPath.Replace("'", "''"));
+			string query = string.Format("SELECT \"DAV:href\", \"DAV:displayname\" FROM SCOPE('SHALLOW TRAVERSAL OF \"{0}\"') WHERE \"DAV:isfolder\"=True",fromPath.Replace("'", "''"));
 			ArrayList arrayList = new ArrayList();
 			object recordsAffected;
-			ADODB.Recordset rec = connection.Execute(q, out recordsAffected, -1);
+			ADODB.Recordset rec = connection.Execute(query, out recordsAffected, -1);
 			while(rec.EOF == false)
 			{
 				arrayList.Add(new MailboxItem(rec.Fields["DAV:href"].Value.ToString(), rec.Fields["DAV:displayname"].Value.ToString()));
@@ -235,10 +235,10 @@ namespace PellaLor.Enterprise.MailServer
 		{
 			// Same query as GetSubFolders but for non-folder items, which are the messages in the
 			// folder.
-			string q = string.Format("SELECT \"DAV:href\", \"DAV:displayname\" FROM SCOPE('SHALLOW TRAVERSAL OF \"{0}\"') WHERE \"DAV:isfolder\"=False",fromPath.Replace("'", "''"));
+			string query = string.Format("SELECT \"DAV:href\", \"DAV:displayname\" FROM SCOPE('SHALLOW TRAVERSAL OF \"{0}\"') WHERE \"DAV:isfolder\"=False",fromPath.Replace("'", "''"));
 			ArrayList arrayList = new ArrayList();
 			object recordsAffected;
-			ADODB.Recordset rec = connection.Execute(q, out recordsAffected, -1);
+			ADODB.Recordset rec = connection.Execute(query, out recordsAffected, -1);
 			while(rec.EOF == false)
 			{
 				arrayList.Add(new MailboxItem(rec.Fields["DAV:href"].Value.ToString(), rec.Fields["DAV:displayname"].Value.ToString()));

@@ -373,18 +373,18 @@ namespace PellaLor.Enterprise.MailServer
 		private void GetOriginalMessage(ref ADODB.Record adoRecord)
 		{
 			int methodPosition = 1;
-			ADODB.Stream str = new ADODB.StreamClass();
+			ADODB.Stream stream = new ADODB.StreamClass();
 			try
 			{
 				methodPosition = 2;
-				str.Open(adoRecord, ConnectModeEnum.adModeRead, StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "");
+				stream.Open(adoRecord, ConnectModeEnum.adModeRead, StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "");
 				methodPosition = 3;
-				str.Position = 0;
+				stream.Position = 0;
 				// Read as ASCII, so bytes outside that range do not survive the decoding.
-				str.Charset = "ascii"; 
-				_originalMessage = str.ReadText(-1);
+				stream.Charset = "ascii"; 
+				_originalMessage = stream.ReadText(-1);
 				methodPosition = 4;
-				str.Close();
+				stream.Close();
 				methodPosition = 5;
 			}
 			catch(Exception exc)
@@ -401,7 +401,7 @@ namespace PellaLor.Enterprise.MailServer
 				ExceptionManager.Publish(exc, ExceptionLogLevel.Medium, values);
 				try
 				{
-					str.Close();
+					stream.Close();
 				}
 				catch{}
 			}
@@ -416,14 +416,14 @@ namespace PellaLor.Enterprise.MailServer
 				if(_originalMessage == "")
 				{
 					
-					ADODB.Connection conn3 = new ADODB.ConnectionClass();
-					conn3.Provider = "ExOLEDB.DataSource";
+					ADODB.Connection connection = new ADODB.ConnectionClass();
+					connection.Provider = "ExOLEDB.DataSource";
 					int methodPosition = 0;
 					try
 					{
-						conn3.Open(_permanentUri, "", "", -1);
+						connection.Open(_permanentUri, "", "", -1);
 						ADODB.Record rec = new ADODB.RecordClass();
-						rec.Open(_permanentUri, conn3, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+						rec.Open(_permanentUri, connection, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 						GetOriginalMessage(ref rec);
 						rec.Close();
 					}
@@ -444,8 +444,8 @@ namespace PellaLor.Enterprise.MailServer
 					{
 						try
 						{
-							if(conn3.State != (int)ADODB.ObjectStateEnum.adStateClosed)
-								conn3.Close();
+							if(connection.State != (int)ADODB.ObjectStateEnum.adStateClosed)
+								connection.Close();
 						}
 						catch{}
 					}
@@ -516,15 +516,15 @@ namespace PellaLor.Enterprise.MailServer
 		public void SetHeader(string headerName, string headerValue)
 		{
 			int methodPosition = 0;
-			ADODB.Connection conn2 = new ADODB.ConnectionClass();
-			conn2.Provider = "ExOLEDB.DataSource";
+			ADODB.Connection connection = new ADODB.ConnectionClass();
+			connection.Provider = "ExOLEDB.DataSource";
 			try
 			{
-				conn2.Open(_permanentUri, "", "", -1);
+				connection.Open(_permanentUri, "", "", -1);
 				methodPosition = 1;
-				conn2.BeginTrans();
+				connection.BeginTrans();
 				ADODB.Record rec = new ADODB.RecordClass();
-				rec.Open(_permanentUri, conn2, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+				rec.Open(_permanentUri, connection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 				methodPosition = 2;
 				string headers = "";
 				try
@@ -538,7 +538,7 @@ namespace PellaLor.Enterprise.MailServer
 				rec.Fields["http://schemas.microsoft.com/mapi/proptag/x007d001f"].Value = headers;
 				rec.Fields.Update();
 				methodPosition = 3;
-				conn2.CommitTrans();
+				connection.CommitTrans();
 			}
 			catch(Exception exc)
 			{
@@ -554,8 +554,8 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			finally
 			{
-				if(conn2.State != (int)ADODB.ObjectStateEnum.adStateClosed)
-					conn2.Close();
+				if(connection.State != (int)ADODB.ObjectStateEnum.adStateClosed)
+					connection.Close();
 			}
 		}
 
@@ -572,30 +572,30 @@ namespace PellaLor.Enterprise.MailServer
 				if(_clientMessages == null)
 				{
 					
-					ADODB.Connection conn2 = new ADODB.ConnectionClass();
-					conn2.Provider = "ExOLEDB.DataSource";
+					ADODB.Connection connection = new ADODB.ConnectionClass();
+					connection.Provider = "ExOLEDB.DataSource";
 					try
 					{
-						conn2.Open(_permanentUri, "", "", -1);
+						connection.Open(_permanentUri, "", "", -1);
 						methodPosition = 1;
-						conn2.BeginTrans();
+						connection.BeginTrans();
 						methodPosition = 2;
 						ADODB.Record rec = new ADODB.RecordClass();
-						rec.Open(_permanentUri, conn2, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+						rec.Open(_permanentUri, connection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 						methodPosition = 3;
-						int connt = 0;
+						int count = 0;
 						if(rec.Fields["http://www.pellalor.com/enterprise/query/count"] != null)
 							if(rec.Fields["http://www.pellalor.com/enterprise/query/count"].Value != null)
-								connt = Convert.ToInt32(rec.Fields["http://www.pellalor.com/enterprise/query/count"].Value);
-						if(connt == 0)
+								count = Convert.ToInt32(rec.Fields["http://www.pellalor.com/enterprise/query/count"].Value);
+						if(count == 0)
 							throw new Exception("no new messages");
 						methodPosition = 4;
-						ArrayList result_ = new ArrayList();
-						for(int i = 0; i < connt; i++)
+						ArrayList result = new ArrayList();
+						for(int i = 0; i < count; i++)
 						{
 							if(rec.Fields["http://www.pellalor.com/enterprise/query/item"+i] != null)
 								if(rec.Fields["http://www.pellalor.com/enterprise/query/item"+i].Value != null)
-									result_.Add(rec.Fields["http://www.pellalor.com/enterprise/query/item"+i].Value.ToString());
+									result.Add(rec.Fields["http://www.pellalor.com/enterprise/query/item"+i].Value.ToString());
 							// Deleted even when its value was null, so no stale item remains for
 							// the next count.
 							rec.Fields.Delete("http://www.pellalor.com/enterprise/query/item"+i);
@@ -604,10 +604,10 @@ namespace PellaLor.Enterprise.MailServer
 						rec.Fields["http://www.pellalor.com/enterprise/query/count"].Value = "0";
 						rec.Fields.Update();
 						methodPosition = 6;
-						conn2.CommitTrans();
+						connection.CommitTrans();
 						methodPosition = 7;
 						rec.Close();
-						_clientMessages = result_.ToArray(typeof(string)) as string[];
+						_clientMessages = result.ToArray(typeof(string)) as string[];
 					}
 					catch(Exception exc)
 					{
@@ -626,8 +626,8 @@ namespace PellaLor.Enterprise.MailServer
 					}
 					finally
 					{
-						if(conn2.State != (int)ADODB.ObjectStateEnum.adStateClosed)
-							conn2.Close();
+						if(connection.State != (int)ADODB.ObjectStateEnum.adStateClosed)
+							connection.Close();
 					}
 				}
 				if(_clientMessages == null)
