@@ -7,10 +7,10 @@ using System;
 	/// </summary>
 	public interface IMailMessage : IDisposable
 	{
+		string SenderEmail { get;}
 		/// <summary>
 		/// Headers here is a string array, whereas IMessage exposes a StringCollection.
 		/// </summary>
-		string SenderEmail { get;}
 		string [] Headers { get;}
 
 		string MessageBody { get;}

@@ -5,11 +5,11 @@
 	/// </summary>
 	public interface IUserDirectoryModule : IModule
 	{
+		IUser[] AllUsers { get;}
 		/// <summary>
 		/// Each counter is an int and should match the number of entries in AllUsers with that flag
 		/// set.
 		/// </summary>
-		IUser[] AllUsers { get;}
 		int ToolbarEnabledUsers { get;}
 		int FilterEnabledUsers { get;}
 

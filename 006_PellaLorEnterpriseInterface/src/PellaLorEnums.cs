@@ -41,14 +41,14 @@ using System;
 	//	MAIL SERVER - INTERFACE
 	#region "FILTERS"
 
+	/// <summary>
+	/// Marked Serializable as well as Flags so results can cross the remoting boundary used by
+	/// MarshalByRefObject filters.
+	/// </summary>
 	[Serializable()]
 	[FlagsAttribute()]
 	public enum MESSAGE_FILTER_RESULT
 	{
-		/// <summary>
-		/// Marked Serializable as well as Flags so results can cross the remoting boundary used by
-		/// MarshalByRefObject filters.
-		/// </summary>
 		UNSPECIFIED				= 0x0,
 		IGNORE					= 0x01 << 1,
 		BLOCK					= 0x01 << 2,
@@ -58,12 +58,12 @@ using System;
 	}
 
 	//	FILTER INTERFACE		-	SPAMfilter.cs
+	/// <summary>
+	/// Not a Flags enum, although its values are powers of two matching MESSAGE_FILTER_RESULT
+	/// IGNORE and BLOCK.
+	/// </summary>
 	public enum FILTER_MESSAGE_RESPONSE
 	{
-		/// <summary>
-		/// Not a Flags enum, although its values are powers of two matching MESSAGE_FILTER_RESULT
-		/// IGNORE and BLOCK.
-		/// </summary>
 		adUnspecified	= 0x00,
 		adIgnore		= 0x01 << 1,
 		adBlock		    = 0x01 << 2

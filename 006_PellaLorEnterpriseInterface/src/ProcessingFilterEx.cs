@@ -5,13 +5,11 @@ using System.Data;
 {
 	/// <summary>
 	/// Summary description for ProcessingFilterEx.
+	/// Implements both the pre- and post-processing contracts, so one module can take part in
+	/// both stages.
 	/// </summary>
 	public abstract class ProcessingFilterEx : MarshalByRefObject, IPreProcessingFilter, IProcessingFilter
 	{
-		/// <summary>
-		/// Implements both the pre- and post-processing contracts, so one module can take part in
-		/// both stages.
-		/// </summary>
 		public abstract string ModuleShortName
 		{
 			get ;

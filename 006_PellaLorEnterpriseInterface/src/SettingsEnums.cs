@@ -65,11 +65,11 @@ using System;
 	[Flags()]
 	public enum DIAGNOSTICS_TRACE_TYPE
 	{
+		adNone		        	= 0x00,
 		/// <summary>
 		/// Unlike the other enums, adOther uses bit 0 (1); all sixteen categories fit in the low 16
 		/// bits, maximum 32768.
 		/// </summary>
-		adNone		        	= 0x00,
 		adOther                 = 0x01,
 		adAdministration        = 0x01 << 1,
 		adCache                 = 0x01 << 2,
