@@ -959,7 +959,7 @@ namespace PellaLor.Enterprise
                            // User and group are stored upper-cased, so lookups ignore case, as the
                            // upper-cased cache key does.
                            com.CommandText = "SELECT * FROM VUserSettings WHERE FldUserID = '" + EscapeSql( uniqueUserId.ToUpper() ) + "' AND FldGroup='" + EscapeSql( settingsGroup.ToUpper() ) + "'";
-                           using ( Data.SQLite.SQLiteDataReader rd = com.ExecuteReader() as Data.SQLite.SQLiteDataReader )
+                           using ( Data.SQLite.SQLiteDataReader rd = com.ExecuteReader() )
                            {
                                while( rd.Read() )
                                {

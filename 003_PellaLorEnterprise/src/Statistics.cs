@@ -318,7 +318,7 @@ namespace PellaLor.Enterprise
 						{
 							command.CommandText = cmdText;
 
-							using (SQLiteDataReader data = command.ExecuteReader () as SQLiteDataReader)
+							using (SQLiteDataReader data = command.ExecuteReader ())
 							{
 								// The parent row is added before reading, so a range with no data
 								// still returns one GLOBAL row.
@@ -423,7 +423,7 @@ namespace PellaLor.Enterprise
 						{
 							command.CommandText = cmdText;
 
-							using (SQLiteDataReader data = command.ExecuteReader () as SQLiteDataReader)
+							using (SQLiteDataReader data = command.ExecuteReader ())
 							{
 								while (data.Read ())
 								{
@@ -507,7 +507,7 @@ namespace PellaLor.Enterprise
 						{
 							command.CommandText = topProcessedCmdText;
 
-							using (SQLiteDataReader data = command.ExecuteReader () as SQLiteDataReader)
+							using (SQLiteDataReader data = command.ExecuteReader ())
 							{
 								while (data.Read ())
 								{
@@ -520,7 +520,7 @@ namespace PellaLor.Enterprise
 							}
 
 							command.CommandText = topBlockedCmdText;
-							using (SQLiteDataReader data = command.ExecuteReader () as SQLiteDataReader)
+							using (SQLiteDataReader data = command.ExecuteReader ())
 							{
 								while (data.Read ())
 								{
@@ -529,7 +529,7 @@ namespace PellaLor.Enterprise
 								}
 							}
 							command.CommandText = topIgnoredCmdText;
-							using (SQLiteDataReader data = command.ExecuteReader () as SQLiteDataReader)
+							using (SQLiteDataReader data = command.ExecuteReader ())
 							{
 								while (data.Read ())
 								{
