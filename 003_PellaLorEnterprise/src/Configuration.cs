@@ -883,17 +883,17 @@ namespace PellaLor.Enterprise
                 int token = 0;
                 string filePath = null;
                 bool doExist = false;
-                string path = null;
+                string connectionString = null;
 
                 token = 0;
                 filePath = Path.Combine( Framework.AssemblyPath, "UserSettings.dat" );
                 doExist = File.Exists( filePath );
                 // "New=True" only when the file is absent, so an existing database is never
                 // recreated.
-                path = "Data Source=" + filePath + ";Compress=False;New=" + ( doExist ? "False" : "True" );
+                connectionString = "Data Source=" + filePath + ";Compress=False;New=" + ( doExist ? "False" : "True" );
                 token = 1;
 
-                using ( PellaLor.Enterprise.Data.SQLite.SQLiteConnection conn = new PellaLor.Enterprise.Data.SQLite.SQLiteConnection( path ) )
+                using ( PellaLor.Enterprise.Data.SQLite.SQLiteConnection conn = new PellaLor.Enterprise.Data.SQLite.SQLiteConnection( connectionString ) )
                 {
                     try
                     {
