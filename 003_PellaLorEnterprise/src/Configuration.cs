@@ -673,7 +673,7 @@ namespace PellaLor.Enterprise
 				_properties["toolbarimg"] = key.GetValue( "ToolbarImage", "" ).ToString();
 				_properties["toolbaruri"] = key.GetValue( "ToolbarURI", "http://www.mailfilter-vendor.example" ).ToString();
 				_properties["log"] = Convert.ToInt32( key.GetValue( "Log", 0 ) ) == 1 ? true : false;
-				_properties["postprocessing"] = Convert.ToInt32( key.GetValue( "postprocessing", 4 ) );
+				_properties["postprocessing"] = Convert.ToInt32( key.GetValue( "postprocessing", (int)POSTPROCESSING_TYPE.adMoveToSPAMfolder ) );
 
 				int trace = Convert.ToInt32( key.GetValue( "Trace", 0 ) );
 				_properties["Trace"] = trace;

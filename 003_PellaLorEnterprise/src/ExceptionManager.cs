@@ -144,7 +144,7 @@ namespace PellaLor.Enterprise
 										_configData["loglevel"] = Convert.ToInt32(keyData.GetValue(name, _configData["loglevel"]));
 										// Only levels 0 to 3 are accepted; a stored 7, for
 										// example, becomes 0.
-										if(((int)_configData["loglevel"] < 0)||((int)_configData["loglevel"] > 3)) _configData["loglevel"] = 0;
+										if(((int)_configData["loglevel"] < (int)ExceptionLogLevel.Any)||((int)_configData["loglevel"] > (int)ExceptionLogLevel.Important)) _configData["loglevel"] = 0;
 									}
 									catch{}
 									continue;
