@@ -133,8 +133,7 @@ namespace PellaLor.Enterprise
 					RegistryKey keyData = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SW_REGISTRY_EXCEPTION);
 					if(keyData != null)
 					{
-						string[] valueName = keyData.GetValueNames();
-						foreach(string name in valueName)
+						foreach(string name in keyData.GetValueNames())
 						{
 							switch(name.ToLower())
 							{
