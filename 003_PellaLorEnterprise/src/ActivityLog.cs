@@ -88,8 +88,8 @@ namespace PellaLor.Enterprise
 			// log to file
 			try
 			{
-                // When no creation setting can be read, the previous value stays, and the first
-                // run keeps 0, which gives daily files.
+                // A missing creation setting reads as 0, which gives daily files; one that cannot
+                // be converted leaves the previous value.
                 newLogFile = (Ice.LOGFILE_CREATION_TYPE)conf.GetInt32("CreateLogFile");
 			}
 			catch{}
