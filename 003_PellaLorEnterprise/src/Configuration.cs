@@ -673,7 +673,7 @@ namespace PellaLor.Enterprise
 				_properties["toolbarimg"] = key.GetValue( "ToolbarImage", "" ).ToString();
 				_properties["toolbaruri"] = key.GetValue( "ToolbarURI", "http://www.mailfilter-vendor.example" ).ToString();
 				_properties["log"] = Convert.ToInt32( key.GetValue( "Log", 0 ) ) == 1 ? true : false;
-				_properties["postprocessing"] = Convert.ToInt32( key.GetValue( "postprocessing", 4 ) );
+				_properties["postprocessing"] = Convert.ToInt32( key.GetValue( "postprocessing", (int)POSTPROCESSING_TYPE.adMoveToSPAMfolder ) );
 
 				int trace = Convert.ToInt32( key.GetValue( "Trace", 0 ) );
 				_properties["Trace"] = trace;
@@ -883,17 +883,17 @@ namespace PellaLor.Enterprise
                 int token = 0;
                 string filePath = null;
                 bool doExist = false;
-                string path = null;
+                string connectionString = null;
 
                 token = 0;
                 filePath = Path.Combine( Framework.AssemblyPath, "UserSettings.dat" );
                 doExist = File.Exists( filePath );
                 // "New=True" only when the file is absent, so an existing database is never
                 // recreated.
-                path = "Data Source=" + filePath + ";Compress=False;New=" + ( doExist ? "False" : "True" );
+                connectionString = "Data Source=" + filePath + ";Compress=False;New=" + ( doExist ? "False" : "True" );
                 token = 1;
 
-                using ( PellaLor.Enterprise.Data.SQLite.SQLiteConnection conn = new PellaLor.Enterprise.Data.SQLite.SQLiteConnection( path ) )
+                using ( PellaLor.Enterprise.Data.SQLite.SQLiteConnection conn = new PellaLor.Enterprise.Data.SQLite.SQLiteConnection( connectionString ) )
                 {
                     try
                     {
@@ -959,7 +959,7 @@ namespace PellaLor.Enterprise
                            // User and group are stored upper-cased, so lookups ignore case, as the
                            // upper-cased cache key does.
                            com.CommandText = "SELECT * FROM VUserSettings WHERE FldUserID = '" + EscapeSql( uniqueUserId.ToUpper() ) + "' AND FldGroup='" + EscapeSql( settingsGroup.ToUpper() ) + "'";
-                           using ( Data.SQLite.SQLiteDataReader rd = com.ExecuteReader() as Data.SQLite.SQLiteDataReader )
+                           using ( Data.SQLite.SQLiteDataReader rd = com.ExecuteReader() )
                            {
                                while( rd.Read() )
                                {

@@ -133,8 +133,7 @@ namespace PellaLor.Enterprise
 					RegistryKey keyData = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SW_REGISTRY_EXCEPTION);
 					if(keyData != null)
 					{
-						string[] valueName = keyData.GetValueNames();
-						foreach(string name in valueName)
+						foreach(string name in keyData.GetValueNames())
 						{
 							switch(name.ToLower())
 							{
@@ -144,7 +143,7 @@ namespace PellaLor.Enterprise
 										_configData["loglevel"] = Convert.ToInt32(keyData.GetValue(name, _configData["loglevel"]));
 										// Only levels 0 to 3 are accepted; a stored 7, for
 										// example, becomes 0.
-										if(((int)_configData["loglevel"] < 0)||((int)_configData["loglevel"] > 3)) _configData["loglevel"] = 0;
+										if(((int)_configData["loglevel"] < (int)ExceptionLogLevel.Any)||((int)_configData["loglevel"] > (int)ExceptionLogLevel.Important)) _configData["loglevel"] = 0;
 									}
 									catch{}
 									continue;
