@@ -38,14 +38,14 @@ namespace PellaLor.Enterprise.Administration
 					return;
 				}
 				
-				Assembly asseb = Assembly.LoadFrom(dr[0]["FilterFilename"].ToString());
+				Assembly assembly = Assembly.LoadFrom(dr[0]["FilterFilename"].ToString());
 				// The stored admin type name is split at the first comma, keeping only the type
 				// name without the assembly part.
 				string typename = dr[0]["FilterAdminTypeName"].ToString().Split(',')[0];
 				
 				// The constructor receives the filter's current settings. The result is null if
 				// the created object is not a Control.
-				editControl = asseb.CreateInstance(
+				editControl = assembly.CreateInstance(
 								   typename,
                                    true,
                                    BindingFlags.CreateInstance,

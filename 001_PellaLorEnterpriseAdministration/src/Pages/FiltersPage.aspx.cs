@@ -80,11 +80,11 @@ namespace PellaLor.Enterprise.Administration.Pages {
 			try  {
 				string[] module = editModule.Split(',');
 
-				Assembly asseb = Assembly.LoadFrom(editFN);
+				Assembly assembly = Assembly.LoadFrom(editFN);
 				
 				// Only the part before the first comma is used as the type name; Trim removes any
 				// surrounding spaces.
-				editControl = asseb.CreateInstance(module[0].Trim(),
+				editControl = assembly.CreateInstance(module[0].Trim(),
 					true,
 					BindingFlags.CreateInstance,
 					null,
@@ -108,8 +108,8 @@ namespace PellaLor.Enterprise.Administration.Pages {
 					pnlEdit.Controls.Add(btnSave);
 					pnlEdit.Controls.Add(new LiteralControl("</div>"));
 				}
-			} catch(Exception exEx) {
-				Response.Write(exEx.ToString());
+			} catch(Exception ex) {
+				Response.Write(ex.ToString());
 				// After a failure the edit state is cleared, so later postbacks do not try to load
 				// the same editor again.
 				ViewState["_EditGUID"] = "";
@@ -167,10 +167,10 @@ namespace PellaLor.Enterprise.Administration.Pages {
 				return;
 			}
 				
-			Assembly asseb = Assembly.LoadFrom(dr[0]["FilterFilename"].ToString());
+			Assembly assembly = Assembly.LoadFrom(dr[0]["FilterFilename"].ToString());
 			string typename = dr[0]["FilterAdminTypeName"].ToString().Split(',')[0];
 				
-			editControl = asseb.CreateInstance(
+			editControl = assembly.CreateInstance(
 							typename,
 							true,
 							BindingFlags.CreateInstance,
