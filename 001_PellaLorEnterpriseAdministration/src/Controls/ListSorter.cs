@@ -9,6 +9,6 @@ namespace PellaLor.Enterprise.Administration.Controls
 	/// <summary>
 	/// Raised when a list's paging or sort changes, with page count, sort field and direction.
 	/// </summary>
-	public delegate void ListSorterChanged(ListSorter sender, int pageCount, string searchField, string searchDirection);
+	public delegate void ListSorterChanged(ListSorter sender, int pageCount, string sortField, string sortDirection);
 
 }

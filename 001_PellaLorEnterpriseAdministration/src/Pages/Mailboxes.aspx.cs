@@ -138,10 +138,10 @@ namespace PellaLor.Enterprise.Administration.Pages
 		}
 		#endregion
 
-		private void lstSorter_OnListSorterChanged(PellaLor.Enterprise.Administration.Controls.ListSorter sender, int pageCount, string searchField, string searchDirection)
+		private void lstSorter_OnListSorterChanged(PellaLor.Enterprise.Administration.Controls.ListSorter sender, int pageCount, string sortField, string sortDirection)
 		{
 			this.pageSize = pageCount;
-			this.sortCmd = searchField+" "+searchDirection;
+			this.sortCmd = sortField+" "+sortDirection;
 			this.BindData();
 		}
 

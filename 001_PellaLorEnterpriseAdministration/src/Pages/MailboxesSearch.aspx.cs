@@ -106,7 +106,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 		}
 
 
-		private void lstSorter_OnListSorterChanged(PellaLor.Enterprise.Administration.Controls.ListSorter sender, int pageCount, string searchField, string searchDirection)
+		private void lstSorter_OnListSorterChanged(PellaLor.Enterprise.Administration.Controls.ListSorter sender, int pageCount, string sortField, string sortDirection)
 		{
 			UpdateListData();
 			// A new page size jumps back to the first page, so the current index cannot land past
