@@ -176,10 +176,10 @@ namespace PellaLor.Enterprise.Administration.Pages
 				
 				// Must use the paging and sort the grid was bound with, or checkbox i would be
 				// applied to the wrong mailbox.
-				UserList.UserRow[] ur = list.User.Select("", (string)ViewState["Sort"]) as UserList.UserRow[];
-				for ( int i = firstIndex; i < lastIndex && i < ur.Length; i++ )
+				UserList.UserRow[] userRows = list.User.Select("", (string)ViewState["Sort"]) as UserList.UserRow[];
+				for ( int i = firstIndex; i < lastIndex && i < userRows.Length; i++ )
 				{
-					UserList.UserRow user = ur[i];
+					UserList.UserRow user = userRows[i];
 						if ( user != null )
 						{
 							if ( (","+chkFilter).IndexOf(","+user.UID+",") > -1 )

@@ -154,10 +154,10 @@ namespace PellaLor.Enterprise.Administration.Pages
 				int firstIndex = dgUsers.AllowPaging ? (dgUsers.PageSize * dgUsers.CurrentPageIndex) : 0;
 				int lastIndex = dgUsers.AllowPaging ? firstIndex + dgUsers.PageSize : (int) dt.Rows.Count;
 				
-				DataRow[] ur = dt.Select("", (string)ViewState["Sort"]);
-				for (int i = firstIndex; i < lastIndex && i < ur.Length; i++)
+				DataRow[] userRows = dt.Select("", (string)ViewState["Sort"]);
+				for (int i = firstIndex; i < lastIndex && i < userRows.Length; i++)
 				{
-					DataRow user = ur[i];
+					DataRow user = userRows[i];
 					if (user != null)
 					{
 						if (("," + chkFilter).IndexOf("," + user["UID"].ToString() + ",") > -1)
