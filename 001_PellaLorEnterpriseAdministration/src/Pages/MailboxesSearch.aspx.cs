@@ -152,7 +152,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 				// The posted page is the one last bound, so its paging and sort are used, not the
 				// sorter's new choice. When paging is off, every row in the result is in range.
 				int firstIndex = dgUsers.AllowPaging ? (dgUsers.PageSize * dgUsers.CurrentPageIndex) : 0;
-				int lastIndex = dgUsers.AllowPaging ? firstIndex + dgUsers.PageSize : (int) dt.Rows.Count;
+				int lastIndex = dgUsers.AllowPaging ? firstIndex + dgUsers.PageSize : dt.Rows.Count;
 				
 				DataRow[] userRows = dt.Select("", (string)ViewState["Sort"]);
 				for (int i = firstIndex; i < lastIndex && i < userRows.Length; i++)
