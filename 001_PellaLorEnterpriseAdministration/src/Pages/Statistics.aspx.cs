@@ -93,49 +93,49 @@ namespace PellaLor.Enterprise.Administration.Pages
 						= new PellaLor.Enterprise.Administration.Controls.ListData();
 					pnlGlobal.Controls.Add(lstData);
 					lstData.Title = "Global statistics";
-					PellaLor.Enterprise.Data.PeriodicalStatistics ps1 = AdminInterface.Current.GetGlobalPeriodStatistics(
+					PellaLor.Enterprise.Data.PeriodicalStatistics globalStatistics = AdminInterface.Current.GetGlobalPeriodStatistics(
 						DateTime.MinValue, DateTime.MaxValue);
-					lstData.DataSource = ps1.StatisticsData;
+					lstData.DataSource = globalStatistics.StatisticsData;
 					lstData.DataBind();
 				}
                 PellaLor.Enterprise.Administration.Controls.ListData lstData2 
 					= new PellaLor.Enterprise.Administration.Controls.ListData();
 				pnlGlobal.Controls.Add(lstData2);
 				lstData2.Title = lblGraphTitle.Text + " statistics";
-				PellaLor.Enterprise.Data.PeriodicalStatistics ps2 = AdminInterface.Current.GetGlobalPeriodStatistics(
+				PellaLor.Enterprise.Data.PeriodicalStatistics periodStatistics = AdminInterface.Current.GetGlobalPeriodStatistics(
 					pStart, pEnd);
 				// A unique key per request lets g.aspx fetch this exact statistics object. It
 				// expires after two minutes, so the graph must be requested soon after the page.
 				string cacheGuid = Guid.NewGuid().ToString("D");
 
-				this.Page.Cache.Add(cacheGuid,ps2, null, DateTime.Now.AddMinutes(2), System.Web.Caching.Cache.NoSlidingExpiration, 
+				this.Page.Cache.Add(cacheGuid,periodStatistics, null, DateTime.Now.AddMinutes(2), System.Web.Caching.Cache.NoSlidingExpiration, 
 					System.Web.Caching.CacheItemPriority.Normal, null);
 				// ToFileTimeUtc passes the range as numbers, which avoids date formatting in the
 				// URL.
 				this.imgGraph.ImageUrl="g.aspx?id="+cacheGuid+"&pStart="+pStart.ToFileTimeUtc()+"&pEnd="+pEnd.ToFileTimeUtc();
 
-				if (ps2 == null || ps2.StatisticsData == null)
+				if (periodStatistics == null || periodStatistics.StatisticsData == null)
 				{
 					return;
 				}
-				lstData2.DataSource = ps2.StatisticsData;
+				lstData2.DataSource = periodStatistics.StatisticsData;
 				lstData2.DataBind();
 				//Get Filter List
 				DataSet installationData = DataInterface.GetInstallationDetails(false);
 				bool toggle = false;
 				foreach (DataRow installation in installationData.Tables["Filter"].Rows)
 				{
-					Panel plF = new Panel();
+					Panel filterPanel = new Panel();
 					// Alternates between the CSS classes cl1 and cl2 so neighbouring filter panels
 					// are styled differently.
-					plF.CssClass = "cl" + (toggle ? "2" : "1");
-					pnlFilters.Controls.Add(plF);
+					filterPanel.CssClass = "cl" + (toggle ? "2" : "1");
+					pnlFilters.Controls.Add(filterPanel);
 					lstData2 = new PellaLor.Enterprise.Administration.Controls.ListData();
-					plF.Controls.Add(lstData2);
+					filterPanel.Controls.Add(lstData2);
 					lstData2.Title = installation["FilterName"].ToString() + " statistics";
 					// One list for each filter installation, taken from the same period data by
 					// its FilterGUID.
-					lstData2.DataSource = ps2.StatisticsData.Select("FilterGUID='" + installation["FilterGUID"].ToString() + "'");
+					lstData2.DataSource = periodStatistics.StatisticsData.Select("FilterGUID='" + installation["FilterGUID"].ToString() + "'");
 					lstData2.DataBind();
 					toggle = !toggle;
 				}

@@ -94,18 +94,18 @@ namespace PellaLor.Enterprise.Administration.Pages
 		/// </summary>
 		private void dgTopProcessed_ItemCommand(object source, DataGridCommandEventArgs e)
 		{
-			PeriodicalStatistics Uss = AdminInterface.Current.GetUserPeriodStatistics(e.Item.Cells[0].Text, DateTime.Today.AddDays(-30), DateTime.Today);
+			PeriodicalStatistics userStatistics = AdminInterface.Current.GetUserPeriodStatistics(e.Item.Cells[0].Text, DateTime.Today.AddDays(-30), DateTime.Today);
 			// The selection is stored in the application cache under a key of this session, so each
 			// session keeps its own current mailbox.
-			Page.Cache["SUsers-Current" + Session.SessionID] = Uss;
+			Page.Cache["SUsers-Current" + Session.SessionID] = userStatistics;
 			BindUser();
 		}
 		
 		private void BindUser()
 		{
-			PeriodicalStatistics Uss = (Page.Cache["SUsers-Current" + Session.SessionID] as PeriodicalStatistics);
+			PeriodicalStatistics userStatistics = (Page.Cache["SUsers-Current" + Session.SessionID] as PeriodicalStatistics);
 			// Null, missing or empty statistics clear the details and hide the graph.
-			if(Uss == null || Uss.PeriodStatistics == null || Uss.PeriodStatistics.Rows.Count == 0)
+			if(userStatistics == null || userStatistics.PeriodStatistics == null || userStatistics.PeriodStatistics.Rows.Count == 0)
 			{
 				pnlDetails.Visible = false;
 				imgGraph.Visible = false;
@@ -116,20 +116,20 @@ namespace PellaLor.Enterprise.Administration.Pages
 			pnlDetails.Visible = imgGraph.Visible = true;
 
 			//Set pic
-			imgGraph.ImageUrl = "g.aspx?UID=" + Uss.PeriodStatistics[0]["UserUID"].ToString() + "&pStart=" + DateTime.Today.AddDays(-30).ToFileTimeUtc() + "&pEnd=" + DateTime.Today.ToFileTimeUtc();
-			lblCEmail.Text = HttpUtility.HtmlEncode(Uss.PeriodStatistics[0]["Email"].ToString());
-			lblCLogin.Text = HttpUtility.HtmlEncode(Uss.PeriodStatistics[0]["UserName"].ToString());
-			lblCImage.Text = lblCUsername.Text = HttpUtility.HtmlEncode(Uss.PeriodStatistics[0]["FullName"].ToString());
+			imgGraph.ImageUrl = "g.aspx?UID=" + userStatistics.PeriodStatistics[0]["UserUID"].ToString() + "&pStart=" + DateTime.Today.AddDays(-30).ToFileTimeUtc() + "&pEnd=" + DateTime.Today.ToFileTimeUtc();
+			lblCEmail.Text = HttpUtility.HtmlEncode(userStatistics.PeriodStatistics[0]["Email"].ToString());
+			lblCLogin.Text = HttpUtility.HtmlEncode(userStatistics.PeriodStatistics[0]["UserName"].ToString());
+			lblCImage.Text = lblCUsername.Text = HttpUtility.HtmlEncode(userStatistics.PeriodStatistics[0]["FullName"].ToString());
 
 
 			Panel UserColumn = new Panel();
 			pnlDetails.Controls.Add(UserColumn);
 			UserColumn.CssClass = "cl1";
-			ListData LsUTotal = new ListData();
-			UserColumn.Controls.Add(LsUTotal);
-			LsUTotal.Title = "Total";
-			LsUTotal.DataSource = Uss.StatisticsData;
-			LsUTotal.DataBind();
+			ListData listData = new ListData();
+			UserColumn.Controls.Add(listData);
+			listData.Title = "Total";
+			listData.DataSource = userStatistics.StatisticsData;
+			listData.DataBind();
 
 			
 
@@ -137,20 +137,20 @@ namespace PellaLor.Enterprise.Administration.Pages
 			DataSet ds = DataInterface.GetInstallationDetails(false);
 			// Filter columns cycle CSS classes cl2, cl3, cl1, cl2... because the total column
 			// already used cl1.
-			int I = 2;
+			int cssIndex = 2;
 			foreach(DataRow r in ds.Tables["Filter"].Rows)
 			{
 				UserColumn = new Panel();
 				pnlDetails.Controls.Add(UserColumn);
-				UserColumn.CssClass = "cl" + I;
-				I++;
-				if(I>3) I = 1;
-				LsUTotal = new ListData();
-				UserColumn.Controls.Add(LsUTotal);
-				LsUTotal.Title = r["FilterName"].ToString();
+				UserColumn.CssClass = "cl" + cssIndex;
+				cssIndex++;
+				if(cssIndex>3) cssIndex = 1;
+				listData = new ListData();
+				UserColumn.Controls.Add(listData);
+				listData.Title = r["FilterName"].ToString();
 				// The filter GUID is placed inside quotes in the row filter expression.
-				LsUTotal.DataSource = Uss.StatisticsData.Select("FilterGUID='" + r["FilterGUID"].ToString() + "'");
-				LsUTotal.DataBind();
+				listData.DataSource = userStatistics.StatisticsData.Select("FilterGUID='" + r["FilterGUID"].ToString() + "'");
+				listData.DataBind();
 			}
 		}
 
@@ -175,10 +175,10 @@ namespace PellaLor.Enterprise.Administration.Pages
 			// line to the message.
 			foreach(DataRow r in results.Rows)
 			{
-				PeriodicalStatistics Us = AdminInterface.Current.GetUserPeriodStatistics(r["UID"].ToString(), DateTime.Today.AddDays(-30), DateTime.Today);
-				if(Us.PeriodStatistics.Rows.Count > 0)
+				PeriodicalStatistics userStatistics = AdminInterface.Current.GetUserPeriodStatistics(r["UID"].ToString(), DateTime.Today.AddDays(-30), DateTime.Today);
+				if(userStatistics.PeriodStatistics.Rows.Count > 0)
 				{
-					Page.Cache["SUsers-Current" + Session.SessionID] = Us;
+					Page.Cache["SUsers-Current" + Session.SessionID] = userStatistics;
 					BindUser();
 					break;
 				}
