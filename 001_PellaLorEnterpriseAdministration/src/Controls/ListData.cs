@@ -154,25 +154,25 @@ namespace PellaLor.Enterprise.Administration.Controls
             DataRow[] source;
             if (this.type == DataSourceType.adDataTable)
             {
-                DataTable table1 = dataSource as DataTable;
+                DataTable table = dataSource as DataTable;
                 // Column names are checked only for a DataTable. A DataRow[] source fails later,
                 // at the first missing column, during the loop.
-                if (!table1.Columns.Contains(this.dataProcessedField))
+                if (!table.Columns.Contains(this.dataProcessedField))
                 {
                     throw new ArgumentException("DataTable does not contain the DataProcessedField", "DataProcessedField");
                 }
-                if (!table1.Columns.Contains(this.dataBlockedField))
+                if (!table.Columns.Contains(this.dataBlockedField))
                 {
                     throw new ArgumentException("DataTable does not contain the DataBlockedField", "DataBlockedField");
                 }
-                if (!table1.Columns.Contains(this.dataIgnoredField))
+                if (!table.Columns.Contains(this.dataIgnoredField))
                 {
                     throw new ArgumentException("DataTable does not contain the DataIgnoredField", "DataIgnoredField");
                 }
                 // A table source must also have a TimeStamp column. It is used for the sort here
                 // and for grouping in the loop, but unlike the three count fields it is not
                 // checked first.
-                source = table1.Select("", "TimeStamp ASC");
+                source = table.Select("", "TimeStamp ASC");
             }
             else
             {

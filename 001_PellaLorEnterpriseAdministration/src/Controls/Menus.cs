@@ -68,27 +68,27 @@ namespace PellaLor.Enterprise.Administration.Controls
 
             // Every child of the root needs Link and Text attributes, otherwise GetNamedItem
             // returns null and rendering throws.
-            foreach (XmlNode nd2 in list)
+            foreach (XmlNode item in list)
             {
                 writer.Write("<span");
                 // The match is case-insensitive only on the XML side, since pagename is already
                 // lower case. An item is active only if its Params also matches the query string:
                 // no Params needs an empty query.
-                if (nd2.Attributes.GetNamedItem("Link").InnerText.ToLower() == NodePathName)
+                if (item.Attributes.GetNamedItem("Link").InnerText.ToLower() == NodePathName)
                 {
-                    if ((nd2.Attributes.GetNamedItem("Params") == null && querystring == "") || (nd2.Attributes.GetNamedItem("Params") != null && nd2.Attributes.GetNamedItem("Params").InnerText.ToLower() == querystring))
+                    if ((item.Attributes.GetNamedItem("Params") == null && querystring == "") || (item.Attributes.GetNamedItem("Params") != null && item.Attributes.GetNamedItem("Params").InnerText.ToLower() == querystring))
                     {
                         writer.Write(" class=\"active\"");
                     }
                 }
                 writer.Write("><nobr><a href=\"");
-                writer.Write(nd2.Attributes.GetNamedItem("Link").InnerText);
-                if (nd2.Attributes.GetNamedItem("Params") != null && nd2.Attributes.GetNamedItem("Params").InnerText != "")
+                writer.Write(item.Attributes.GetNamedItem("Link").InnerText);
+                if (item.Attributes.GetNamedItem("Params") != null && item.Attributes.GetNamedItem("Params").InnerText != "")
                 {
-                    writer.Write("?" + nd2.Attributes.GetNamedItem("Params").InnerText);
+                    writer.Write("?" + item.Attributes.GetNamedItem("Params").InnerText);
                 }
                 writer.Write("\">");
-                writer.Write(nd2.Attributes.GetNamedItem("Text").InnerText);
+                writer.Write(item.Attributes.GetNamedItem("Text").InnerText);
                 writer.Write("</a></nobr></span>");
             }
             writer.Write("</div>");
@@ -108,24 +108,24 @@ namespace PellaLor.Enterprise.Administration.Controls
                 XmlNodeList list = node.ChildNodes;
 
                 writer.Write("<div><div id=\"pTm\" class=\"mnu\">");
-                foreach (XmlNode nd2 in list)
+                foreach (XmlNode item in list)
                 {
                     writer.Write("<span");
-                    if (nd2.Attributes.GetNamedItem("Link").InnerText.ToLower() == pagename)
+                    if (item.Attributes.GetNamedItem("Link").InnerText.ToLower() == pagename)
                     {
-                        if ((nd2.Attributes.GetNamedItem("Params") == null && querystring == "") || (nd2.Attributes.GetNamedItem("Params") != null && nd2.Attributes.GetNamedItem("Params").InnerText.ToLower() == querystring))
+                        if ((item.Attributes.GetNamedItem("Params") == null && querystring == "") || (item.Attributes.GetNamedItem("Params") != null && item.Attributes.GetNamedItem("Params").InnerText.ToLower() == querystring))
                         {
                             writer.Write(" class=\"active\"");
                         }
                     }
                     writer.Write("><nobr><a href=\"");
-                    writer.Write(nd2.Attributes.GetNamedItem("Link").InnerText);
-                    if (nd2.Attributes.GetNamedItem("Params") != null && nd2.Attributes.GetNamedItem("Params").InnerText != "")
+                    writer.Write(item.Attributes.GetNamedItem("Link").InnerText);
+                    if (item.Attributes.GetNamedItem("Params") != null && item.Attributes.GetNamedItem("Params").InnerText != "")
                     {
-                        writer.Write("?" + nd2.Attributes.GetNamedItem("Params").InnerText);
+                        writer.Write("?" + item.Attributes.GetNamedItem("Params").InnerText);
                     }
                     writer.Write("\">");
-                    writer.Write(nd2.Attributes.GetNamedItem("Text").InnerText);
+                    writer.Write(item.Attributes.GetNamedItem("Text").InnerText);
                     writer.Write("</a></nobr></span>");
                 }
                 writer.Write("</div></div>");

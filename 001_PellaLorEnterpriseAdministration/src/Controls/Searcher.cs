@@ -141,14 +141,14 @@ namespace PellaLor.Enterprise.Administration.Controls
 			if(this.ddlFields.SelectedValue != "")
 				search += this.ddlFields.SelectedValue;
 
-			SearchType t = (SearchType)Enum.Parse(typeof(SearchType),this.ddlMethod.SelectedValue,true);			
+			SearchType searchType = (SearchType)Enum.Parse(typeof(SearchType),this.ddlMethod.SelectedValue,true);			
 
 			string word = this.txtWord.Text ?? "";
 			// Inside LIKE, '*', '%', '[' and ']' are each wrapped in brackets so they match
 			// literally, and quotes are doubled.
 			string likeWord = EscapeLikeValue(word);
 
-			switch(t)
+			switch(searchType)
 			{
 				case SearchType.Contains:
 					search += " LIKE '%" + likeWord +"%'";
