@@ -665,11 +665,10 @@ namespace PellaLor.Enterprise.Administration.Controls
             //---Cookies --
             string fileName = this.Page.Request.Url.AbsolutePath;
             fileName = fileName.Substring(fileName.LastIndexOf("/")+1).ToLower();
-            string key = fileName;
             // Stored in the order that the constructor reads it back: page size, field, direction.
             // With no expiry limit the cookie stays in effect indefinitely.
             string cData =ddlCount.SelectedValue + "|" + ddlFields.SelectedValue + "|" + ddlDir.SelectedValue;
-            HttpCookie Mycookie = new HttpCookie(key,cData);
+            HttpCookie Mycookie = new HttpCookie(fileName,cData);
             Mycookie.Expires = DateTime.MaxValue;
             this.Page.Response.Cookies.Add(Mycookie);
         }
