@@ -193,7 +193,7 @@ namespace PellaLor.Enterprise.Administration.Controls
 
                 // Rows must arrive ordered by TimeStamp, since only the largest Processed value
                 // within each run of equal TimeStamps is kept. A DataRow[] source is used in the
-                // order given, so the caller must sort it; a table source is sorted below.
+                // order given, so the caller must sort it; a table source is sorted above.
                 if (LastTimeStamp != (DateTime)dr["TimeStamp"])
                 {
                     LastTimeStamp = (DateTime)dr["TimeStamp"];
