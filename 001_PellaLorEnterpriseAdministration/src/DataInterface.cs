@@ -164,9 +164,7 @@ namespace PellaLor.Enterprise.Administration
 			// Consts
         	string strCacheKeyAll = "MAILBOXES_USERLIST";
 
-            DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-            return dsValue;
+            return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 		}
 
         public static void SetUserList(DataSet dsValue)
@@ -183,9 +181,7 @@ namespace PellaLor.Enterprise.Administration
             // Consts
             string strCacheKeyAll = "MAILBOXES_GROUPLIST";
 
-            DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-            return dsValue;
+            return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
         }
 
         public static void SetGroupList(DataSet dsValue)
@@ -203,9 +199,7 @@ namespace PellaLor.Enterprise.Administration
             // until something stores it.
             string strCacheKeyAll = "MAILBOXES_SEARCH_" + field + "_" + fieldSearchType + "_" + searchProperty;
 
-            DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-            return dsValue;
+            return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 
         }
 
@@ -219,9 +213,7 @@ namespace PellaLor.Enterprise.Administration
 			// Consts
 			string strCacheKeyAll = "MAILBOXES_ADVANCED";
 			
-			DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-			return dsValue;
+			return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 		}
 
 		public static void SetMailboxesAdvanced()
@@ -240,9 +232,7 @@ namespace PellaLor.Enterprise.Administration
 			// Consts
 			string strCacheKeyAll = "FILTERS_LIST";
 			
-			DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-			return dsValue;
+			return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 		}
 		
 		///------------------------------------------------------------------------
@@ -255,9 +245,7 @@ namespace PellaLor.Enterprise.Administration
 			// Consts
 			string strCacheKeyAll = "FILTERS_ADVANCED";
 			
-			DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-			return dsValue;
+			return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 		}
 
 		public static void SetFiltersAdvanced(DataSet dsValue)
@@ -278,9 +266,7 @@ namespace PellaLor.Enterprise.Administration
 
 			// Both dates are converted to UTC before going into the key, so the same instants map
 			// to one entry. DateTime's string form follows the current culture.
-			DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-			return dsValue;
+			return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 		}
 
 
@@ -291,9 +277,7 @@ namespace PellaLor.Enterprise.Administration
 
             // The key combines the user id with the UTC period, so each user and period has a
             // separate entry.
-            DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-            return dsValue;
+            return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
         }
 
         public static DataSet GetPeriodGroupStatistics(string groupId, DateTime startDate, DateTime endDate)
@@ -303,9 +287,7 @@ namespace PellaLor.Enterprise.Administration
 
             // The key combines the group id with the UTC period, so each group and period has a
             // separate entry.
-            DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-            return dsValue;
+            return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
         }
 
 		///------------------------------------------------------------------------
@@ -318,9 +300,7 @@ namespace PellaLor.Enterprise.Administration
 			// Consts
 			string strCacheKeyAll = "STATUSTICS_TOP10";
 			
-			DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-			return dsValue;
+			return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 		}
 
 		///------------------------------------------------------------------------
@@ -331,9 +311,7 @@ namespace PellaLor.Enterprise.Administration
 		public static DataSet GetProductKeys()
 		{
 			string strCacheKeyAll = "PRODUCTKEYS";
-			DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-
-			return dsValue;
+			return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 		}
 
 		///------------------------------------------------------------------------
@@ -352,8 +330,7 @@ namespace PellaLor.Enterprise.Administration
 		public static DataSet GetLoggingData()
 		{
 			string strCacheKeyAll = "LOGGING";
-			DataSet dsValue = HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
-			return dsValue;
+			return HttpContext.Current.Cache.Get(strCacheKeyAll) as DataSet;
 		}
 
 		///------------------------------------------------------------------------
