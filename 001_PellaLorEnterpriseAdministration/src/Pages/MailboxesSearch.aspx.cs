@@ -106,7 +106,7 @@ namespace PellaLor.Enterprise.Administration.Pages
 		}
 
 
-		private void lstSorter_OnListSorterChanged(PellaLor.Enterprise.Administration.Controls.ListSorter sender, int pageCount, string searchField, string searchDirection)
+		private void lstSorter_OnListSorterChanged(PellaLor.Enterprise.Administration.Controls.ListSorter sender, int pageCount, string sortField, string sortDirection)
 		{
 			UpdateListData();
 			// A new page size jumps back to the first page, so the current index cannot land past
@@ -152,12 +152,12 @@ namespace PellaLor.Enterprise.Administration.Pages
 				// The posted page is the one last bound, so its paging and sort are used, not the
 				// sorter's new choice. When paging is off, every row in the result is in range.
 				int firstIndex = dgUsers.AllowPaging ? (dgUsers.PageSize * dgUsers.CurrentPageIndex) : 0;
-				int lastIndex = dgUsers.AllowPaging ? firstIndex + dgUsers.PageSize : (int) dt.Rows.Count;
+				int lastIndex = dgUsers.AllowPaging ? firstIndex + dgUsers.PageSize : dt.Rows.Count;
 				
-				DataRow[] ur = dt.Select("", (string)ViewState["Sort"]);
-				for (int i = firstIndex; i < lastIndex && i < ur.Length; i++)
+				DataRow[] userRows = dt.Select("", (string)ViewState["Sort"]);
+				for (int i = firstIndex; i < lastIndex && i < userRows.Length; i++)
 				{
-					DataRow user = ur[i];
+					DataRow user = userRows[i];
 					if (user != null)
 					{
 						if (("," + chkFilter).IndexOf("," + user["UID"].ToString() + ",") > -1)

@@ -154,25 +154,25 @@ namespace PellaLor.Enterprise.Administration.Controls
             DataRow[] source;
             if (this.type == DataSourceType.adDataTable)
             {
-                DataTable table1 = dataSource as DataTable;
+                DataTable table = dataSource as DataTable;
                 // Column names are checked only for a DataTable. A DataRow[] source fails later,
                 // at the first missing column, during the loop.
-                if (!table1.Columns.Contains(this.dataProcessedField))
+                if (!table.Columns.Contains(this.dataProcessedField))
                 {
                     throw new ArgumentException("DataTable does not contain the DataProcessedField", "DataProcessedField");
                 }
-                if (!table1.Columns.Contains(this.dataBlockedField))
+                if (!table.Columns.Contains(this.dataBlockedField))
                 {
                     throw new ArgumentException("DataTable does not contain the DataBlockedField", "DataBlockedField");
                 }
-                if (!table1.Columns.Contains(this.dataIgnoredField))
+                if (!table.Columns.Contains(this.dataIgnoredField))
                 {
                     throw new ArgumentException("DataTable does not contain the DataIgnoredField", "DataIgnoredField");
                 }
                 // A table source must also have a TimeStamp column. It is used for the sort here
                 // and for grouping in the loop, but unlike the three count fields it is not
                 // checked first.
-                source = table1.Select("", "TimeStamp ASC");
+                source = table.Select("", "TimeStamp ASC");
             }
             else
             {
@@ -193,7 +193,7 @@ namespace PellaLor.Enterprise.Administration.Controls
 
                 // Rows must arrive ordered by TimeStamp, since only the largest Processed value
                 // within each run of equal TimeStamps is kept. A DataRow[] source is used in the
-                // order given, so the caller must sort it; a table source is sorted below.
+                // order given, so the caller must sort it; a table source is sorted above.
                 if (LastTimeStamp != (DateTime)dr["TimeStamp"])
                 {
                     LastTimeStamp = (DateTime)dr["TimeStamp"];
@@ -665,11 +665,10 @@ namespace PellaLor.Enterprise.Administration.Controls
             //---Cookies --
             string fileName = this.Page.Request.Url.AbsolutePath;
             fileName = fileName.Substring(fileName.LastIndexOf("/")+1).ToLower();
-            string key = fileName;
             // Stored in the order that the constructor reads it back: page size, field, direction.
             // With no expiry limit the cookie stays in effect indefinitely.
             string cData =ddlCount.SelectedValue + "|" + ddlFields.SelectedValue + "|" + ddlDir.SelectedValue;
-            HttpCookie Mycookie = new HttpCookie(key,cData);
+            HttpCookie Mycookie = new HttpCookie(fileName,cData);
             Mycookie.Expires = DateTime.MaxValue;
             this.Page.Response.Cookies.Add(Mycookie);
         }
