@@ -45,7 +45,7 @@ namespace PellaLor.Enterprise.UserDirectory
             {
                 // The toolbar bit is never set here. With filtering on by default the result is
                 // adUserFilterEnabled (4), otherwise adUserDisabled (0).
-                return (PellaLor.Enterprise.UserDirectory.ActiveDirectory.USER_ENABLED_STATE)((Configuration.DefaultMailboxFilteringEnabled == true ? PellaLor.Enterprise.UserDirectory.ActiveDirectory.USER_ENABLED_STATE.adUserFilterEnabled : 0));
+                return (Configuration.DefaultMailboxFilteringEnabled == true ? PellaLor.Enterprise.UserDirectory.ActiveDirectory.USER_ENABLED_STATE.adUserFilterEnabled : 0);
             }
             catch
             {
@@ -276,7 +276,7 @@ namespace PellaLor.Enterprise.UserDirectory
 
                         // CloseConnection closes conn when the reader is disposed, and the finally
                         // block then closes it again harmlessly.
-                        using (PellaLor.Enterprise.Data.SQLite.SQLiteDataReader reader = comm.ExecuteReader(CommandBehavior.CloseConnection) as PellaLor.Enterprise.Data.SQLite.SQLiteDataReader)
+                        using (PellaLor.Enterprise.Data.SQLite.SQLiteDataReader reader = comm.ExecuteReader(CommandBehavior.CloseConnection))
                         {
                             if (reader.Read())
                             {
@@ -435,7 +435,7 @@ namespace PellaLor.Enterprise.UserDirectory
 
             ArrayList otherSMTP = new ArrayList();
             if (properties["proxyAddresses"] != null)
-                foreach (string address in properties["proxyAddresses"] as ResultPropertyValueCollection)
+                foreach (string address in properties["proxyAddresses"])
                     if (address.ToLower().StartsWith("smtp:"))
                         otherSMTP.Add(address.ToLower().Split(new char[] { ':' }, 2)[1]);
 
@@ -544,7 +544,7 @@ namespace PellaLor.Enterprise.UserDirectory
                                     if (o.FilterEnabled | o.ToolbarEnabled)
                                     {
                                         //Update only if filtering or the toolbar is enabled
-                                        IUser p = o as IUser;
+                                        IUser p = o;
                                         UpdateCache(ref p);
                                     }
                             }
