@@ -74,8 +74,7 @@ namespace PellaLor.Enterprise.UserDirectory
                 if (_default_naming_context == "")
                 {
                     //Get the default naming context of the local LDAP store
-                    string path = String.Format("LDAP://rootDSE");
-                    System.DirectoryServices.DirectoryEntry dirEntryRoot = new System.DirectoryServices.DirectoryEntry(path);
+                    System.DirectoryServices.DirectoryEntry dirEntryRoot = new System.DirectoryServices.DirectoryEntry("LDAP://rootDSE");
                     _default_naming_context = dirEntryRoot.Properties["defaultNamingContext"].Value.ToString().Trim();
                     dirEntryRoot.Close();
                 }
@@ -494,8 +493,7 @@ namespace PellaLor.Enterprise.UserDirectory
                                 else
                                     _userUIDUsersReference.Add(o.UniqueID, key);
                             }
-                            IUser tmpO = o;
-                            UpdateCache(ref tmpO);
+                            UpdateCache(ref o);
                         }
                     }
                 }
