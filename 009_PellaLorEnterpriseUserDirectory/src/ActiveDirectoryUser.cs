@@ -11,14 +11,14 @@ namespace PellaLor.Enterprise.UserDirectory
         private string _exchangeAlias;
         private System.DateTime _lastRefreshed;
 
-        private string _sid = "";
+        private string _uniqueId = "";
         private string _mailboxDomain = "";
         
         private bool _filterEnabled = false;
         private bool _toolbarEnabled = false;
         internal ActiveDirectoryUser(string UniqueId,string Username, string FullName, string primarySMTP, string[] otherSMTP, string mailAlias): base()
         {
-            _sid = UniqueId;
+            _uniqueId = UniqueId;
             _samAccountName = Username;
             _fullName = FullName;
             _exchangeAlias = mailAlias;
@@ -49,7 +49,7 @@ namespace PellaLor.Enterprise.UserDirectory
 		/// </summary>
 		internal ActiveDirectoryUser(string UniqueId, string UserName, string  FullName, string UserMailboxName, string UserMailboxDomain, bool IsFilterEnabled, bool IsToolbarEnabled) : base()
 		{
-			_sid = UniqueId;
+			_uniqueId = UniqueId;
             _adPath = "";
 			_fullName = FullName;
 			_samAccountName = UserName;
@@ -82,7 +82,7 @@ namespace PellaLor.Enterprise.UserDirectory
             _fullName = user.Name.Remove(0, 3);
 
             _samAccountName = user.Properties["sAMAccountName"].Value != null ? user.Properties["sAMAccountName"].Value.ToString() : user.Properties["Name"].Value.ToString();
-            _sid = user.NativeGuid;
+            _uniqueId = user.NativeGuid;
             
             // mailNickname and mail must both have a value, otherwise this throws.
             _exchangeAlias =  user.Properties["mailNickname"][0].ToString().ToLower().Trim();
@@ -115,7 +115,7 @@ namespace PellaLor.Enterprise.UserDirectory
         {
             get
             {
-                return _sid;
+                return _uniqueId;
             }
         }
         public string MailboxUsername
