@@ -462,42 +462,42 @@ namespace PellaLor.Enterprise.UserDirectory
             {
                 // Lookup order: memory, then the SQLite cache, then the directory. A directory hit
                 // is stored in all three.
-                IUser o = _users[mailboxUsername.ToLower() + "@" + mailboxDomainName.ToLower()] as IUser;
-                if (o == null)
+                IUser user = _users[mailboxUsername.ToLower() + "@" + mailboxDomainName.ToLower()] as IUser;
+                if (user == null)
                 {
-                    o = GetFromCache(mailboxUsername.ToLower() + "@" + mailboxDomainName.ToLower(), true);
-                    if (o == null)
+                    user = GetFromCache(mailboxUsername.ToLower() + "@" + mailboxDomainName.ToLower(), true);
+                    if (user == null)
                     {
                         // Only the alias is searched. The domain is not part of the filter, and
                         // the first match is taken.
                         SearchResult searchResult = SelectSingleADObject(String.Format(LDAPQUERY_SEARHC_UNKNOWN, EscapeLdapFilterValue(mailboxUsername)));
                         if (searchResult != null)
                         {
-                            o = PropertiesToUser(searchResult.Properties);
+                            user = PropertiesToUser(searchResult.Properties);
                             // The key comes from the found object's own alias and domain, so it
                             // can differ from the key that was asked for.
-                            string key = o.MailboxUsername.ToLower() + "@" + o.MailboxDomainName.ToLower();
+                            string key = user.MailboxUsername.ToLower() + "@" + user.MailboxDomainName.ToLower();
                             lock (_users.SyncRoot)
                             {
                                 // If another thread added the same key first, its object is
                                 // returned so that callers share one instance.
                                 if (_users.ContainsKey(key))
-                                    o = (_users[key] as IUser);
+                                    user = (_users[key] as IUser);
                                 else
-                                    _users.Add(key, o);
+                                    _users.Add(key, user);
                             }
                             lock (_users.SyncRoot)
                             {
-                                if (_userUIDUsersReference.ContainsKey(o.UniqueID))
-                                    _userUIDUsersReference[o.UniqueID] = key;
+                                if (_userUIDUsersReference.ContainsKey(user.UniqueID))
+                                    _userUIDUsersReference[user.UniqueID] = key;
                                 else
-                                    _userUIDUsersReference.Add(o.UniqueID, key);
+                                    _userUIDUsersReference.Add(user.UniqueID, key);
                             }
-                            UpdateCache(ref o);
+                            UpdateCache(ref user);
                         }
                     }
                 }
-                return o;
+                return user;
             }
         }
 
@@ -519,31 +519,31 @@ namespace PellaLor.Enterprise.UserDirectory
                         SearchResultCollection result = SelectADObjects(ldapQuery);
                         foreach (SearchResult sr in result)
                         {
-                            ActiveDirectoryUser o = PropertiesToUser(sr.Properties);
+                            ActiveDirectoryUser user = PropertiesToUser(sr.Properties);
                             // A user already known by ID replaces the object under its old key,
                             // even if its alias or domain has changed.
-                            if (_userUIDUsersReference.ContainsKey(o.UniqueID))
-                                _users[_userUIDUsersReference[o.UniqueID]] = o;
-                            else if (o != null && !o.Fullname.ToLower().StartsWith("systemmailbox{"))
+                            if (_userUIDUsersReference.ContainsKey(user.UniqueID))
+                                _users[_userUIDUsersReference[user.UniqueID]] = user;
+                            else if (user != null && !user.Fullname.ToLower().StartsWith("systemmailbox{"))
                             {
-                                string mailboxUserName = o.MailboxUsername.ToLower() + "@" + o.MailboxDomainName.ToLower();
-                                if (_users.ContainsKey(mailboxUserName))
-                                    _users[mailboxUserName] = o;
+                                string key = user.MailboxUsername.ToLower() + "@" + user.MailboxDomainName.ToLower();
+                                if (_users.ContainsKey(key))
+                                    _users[key] = user;
                                 else
-                                    _users.Add(mailboxUserName, o);
-                                if (_userUIDUsersReference.ContainsKey(o.UniqueID))
-                                    _userUIDUsersReference[o.UniqueID] = mailboxUserName;
+                                    _users.Add(key, user);
+                                if (_userUIDUsersReference.ContainsKey(user.UniqueID))
+                                    _userUIDUsersReference[user.UniqueID] = key;
                                 else
-                                    _userUIDUsersReference.Add(o.UniqueID, mailboxUserName);
+                                    _userUIDUsersReference.Add(user.UniqueID, key);
 
                                 // Only users with a feature turned on are written to SQLite, so
                                 // users with both features off never get a row from this refresh.
-                                if (o != null)
-                                    if (o.FilterEnabled | o.ToolbarEnabled)
+                                if (user != null)
+                                    if (user.FilterEnabled | user.ToolbarEnabled)
                                     {
                                         //Update only if filtering or the toolbar is enabled
-                                        IUser p = o;
-                                        UpdateCache(ref p);
+                                        IUser userToCache = user;
+                                        UpdateCache(ref userToCache);
                                     }
                             }
                         }
@@ -633,19 +633,19 @@ namespace PellaLor.Enterprise.UserDirectory
             //Try to find the user in the cache first
             try
             {
-                IUser o = null;
+                IUser user = null;
 
                 // Lookup order: memory index, then SQLite by unique ID, then a directory bind by
                 // GUID.
                 if (_userUIDUsersReference.ContainsKey(uniqueID))
-                    o = _users[_userUIDUsersReference[uniqueID]] as IUser;
+                    user = _users[_userUIDUsersReference[uniqueID]] as IUser;
 
-                if (o == null)
+                if (user == null)
                 {
                     //Searching for user in cache
                     string logMessage = "Getting user with id: " + uniqueID + " from cache";
-                    o = GetFromCache(uniqueID, false);
-                    if (o == null)
+                    user = GetFromCache(uniqueID, false);
+                    if (user == null)
                     {
 
                         logMessage += "\nUser not found in cache";
@@ -662,7 +662,7 @@ namespace PellaLor.Enterprise.UserDirectory
 
                         try
                         {
-                            o = new ActiveDirectoryUser(dirEntry, DefaultUserState());
+                            user = new ActiveDirectoryUser(dirEntry, DefaultUserState());
                         }
                         catch (Exception ex)
                         {
@@ -674,24 +674,24 @@ namespace PellaLor.Enterprise.UserDirectory
                         }
 
                     }
-                    string key = o.MailboxUsername.ToLower() + "@" + o.MailboxDomainName.ToLower();
+                    string key = user.MailboxUsername.ToLower() + "@" + user.MailboxDomainName.ToLower();
                     lock (_users.SyncRoot)
                     {
                         if (_users.ContainsKey(key))
-                            _users[key] = o;
+                            _users[key] = user;
                         else
-                            _users.Add(key, o);
+                            _users.Add(key, user);
                     }
                     lock (_users.SyncRoot)
                     {
-                        if (_userUIDUsersReference.ContainsKey(o.UniqueID))
-                            _userUIDUsersReference[o.UniqueID] = key;
+                        if (_userUIDUsersReference.ContainsKey(user.UniqueID))
+                            _userUIDUsersReference[user.UniqueID] = key;
                         else
-                            _userUIDUsersReference.Add(o.UniqueID, key);
+                            _userUIDUsersReference.Add(user.UniqueID, key);
                     }
 
                 }
-                return o;
+                return user;
             }
             catch (Exception ex)
             {

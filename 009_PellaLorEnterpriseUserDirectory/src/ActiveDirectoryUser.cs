@@ -24,14 +24,14 @@ namespace PellaLor.Enterprise.UserDirectory
             _exchangeAlias = mailAlias;
             // The split limit of 2 keeps everything after the first '@' as the domain. With no
             // '@', the domain stays empty.
-            string[] tmp = primarySMTP.Split(new char[] { '@' }, 2);
-            if (tmp.Length > 1)
+            string[] addressParts = primarySMTP.Split(new char[] { '@' }, 2);
+            if (addressParts.Length > 1)
             {
-                _mailboxDomain = tmp[1];
+                _mailboxDomain = addressParts[1];
                 // The local part of the primary SMTP address overrides the mail nickname, so the
                 // key follows the visible address.
-                if (tmp[0].ToLower () != _exchangeAlias.ToLower ()) //Use the first part of the primary email if it differs from the mailbox alias
-                    _exchangeAlias = tmp[0].ToLower();
+                if (addressParts[0].ToLower () != _exchangeAlias.ToLower ()) //Use the first part of the primary email if it differs from the mailbox alias
+                    _exchangeAlias = addressParts[0].ToLower();
             }
             
             // The flags come from the SQLite cache or from the defaults. This needs
@@ -178,31 +178,31 @@ namespace PellaLor.Enterprise.UserDirectory
         public void EnableFilter()
         {
             _filterEnabled = true;
-            IUser o = this;
-            ActiveDirectory.CurrentInstance.UpdateCache(ref o);
+            IUser user = this;
+            ActiveDirectory.CurrentInstance.UpdateCache(ref user);
             
         }
 
         public void DisableFilter()
         {
             _filterEnabled = false;
-            IUser o = this;
-            ActiveDirectory.CurrentInstance.UpdateCache(ref o);
+            IUser user = this;
+            ActiveDirectory.CurrentInstance.UpdateCache(ref user);
         }
 
         public void EnableToolbar()
         {
             _toolbarEnabled = true;
-            IUser o = this;
-            ActiveDirectory.CurrentInstance.UpdateCache(ref o);
+            IUser user = this;
+            ActiveDirectory.CurrentInstance.UpdateCache(ref user);
 
         }
 
         public void DisableToolbar()
         {
             _toolbarEnabled = false;
-            IUser o = this;
-            ActiveDirectory.CurrentInstance.UpdateCache(ref o);
+            IUser user = this;
+            ActiveDirectory.CurrentInstance.UpdateCache(ref user);
         }
         #endregion
 
