@@ -32,7 +32,7 @@ namespace PellaLor.Enterprise.UserDirectory
         /// nickname that starts with it. Callers must escape {0} first or a '*' or ')' in it
         /// changes the filter.
         /// </summary>
-        internal const string LDAPQUERY_SEARHC_UNKNOWN = "(&(|(otherMailbox={0}*)(userPrincipalName={0}*)(mailnickname={0}*)))";
+        internal const string LDAPQUERY_SEARCH_UNKNOWN = "(&(|(otherMailbox={0}*)(userPrincipalName={0}*)(mailnickname={0}*)))";
         /// <summary>
         /// Only mailboxes homed on the server named by {0} match, plus public folders that are not
         /// hidden from address lists. The matching-rule OID tests bit 2 of userAccountControl, so
@@ -470,7 +470,7 @@ namespace PellaLor.Enterprise.UserDirectory
                     {
                         // Only the alias is searched. The domain is not part of the filter, and
                         // the first match is taken.
-                        SearchResult searchResult = SelectSingleADObject(String.Format(LDAPQUERY_SEARHC_UNKNOWN, EscapeLdapFilterValue(mailboxUsername)));
+                        SearchResult searchResult = SelectSingleADObject(String.Format(LDAPQUERY_SEARCH_UNKNOWN, EscapeLdapFilterValue(mailboxUsername)));
                         if (searchResult != null)
                         {
                             user = PropertiesToUser(searchResult.Properties);
