@@ -11,27 +11,27 @@ namespace PellaLor.Enterprise.UserDirectory
         private string _exchangeAlias;
         private System.DateTime _lastRefreshed;
 
-        private string _sid = "";
+        private string _uniqueId = "";
         private string _mailboxDomain = "";
         
         private bool _filterEnabled = false;
         private bool _toolbarEnabled = false;
         internal ActiveDirectoryUser(string UniqueId,string Username, string FullName, string primarySMTP, string[] otherSMTP, string mailAlias): base()
         {
-            _sid = UniqueId;
+            _uniqueId = UniqueId;
             _samAccountName = Username;
             _fullName = FullName;
             _exchangeAlias = mailAlias;
             // The split limit of 2 keeps everything after the first '@' as the domain. With no
             // '@', the domain stays empty.
-            string[] tmp = primarySMTP.Split(new char[] { '@' }, 2);
-            if (tmp.Length > 1)
+            string[] addressParts = primarySMTP.Split(new char[] { '@' }, 2);
+            if (addressParts.Length > 1)
             {
-                _mailboxDomain = tmp[1];
+                _mailboxDomain = addressParts[1];
                 // The local part of the primary SMTP address overrides the mail nickname, so the
                 // key follows the visible address.
-                if (tmp[0].ToLower () != _exchangeAlias.ToLower ()) //Use the first part of the primary email if it differs from the mailbox alias
-                    _exchangeAlias = tmp[0].ToLower();
+                if (addressParts[0].ToLower () != _exchangeAlias.ToLower ()) //Use the first part of the primary email if it differs from the mailbox alias
+                    _exchangeAlias = addressParts[0].ToLower();
             }
             
             // The flags come from the SQLite cache or from the defaults. This needs
@@ -49,7 +49,7 @@ namespace PellaLor.Enterprise.UserDirectory
 		/// </summary>
 		internal ActiveDirectoryUser(string UniqueId, string UserName, string  FullName, string UserMailboxName, string UserMailboxDomain, bool IsFilterEnabled, bool IsToolbarEnabled) : base()
 		{
-			_sid = UniqueId;
+			_uniqueId = UniqueId;
             _adPath = "";
 			_fullName = FullName;
 			_samAccountName = UserName;
@@ -82,7 +82,7 @@ namespace PellaLor.Enterprise.UserDirectory
             _fullName = user.Name.Remove(0, 3);
 
             _samAccountName = user.Properties["sAMAccountName"].Value != null ? user.Properties["sAMAccountName"].Value.ToString() : user.Properties["Name"].Value.ToString();
-            _sid = user.NativeGuid;
+            _uniqueId = user.NativeGuid;
             
             // mailNickname and mail must both have a value, otherwise this throws.
             _exchangeAlias =  user.Properties["mailNickname"][0].ToString().ToLower().Trim();
@@ -115,7 +115,7 @@ namespace PellaLor.Enterprise.UserDirectory
         {
             get
             {
-                return _sid;
+                return _uniqueId;
             }
         }
         public string MailboxUsername
@@ -178,31 +178,31 @@ namespace PellaLor.Enterprise.UserDirectory
         public void EnableFilter()
         {
             _filterEnabled = true;
-            IUser o = this;
-            ActiveDirectory.CurrentInstance.UpdateCache(ref o);
+            IUser user = this;
+            ActiveDirectory.CurrentInstance.UpdateCache(ref user);
             
         }
 
         public void DisableFilter()
         {
             _filterEnabled = false;
-            IUser o = this;
-            ActiveDirectory.CurrentInstance.UpdateCache(ref o);
+            IUser user = this;
+            ActiveDirectory.CurrentInstance.UpdateCache(ref user);
         }
 
         public void EnableToolbar()
         {
             _toolbarEnabled = true;
-            IUser o = this;
-            ActiveDirectory.CurrentInstance.UpdateCache(ref o);
+            IUser user = this;
+            ActiveDirectory.CurrentInstance.UpdateCache(ref user);
 
         }
 
         public void DisableToolbar()
         {
             _toolbarEnabled = false;
-            IUser o = this;
-            ActiveDirectory.CurrentInstance.UpdateCache(ref o);
+            IUser user = this;
+            ActiveDirectory.CurrentInstance.UpdateCache(ref user);
         }
         #endregion
 
